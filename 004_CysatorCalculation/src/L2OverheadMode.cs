@@ -1,0 +1,7 @@
+namespace Cysator.Calculation;
+
+public enum L2OverheadMode
+{
+    UnitCosts,
+    FromTotals
+}

@@ -1,0 +1,15 @@
+namespace Cysator.Persistence;
+
+/// <summary>
+/// Controlled I/O fault injection for the contract's write-failure scenarios without
+/// touching the real filesystem from the test side (research R9 / AD-011). Production
+/// store constructor leaves both hooks null; only the test factory injects them.
+/// </summary>
+public sealed class DocumentStoreIoFaultInjector
+{
+    /// <summary>Invoked before creating each file inside a `<id>.writing/` directory. Argument: the file's full path.</summary>
+    public Action<string>? BeforeCreateFile { get; set; }
+
+    /// <summary>Invoked before the atomic publish `Directory.Move(writing, final)`. Arguments: writing path, final path.</summary>
+    public Action<string, string>? BeforeMoveDirectory { get; set; }
+}

@@ -1,0 +1,10 @@
+using Cysator.Domain;
+
+namespace Cysator.Persistence;
+
+public interface IKnrLibraryStore
+{
+    KnrLibraryStoreResult TryLoad();
+
+    KnrLibraryStoreResult TrySave(KnrLibraryDocument document);
+}
