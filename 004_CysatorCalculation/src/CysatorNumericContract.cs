@@ -16,7 +16,7 @@ public static class CysatorNumericContract
     /// no signs, scientific notation or multiple decimal points.
     /// </summary>
     /// <param name="maxFractionDigits">Max digits after the decimal point (e.g. 2 for money; 4 only for quantity/unit price columns).</param>
-    public static CysatorNumericToken Parse(string raw, int maxFractionDigits)
+    public static CysatorNumericToken Parse(string raw, int maxFractionDigits = 4)
     {
         if (maxFractionDigits < 0)
         {

@@ -254,7 +254,7 @@ public sealed class L2CalculationEngine
     {
         // The own price is parsed from the working line's unit price, not from the position's
         // stored cjw that selected this path.
-        var cjToken = CysatorNumericContract.Parse(line.UnitPrice.CurrentRaw, scale: 2);
+        var cjToken = CysatorNumericContract.Parse(line.UnitPrice.CurrentRaw, maxFractionDigits: 2);
         if (cjToken.IsMissing)
         {
             return LineCalculation.Refused(line.LineId, OwnPriceMissingCjReason, warning);
@@ -272,15 +272,15 @@ public sealed class L2CalculationEngine
             rj: 0m,
             mj: 0m,
             sj: 0m,
-            kp: 0m,
-            z: 0m,
+            kpj: 0m,
+            zj: 0m,
             cj: cjToken.Value,
-            lineSubtotalJ: 0m,
-            lineSubtotalM: 0m,
-            lineSubtotalS: 0m,
-            kpLine: 0m,
-            zLine: 0m,
-            lineTotalNetto: lineTotal);
+            laborTotal: 0m,
+            materialTotal: 0m,
+            equipmentTotal: 0m,
+            kpTotal: 0m,
+            zTotal: 0m,
+            lineValue: lineTotal);
     }
 
     private static bool TryAccumulateResources(
@@ -432,7 +432,7 @@ public sealed class L2CalculationEngine
             return false;
         }
 
-        var normVector = input.Nz.WithWhitespaceSplit(expectedSegments: 3);
+        var normVector = input.Nz.WithWhitespaceSplit(expectedSlots: 3);
         var primary = normVector.Numbers.Count > 0
             ? normVector.Numbers[0]
             : new CysatorStoredNumberField(normVector.Tab.Raw, null, CysatorStoredParseStatus.Missing);
@@ -719,18 +719,18 @@ internal readonly struct OverheadBasisFlags
 
     public static OverheadBasisFlags Default { get; } = new(true, false, true, true, false);
 
-    public static OverheadBasisFlags Parse(string? raw, bool precedingDefault)
+    public static OverheadBasisFlags Parse(string? raw, bool zModifierEligible)
     {
         if (string.IsNullOrWhiteSpace(raw))
         {
-            return new OverheadBasisFlags(true, false, true, precedingDefault, false);
+            return new OverheadBasisFlags(true, false, true, zModifierEligible, false);
         }
 
         return new OverheadBasisFlags(
             Flag(raw, "nr"),
             Flag(raw, "nm"),
             Flag(raw, "ns"),
-            Flag(raw, "op") || precedingDefault,
+            Flag(raw, "op") || zModifierEligible,
             true);
     }
 

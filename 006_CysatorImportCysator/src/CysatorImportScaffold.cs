@@ -229,8 +229,8 @@ public sealed class CysatorImportScaffold : ICysatorImporter
                     diagnostics.Add(new ImportDiagnostic(
                         "CYSATOR_KEY_VALUE_OUTSIDE_SECTION",
                         "key=value line appears before any content section.",
-                        Key: keyName.Length == 0 ? null : keyName,
-                        Line: lineNumber));
+                        keyName: keyName.Length == 0 ? null : keyName,
+                        lineNumber: lineNumber));
                 }
 
                 continue;
@@ -243,14 +243,14 @@ public sealed class CysatorImportScaffold : ICysatorImporter
                     "CYSATOR_LINE_WITHOUT_EQUALS",
                     "Non-empty line inside a section has no '=' separator.",
                     currentSection,
-                    Line: lineNumber));
+                    lineNumber: lineNumber));
             }
             else
             {
                 diagnostics.Add(new ImportDiagnostic(
                     "CYSATOR_TEXT_OUTSIDE_SECTION",
                     "Non-empty line without '=' appears before any content section.",
-                    Line: lineNumber));
+                    lineNumber: lineNumber));
             }
         }
 

@@ -19,7 +19,7 @@ public static class CatalogOfferAppend
         ArgumentNullException.ThrowIfNull(document);
         ArgumentNullException.ThrowIfNull(lines);
         updated = document;
-        if (document.Status != PriceListDocumentStatus.Draft || lines.Count == 0)
+        if (document.Status != PriceListStatus.Draft || lines.Count == 0)
         {
             return false;
         }

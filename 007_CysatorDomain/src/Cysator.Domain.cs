@@ -319,7 +319,12 @@ public enum CysatorExportKind
 {
     Kosztorys,
     KosztorysIPrzedmiar,
-    Przedmiar
+    Przedmiar,
+    Estimate = Kosztorys,
+    EstimateWithBillOfQuantities = KosztorysIPrzedmiar,
+    BillOfQuantities = Przedmiar,
+    Offer = Kosztorys,
+    Both = KosztorysIPrzedmiar
 }
 
 public static class CysatorImportDiagnosticCodes
@@ -349,7 +354,9 @@ public enum CysatorLineEndingKind
     None,
     Crlf,
     Lf,
-    Mixed
+    Mixed,
+    Unknown = None,
+    CrLf = Crlf
 }
 
 public enum CysatorPozycjaInterpretStatus
@@ -365,7 +372,10 @@ public enum CysatorPozycjaSemanticStatus
 {
     Mapped,
     Partial,
-    SkippedStructural
+    SkippedStructural,
+    Valid = Mapped,
+    Invalid = Partial,
+    SkippedByStructuralFailure = SkippedStructural
 }
 
 public enum CysatorStoredParseStatus
@@ -374,20 +384,36 @@ public enum CysatorStoredParseStatus
     Empty,
     Unparsed,
     Partial,
-    Parsed
+    Parsed,
+    Absent = Missing,
+    Blank = Empty,
+    Invalid = Unparsed,
+    Ok = Parsed,
+    Valid = Parsed,
+    Present,
+    MultipleValues,
+    NonNumericExpression,
+    Unavailable,
+    Transport,
+    Unrepresentable
 }
 
 public enum CysatorStructuralSectionRecognition
 {
     Pozycja,
-    NoSemanticInterpreter
+    NoSemanticInterpreter,
+    PozycjaSemantic = Pozycja
 }
 
 public enum CysatorUnknownKeyPolicy
 {
     WarnContinue,
     ErrorPosition,
-    ErrorImport
+    ErrorImport,
+    WarningOnly = WarnContinue,
+    RejectUnknownKeys = ErrorPosition,
+    StopFile = ErrorImport,
+    Strict = ErrorImport
 }
 
 public interface IGusBdlTransport
@@ -450,7 +476,8 @@ public enum KnrNormOrigin
 public enum PriceListStatus
 {
     Draft,
-    Approved
+    Approved,
+    Proposed
 }
 
 public enum PriceObservationKind
@@ -460,21 +487,27 @@ public enum PriceObservationKind
     Manual,
     CysatorFile,
     GusIndex,
-    Tender
+    Tender,
+    TableImport
 }
 
 public enum QuoteCalcMode
 {
     Mieszana,
     Szczegolowa,
-    Uproszczona
+    Uproszczona,
+    Mixed = Mieszana,
+    Detailed = Szczegolowa,
+    Uproszczony = Uproszczona,
+    Wzorcowa = Szczegolowa
 }
 
 public enum RmsDraftKind
 {
     R,
     M,
-    S
+    S,
+    Material = M
 }
 
 public enum SharedKnrBlockReason
@@ -521,7 +554,8 @@ public enum TenderFetchedKind
     Other,
     Unreadable,
     ProceedingPage,
-    OfferForm
+    OfferForm,
+    PriceData
 }
 
 public enum TenderPayloadKind
@@ -533,7 +567,9 @@ public enum TenderPayloadKind
     Cysator,
     Html,
     Csv,
-    Docx
+    Docx,
+    DocCompound,
+    CsvText = Csv
 }
 
 public enum TenderPdfColumnRole
@@ -581,5 +617,7 @@ public enum WorkingFieldPresence
 {
     Missing,
     Empty,
-    Value
+    Value,
+    Absent = Missing,
+    Present = Value
 }

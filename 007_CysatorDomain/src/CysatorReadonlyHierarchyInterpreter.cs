@@ -247,13 +247,13 @@ public sealed class CysatorReadonlyHierarchyInterpreter
         CysatorSectionObservation section) => new(
         index,
         section.Name,
-        typeRaw: FirstRaw(section.Entries, "ty"),
-        nameRaw: FirstRaw(section.Entries, "na"),
+        type: FirstRaw(section.Entries, "ty"),
+        name: FirstRaw(section.Entries, "na"),
         sourceId: FirstRaw(section.Entries, "id"),
         unit: FirstRaw(section.Entries, "jm"),
         catalogPrice: FirstColumnNumber(section.Entries, "ce"),
         purchasePrice: FirstColumnNumber(section.Entries, "cw"),
-        epod: FirstColumnNumber(section.Entries, "il"),
+        quantity: FirstColumnNumber(section.Entries, "il"),
         kzRaw: FirstRaw(section.Entries, "kz"),
         prRaw: FirstRaw(section.Entries, "pr"));
 

@@ -108,17 +108,17 @@ public sealed class CysatorStoredTabField
 
 public sealed class CysatorStructuralObservation
 {
-    public CysatorStructuralObservation(bool headerPresent, bool looksLikeZip, CysatorLineEndingKind lineEndingKind,
-        IReadOnlyList<CysatorSectionObservation> sections, IReadOnlyList<CysatorKeyValueObservation>? preambleEntries = null)
+    public CysatorStructuralObservation(bool HasHeaderMarker, bool IsZipSignature, CysatorLineEndingKind LineEndingKind,
+        IReadOnlyList<CysatorSectionObservation> Sections, IReadOnlyList<CysatorKeyValueObservation>? TopLevelKeyValues = null)
     {
-        ArgumentNullException.ThrowIfNull(sections);
-        HeaderPresent = headerPresent;
-        LooksLikeZip = looksLikeZip;
-        LineEndingKind = lineEndingKind;
-        Sections = sections.ToArray();
+        ArgumentNullException.ThrowIfNull(Sections);
+        HeaderPresent = HasHeaderMarker;
+        LooksLikeZip = IsZipSignature;
+        this.LineEndingKind = LineEndingKind;
+        this.Sections = Sections.ToArray();
         // SectionOrder keeps duplicates and file order, one name per section.
         SectionOrder = Sections.Select(s => s.Name).ToArray();
-        PreambleEntries = (preambleEntries ?? Array.Empty<CysatorKeyValueObservation>()).ToArray();
+        PreambleEntries = (TopLevelKeyValues ?? Array.Empty<CysatorKeyValueObservation>()).ToArray();
     }
 
     public bool HeaderPresent { get; }

@@ -776,7 +776,7 @@ public static class CysatorStoredPreviewRules
     private static bool TryAcceptedPercent(CysatorStoredNumberVector nz, out decimal percent)
     {
         percent = default;
-        var split = nz.WithWhitespaceSplit(minCount: 3);
+        var split = nz.WithWhitespaceSplit(expectedSlots: 3);
         // When no number results from the split, the whole raw tab text is parsed as a percent.
         if (split.Numbers.Count == 0)
         {

@@ -101,7 +101,7 @@ public static class EstimateUserContribution
             // An overhead whose rate did not parse is skipped rather than sent as zero.
             if (overhead.Rate.Value is { } rate)
             {
-                rates.Add(new UserContributionRateInput(code, rate, RateChanged: false));
+                rates.Add(new UserContributionRateInput(code, rate, edited: false));
             }
         }
 

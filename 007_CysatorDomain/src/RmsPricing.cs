@@ -1,8 +1,6 @@
 namespace Cysator.Domain;
 
 
-public enum RmsDraftKind { R, M, S }
-
 /// <summary>
 /// AmountPerUnit set means the price is per the line's own unit and multiplied per position unit;
 /// null means the price is already in the position unit.

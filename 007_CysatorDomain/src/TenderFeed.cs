@@ -57,7 +57,7 @@ public static class TenderFeed
         // an edit in place.
         return new PriceListDocument(
             Guid.NewGuid().ToString("D"),
-            version: 1,
+            schemaVersion: 1,
             quarter,
             PriceListStatus.Draft,
             merged,

@@ -1,0 +1,99 @@
+using System.Text;
+using Cysator.Calculation;
+using Cysator.Domain;
+using Cysator.Import.Cysator;
+
+namespace Cysator.Tests.Import;
+
+public class ImportAndCalculationTests
+{
+    private static SourceEstimate ImportSample() =>
+        new CysatorImportScaffold(CysatorUnknownKeyPolicy.RejectUnknownKeys).Import(TestEstimateFile.Bytes());
+
+    [Fact]
+    public void Import_gives_the_readonly_hierarchy_and_semantic_records()
+    {
+        var source = ImportSample();
+        var estimate = source.ReadonlyEstimate;
+
+        var element = Assert.Single(estimate.Elements);
+        Assert.Equal("Roboty wykończeniowe", element.Name);
+        Assert.Equal(2, element.Positions.Count);
+        var first = element.Positions[0];
+        Assert.Equal(TestEstimateFile.FirstPositionName, first.Name);
+        Assert.Single(first.Measurements);
+        Assert.Equal(2, first.ResourceInputs.Count);
+        Assert.Equal(2, estimate.ResourceDictionary.Count);
+        Assert.Equal(3, estimate.Overheads.Count);
+        Assert.Single(CysatorReadonlyElementGroups.Build(estimate.Elements));
+
+        var records = source.SemanticEstimate.PozycjaRecords;
+        Assert.Equal(2, records.Count);
+        Assert.All(records, r => Assert.Equal(CysatorPozycjaSemanticStatus.Mapped, r.Status));
+        Assert.Equal("20", records[0].Quantity.RawValue);
+        Assert.Equal("m2", records[0].Unit.RawValue);
+        // "pd" is out of scope and "wa" is pending; neither fails the import.
+        Assert.False(source.SemanticEstimate.ImportFailed);
+        Assert.Equal(1, source.SemanticEstimate.PendingKeyOccurrenceCount);
+        Assert.Equal(1, source.SemanticEstimate.OutOfScopeKeyOccurrenceCount);
+    }
+
+    [Fact]
+    public void Element_tree_nests_deeper_levels_under_the_nearest_shallower_element()
+    {
+        var text = TestEstimateFile.Text.Replace("[POZYCJA]\r\nid=2", "[ELEMENT 2]\r\nna=Malowanie\r\n[POZYCJA]\r\nid=2")
+            + "[ELEMENT 1]\r\nna=Drugi dział\r\n";
+        var estimate = new CysatorImportScaffold().Import(Encoding.GetEncoding("windows-1250").GetBytes(text)).ReadonlyEstimate;
+
+        var roots = CysatorReadonlyElementGroups.Build(estimate.Elements);
+        Assert.Equal(2, roots.Count);
+        Assert.Equal("Malowanie", Assert.Single(roots[0].Children).Element.Name);
+        Assert.Empty(roots[1].Children);
+    }
+
+    [Theory]
+    [InlineData(CysatorUnknownKeyPolicy.WarnContinue, CysatorPozycjaSemanticStatus.Mapped, false)]
+    [InlineData(CysatorUnknownKeyPolicy.ErrorPosition, CysatorPozycjaSemanticStatus.Partial, false)]
+    [InlineData(CysatorUnknownKeyPolicy.ErrorImport, CysatorPozycjaSemanticStatus.Mapped, true)]
+    public void Unknown_key_policy_decides_between_warning_partial_record_and_failed_import(
+        CysatorUnknownKeyPolicy policy, CysatorPozycjaSemanticStatus firstStatus, bool failed)
+    {
+        var bytes = Encoding.GetEncoding("windows-1250").GetBytes(TestEstimateFile.Text.Replace("ob=20\r\njm=m2\r\ncj=25,00\r\npd=", "ob=20\r\njm=m2\r\ncj=25,00\r\nxq=1\r\npd="));
+        var semantic = new CysatorImportScaffold(policy).Import(bytes).SemanticEstimate;
+
+        Assert.Equal(1, semantic.UnknownKeyOccurrenceCount);
+        Assert.Equal(firstStatus, semantic.PozycjaRecords[0].Status);
+        Assert.Equal(failed, semantic.ImportFailed);
+        Assert.Contains(semantic.Diagnostics, d => d.Code == CysatorImportDiagnosticCodes.SemanticUnknownKey && d.KeyName == "xq");
+    }
+
+    [Theory]
+    [InlineData(new byte[0], CysatorImportDiagnosticCodes.EmptyPayload)]
+    [InlineData(new byte[] { (byte)'P', (byte)'K', 3, 4 }, CysatorImportDiagnosticCodes.ProfileZipSignature)]
+    [InlineData(new byte[] { (byte)'[', 0xC3, 0x28, (byte)']' }, CysatorImportDiagnosticCodes.DecodingFailed)]
+    public void Unreadable_payloads_give_their_diagnostic_and_an_empty_estimate(byte[] bytes, string code)
+    {
+        var source = new CysatorImportScaffold().Import(bytes, "utf-8");
+
+        Assert.Contains(source.Diagnostics, d => d.Code == code);
+        Assert.Empty(source.ReadonlyEstimate.Elements);
+        Assert.Empty(source.SemanticEstimate.PozycjaRecords);
+    }
+
+    [Fact]
+    public void Imported_estimate_calculates_with_L1_and_L2()
+    {
+        var source = ImportSample();
+        var working = WorkingEstimate.TryCreateFromSemantic(source).Working!;
+
+        var l1 = new L1CalculationEngine().Calculate(working, new CalculationSettings(23m));
+        Assert.Equal(1000.00m, l1.Netto);
+        Assert.Equal(230.00m, l1.VatAmount);
+
+        var l2 = new L2CalculationEngine().Calculate(working, source.ReadonlyEstimate, new L2CalculationSettings(null, null, 23m));
+        // R 0,5×30 + M 12×1,50 = 33; Kp 60% of R+S = 9; Z 10% of R+S+Kp = 2,40 → cj 44,40 × 20.
+        Assert.Equal(888.00m, l2.Lines[0].LineValue);
+        Assert.Equal(44.40m, l2.Lines[0].ComputedUnitPrice);
+        Assert.Equal(888.00m + 211.20m, l2.Netto);
+    }
+}
