@@ -17,9 +17,9 @@ public sealed class StoredValueReportCell
     /// <param name="sourceRaw">Raw CYSATOR spelling beside the value, or null.</param>
     public StoredValueReportCell(
         string text,
-        decimal? number,
-        bool isEdited,
-        string? sourceRaw)
+        decimal? number = null,
+        bool isEdited = false,
+        string? sourceRaw = null)
     {
         // A null text is stored as empty so renderers never have to check it; number and raw
         // spelling stay nullable because null there means "absent".

@@ -15,6 +15,13 @@ public sealed class StoredValueReportFile(
     string message,
     StoredValueReportDocument document)
 {
+    /// <summary>Creates an unpaginated file (a workbook): the review status stands where a page count would.</summary>
+    public StoredValueReportFile(byte[] content, ReportStatusBadge status, string message, StoredValueReportDocument document)
+        : this(content, 0, message, document) => Status = status;
+
+    /// <summary>Review status of an unpaginated file; null for a paginated one.</summary>
+    public ReportStatusBadge? Status { get; }
+
     /// <summary>Render bytes.</summary>
     public byte[] Content { get; } = content ?? throw new ArgumentNullException(nameof(content));
 
