@@ -89,13 +89,12 @@ public sealed class CachingSharedPriceListSource : ISharedPriceListSource
 
             if (!allowNetwork)
             {
-                return SharedPriceListResult.Failed("SHARED_PRICE_CACHE", "Brak lokalnej kopii wspólnego cennika.", retriable: false);
+                return SharedPriceListResult.Failed("SHARED_PRICE_CACHE", "Brak lokalnej kopii wspólnego cennika.");
             }
 
             return SharedPriceListResult.Failed(
                 "SHARED_PRICE_HTTP",
-                _transport is null ? "Brak transportu HTTP wspólnego cennika." : "Nie udało się pobrać wspólnego cennika i brak cache.",
-                retriable: false);
+                _transport is null ? "Brak transportu HTTP wspólnego cennika." : "Nie udało się pobrać wspólnego cennika i brak cache.");
         }
     }
 
@@ -132,7 +131,7 @@ public sealed class CachingSharedPriceListSource : ISharedPriceListSource
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
-                return SharedPriceListResult.Failed("CYSATOR_DOC_IO_ERROR", ex.Message, retriable: false);
+                return SharedPriceListResult.Failed("CYSATOR_DOC_IO_ERROR", ex.Message);
             }
         }
     }
@@ -164,14 +163,14 @@ public sealed class CachingSharedPriceListSource : ISharedPriceListSource
         {
             if (!File.Exists(CachePath))
             {
-                return SharedPriceListResult.Failed("SHARED_PRICE_CACHE", "Brak pliku cache wspólnego cennika.", retriable: false);
+                return SharedPriceListResult.Failed("SHARED_PRICE_CACHE", "Brak pliku cache wspólnego cennika.");
             }
 
             return _codec.TryDecodeCache(File.ReadAllBytes(CachePath));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            return SharedPriceListResult.Failed("CYSATOR_DOC_IO_ERROR", ex.Message, retriable: false);
+            return SharedPriceListResult.Failed("CYSATOR_DOC_IO_ERROR", ex.Message);
         }
     }
 

@@ -63,3 +63,12 @@ internal sealed class KnrLibraryPositionJsonV1Dto
     [JsonPropertyName("sources")]
     public List<KnrLibrarySourceJsonV1Dto>? Sources { get; set; }
 }
+
+internal sealed class KnrLibrarySourceJsonV1Dto
+{
+    [JsonPropertyName("fileName")]
+    public string? FileName { get; set; }
+
+    [JsonPropertyName("publisher")]
+    public string? Publisher { get; set; }
+}

@@ -240,6 +240,69 @@ public sealed class PriceListJsonV1Codec
     };
 }
 
+internal sealed class PriceListJsonV1Dto
+{
+    [System.Text.Json.Serialization.JsonPropertyName("schemaVersion")]
+    public int SchemaVersion { get; set; }
+
+    [System.Text.Json.Serialization.JsonPropertyName("id")]
+    public string? Id { get; set; }
+
+    [System.Text.Json.Serialization.JsonPropertyName("quarter")]
+    public string? Quarter { get; set; }
+
+    [System.Text.Json.Serialization.JsonPropertyName("status")]
+    public string? Status { get; set; }
+
+    [System.Text.Json.Serialization.JsonPropertyName("previousDocumentId")]
+    public string? PreviousDocumentId { get; set; }
+
+    [System.Text.Json.Serialization.JsonPropertyName("createdAt")]
+    public DateTimeOffset? CreatedAt { get; set; }
+
+    [System.Text.Json.Serialization.JsonPropertyName("settings")]
+    public PriceListSettingsJsonV1Dto? Settings { get; set; }
+
+    [System.Text.Json.Serialization.JsonPropertyName("valorization")]
+    public GusValorizationJsonV1Dto? Valorization { get; set; }
+
+    [System.Text.Json.Serialization.JsonPropertyName("items")]
+    public List<PriceListItemJsonV1Dto>? Items { get; set; }
+}
+
+internal sealed class PriceListItemJsonV1Dto
+{
+    [System.Text.Json.Serialization.JsonPropertyName("id")]
+    public string? Id { get; set; }
+
+    [System.Text.Json.Serialization.JsonPropertyName("type")]
+    public string? Type { get; set; }
+
+    [System.Text.Json.Serialization.JsonPropertyName("index")]
+    public string? Index { get; set; }
+
+    [System.Text.Json.Serialization.JsonPropertyName("name")]
+    public string? Name { get; set; }
+
+    [System.Text.Json.Serialization.JsonPropertyName("unit")]
+    public string? Unit { get; set; }
+
+    [System.Text.Json.Serialization.JsonPropertyName("netPrice")]
+    public decimal? NetPrice { get; set; }
+
+    [System.Text.Json.Serialization.JsonPropertyName("acceptedSourceCount")]
+    public int? AcceptedSourceCount { get; set; }
+
+    [System.Text.Json.Serialization.JsonPropertyName("minPrice")]
+    public decimal? MinPrice { get; set; }
+
+    [System.Text.Json.Serialization.JsonPropertyName("maxPrice")]
+    public decimal? MaxPrice { get; set; }
+
+    [System.Text.Json.Serialization.JsonPropertyName("sources")]
+    public List<PriceObservationJsonV1Dto>? Sources { get; set; }
+}
+
 /// <summary>
 /// With JsonIgnoreCondition.Never, null properties are written as explicit JSON nulls rather than
 /// omitted.

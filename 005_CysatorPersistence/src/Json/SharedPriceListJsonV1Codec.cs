@@ -76,7 +76,7 @@ public sealed class SharedPriceListJsonV1Codec
             // through unchanged.
             return mapped.Snapshot is null
                 ? mapped
-                : SharedPriceListResult.Ok(mapped.Snapshot, fromCache: true);
+                : SharedPriceListResult.Ok(mapped.Snapshot, usedCache: true);
         }
         catch (JsonException ex)
         {

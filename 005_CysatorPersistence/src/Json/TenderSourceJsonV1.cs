@@ -66,6 +66,99 @@ internal sealed class TenderRunDto
     public string? Text { get; set; }
 }
 
+internal sealed class TenderDocumentDto
+{
+    [JsonPropertyName("schemaVersion")]
+    public int SchemaVersion { get; set; }
+
+    [JsonPropertyName("id")]
+    public string? Id { get; set; }
+
+    [JsonPropertyName("url")]
+    public string? Url { get; set; }
+
+    [JsonPropertyName("noticeId")]
+    public string? NoticeId { get; set; }
+
+    [JsonPropertyName("ocid")]
+    public string? Ocid { get; set; }
+
+    [JsonPropertyName("buyer")]
+    public string? Buyer { get; set; }
+
+    [JsonPropertyName("voivodeship")]
+    public string? Voivodeship { get; set; }
+
+    [JsonPropertyName("priceLevel")]
+    public string? PriceLevel { get; set; }
+
+    [JsonPropertyName("declaredPriceSource")]
+    public string? DeclaredPriceSource { get; set; }
+
+    [JsonPropertyName("downloadedAt")]
+    public DateTimeOffset DownloadedAt { get; set; }
+
+    [JsonPropertyName("sha256")]
+    public string? Sha256 { get; set; }
+
+    [JsonPropertyName("fileName")]
+    public string? FileName { get; set; }
+
+    [JsonPropertyName("localRelativePath")]
+    public string? LocalRelativePath { get; set; }
+}
+
+internal sealed class TenderReviewDto
+{
+    [JsonPropertyName("reason")]
+    public string? Reason { get; set; }
+
+    [JsonPropertyName("matchedItemId")]
+    public string? MatchedItemId { get; set; }
+
+    [JsonPropertyName("type")]
+    public string? Type { get; set; }
+
+    [JsonPropertyName("index")]
+    public string? Index { get; set; }
+
+    [JsonPropertyName("name")]
+    public string? Name { get; set; }
+
+    [JsonPropertyName("unit")]
+    public string? Unit { get; set; }
+
+    [JsonPropertyName("price")]
+    public decimal Price { get; set; }
+
+    [JsonPropertyName("snippet")]
+    public string? Snippet { get; set; }
+
+    [JsonPropertyName("page")]
+    public int? Page { get; set; }
+
+    [JsonPropertyName("line")]
+    public int? Line { get; set; }
+
+    [JsonPropertyName("document")]
+    public TenderDocumentDto? Document { get; set; }
+}
+
+internal sealed class TenderManualDto
+{
+    [JsonPropertyName("url")]
+    public string? Url { get; set; }
+
+    [JsonPropertyName("noticeId")]
+    public string? NoticeId { get; set; }
+
+    [JsonPropertyName("reason")]
+    public string? Reason { get; set; }
+
+    [JsonPropertyName("title")]
+    public string? Title { get; set; }
+}
+
 /// <summary>
 /// JSON forms of tender settings, documents, runs, review items and manual links. Readers drop
 /// incomplete records instead of throwing.
