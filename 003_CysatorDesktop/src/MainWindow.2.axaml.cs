@@ -689,7 +689,7 @@ public partial class MainWindow
         if (!CysatorFormExport.TryExplainSavePath(
                 file.TryGetLocalPath() ?? file.Name,
                 _session.Snapshot?.FilePath,
-                cysator: !pdf,
+                cysatorFile: !pdf,
                 out var saveError))
         {
             SetExportStatus(saveError ?? "Odmowa zapisu: nie wolno nadpisać otwartego pliku.");

@@ -254,8 +254,8 @@ public partial class MainWindow : Window
     }
 
     private void ApplySessionToUi(
-        bool highlightWorkingResult = false,
-        bool? lastWorkingOpSucceeded = null)
+        bool staleBecauseGridInvalidated = false,
+        bool? highlightWorkingSucceeded = null)
     {
         var busy = _session.IsLoading;
         var chrome = _license.Chrome;
@@ -316,7 +316,7 @@ public partial class MainWindow : Window
             StoredPreviewStatusText.Text = StoredPreviewChrome.StatusLine(
                 hasStoredPreview: false,
                 fileReadError: _session.ScreenState == ImportViewerScreenState.FileReadError,
-                fileReadExceptionMessage: _session.StatusMessage);
+                message: _session.StatusMessage);
             SessionSummaryText.Text = "Podsumowanie sesji — brak wyniku.";
             SessionPreviewStatusText.Text = "Brak przeliczenia sesji. Wpisz VAT i naciśnij Przelicz.";
             ApplyDiagnosticFilterToUi(null);
@@ -418,12 +418,12 @@ public partial class MainWindow : Window
             BannerBorder.Background = ErrorBannerBrush;
             BannerText.Text = _session.StatusMessage ?? "Błąd odczytu pliku.";
         }
-        else if (highlightWorkingResult && _session.WorkingStatusMessage is { } workingMsg)
+        else if (staleBecauseGridInvalidated && _session.WorkingStatusMessage is { } workingMsg)
         {
             // Red is shown for an explicit failure, or for an unknown outcome that leaves no
             // working copy.
-            if (lastWorkingOpSucceeded == false
-                || (lastWorkingOpSucceeded != true && _session.Working is null))
+            if (highlightWorkingSucceeded == false
+                || (highlightWorkingSucceeded != true && _session.Working is null))
             {
                 BannerBorder.IsVisible = true;
                 BannerBorder.Background = ErrorBannerBrush;
@@ -449,7 +449,7 @@ public partial class MainWindow : Window
                 BannerText.Text = workingMsg;
             }
         }
-        else if (highlightWorkingResult && _session.Working is not null)
+        else if (staleBecauseGridInvalidated && _session.Working is not null)
         {
             if (snapshot?.ScreenState == ImportViewerScreenState.ReadyWithWarnings)
             {

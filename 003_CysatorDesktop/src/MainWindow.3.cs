@@ -30,7 +30,7 @@ public partial class MainWindow : Window
     sealed record CatalogFillNotice(string Note, string Status,
         IReadOnlyList<PriceDraft.CatalogFillRow> Lines);
 
-    private async Task<PrzedmiarBatchQuote.Report> RunPrzedmiarQuoteAsync(
+    private async Task<PrzedmiarBatchQuote.Report> RunBillQuoteAsync(
         IReadOnlyList<PrzedmiarBatchQuote.PdfFile> files, PrzedmiarQuoteRates rates,
         QuoteCalcMode dialogMode, int? dialogVat2From, decimal? dialogVat2)
     {

@@ -1,12 +1,8 @@
 using System.Net.Http.Headers;
 using Cysator.Calculation;
-using Cysator.Desktop.Catalogs;
 using Cysator.Desktop.Documents;
-using Cysator.Desktop.GusImport;
 using Cysator.Desktop.ImportViewer;
-using Cysator.Desktop.Invitations;
 using Cysator.Desktop.KnrLibrary;
-using Cysator.Desktop.L2;
 using Cysator.Desktop.Licensing;
 using Cysator.Desktop.PriceList;
 using Cysator.Desktop.Tender;
@@ -15,7 +11,6 @@ using Cysator.Domain;
 using Cysator.Import.Cysator;
 using Cysator.Persistence;
 using Cysator.Reporting;
-using Cysator.Tender;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
@@ -24,7 +19,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Styling;
 using Avalonia.Interactivity;
 using Avalonia.Media;
-using ReportedRow = Cysator.Reporting.ReportedProposalRow;
 
 namespace Cysator.Desktop;
 
@@ -82,7 +76,6 @@ public partial class MainWindow : Window
     /// </summary>
     private WorkingEstimate? _l2EditWorking;
 
-    private bool _xamlNamedFieldsAssigned;
 
     private bool _syncingKnrFilter;     // catalog-filter ComboBox sync guard
 

@@ -1,3 +1,5 @@
+using Avalonia.Controls;
+
 namespace Cysator.Desktop;
 
 public partial class MainWindow : global::Avalonia.Controls.Window

@@ -5,7 +5,6 @@ using Cysator.Calculation;
 using Cysator.Persistence;
 using Cysator.Desktop.KnrLibrary;
 using Cysator.Desktop.PriceList;
-using Cysator.Tender;
 using Cysator.Desktop.Tender;
 using Cysator.Licensing;
 using Cysator.Desktop.Licensing;
@@ -15,7 +14,6 @@ using Avalonia.Interactivity;
 using Avalonia.Input;
 using Avalonia.Platform.Storage;
 using System.Net.Http;
-using Cysator.Desktop.Diagnostics;
 using Cysator.Desktop.PriceDraft;
 using BillBatch = Cysator.Desktop.Tender.PrzedmiarBatchQuote;
 

@@ -3,5 +3,7 @@ namespace Cysator.Calculation;
 public enum L2OverheadMode
 {
     UnitCosts,
-    FromTotals
+    FromTotals,
+    DzialForNetZero = UnitCosts,
+    CrossOnlyNoDzial = FromTotals
 }

@@ -26,7 +26,7 @@ public static class EstimateUserContribution
         DateOnly observedOn,
         IReadOnlyDictionary<int, decimal>? zestPriceEdits,
         IReadOnlyDictionary<int, decimal>? labourNormEdits,
-        IReadOnlyDictionary<string, decimal>? ktLabourReference)
+        IReadOnlyDictionary<string, decimal>? ktLabourReference = null)
     {
         ArgumentNullException.ThrowIfNull(estimate);
 

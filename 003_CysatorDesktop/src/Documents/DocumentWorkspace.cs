@@ -1,4 +1,5 @@
 using Cysator.Desktop.ImportViewer;
+using Cysator.Domain;
 using Cysator.Import.Cysator;
 using Cysator.Persistence;
 

@@ -12,5 +12,6 @@ public enum ImportViewerScreenState
     PartialPositions,
     NoPositions,
     SemanticImportFailed,
-    FileReadError
+    FileReadError,
+    NoFile = Empty
 }

@@ -119,7 +119,7 @@ public sealed class QuoteWorkshopWindow : Window {
         // Each variant goes in as a single "kpl" line with quantity 1, so the composed total is
         // built from A and B themselves.
         var plan = QuoteWorkshop.Compose([("A", [new PrzedmiarBillLine("wariant", "kpl", 1m, a)]), ("B", [new PrzedmiarBillLine("wariant", "kpl", 1m, b)])]);
-        sb.Append("Różnica ").Append(compare.Absolute).Append("  stosunek ").Append(compare.Ratio).AppendLine();
+        sb.Append("Różnica ").Append(compare.Difference).Append("  stosunek ").Append(compare.Ratio).AppendLine();
         sb.Append("Złożony ").Append(plan.Total).Append("  pozycji ").Append(plan.Lines.Count).AppendLine();
         sb.Append("Rozliczenie ").Append(settled[0].DoneValue).AppendLine();
         sb.Append("Harmonogram ").Append(schedule[0].StartHour).Append('-').Append(schedule[0].EndHour).AppendLine();

@@ -9,5 +9,6 @@ public enum StoredEstimateRowKind
     Position,
     Measurement,
     Resource,
-    Subtotal
+    Subtotal,
+    Root = Element
 }

@@ -72,7 +72,7 @@ public sealed class KnrLibraryResourceRow
     {
         // A resource with no norm origin whose raw text is the placeholder shows that placeholder,
         // not "brak".
-        if (resource.NormOrigin == KnrNormOrigin.None
+        if (resource.NormOrigin == KnrNormOrigin.Missing
             && string.Equals(resource.BaseNormRaw, "do uzupełnienia", StringComparison.Ordinal))
         {
             return "do uzupełnienia";
@@ -80,18 +80,18 @@ public sealed class KnrLibraryResourceRow
 
         var label = resource.NormOrigin switch
         {
-            KnrNormOrigin.FromFile => "z pliku",
-            KnrNormOrigin.Formula => "wzór",
+            KnrNormOrigin.Parsed => "z pliku",
+            KnrNormOrigin.Expression => "wzór",
             KnrNormOrigin.CatalogColumn => "kolumna katalogowa",
-            KnrNormOrigin.SplitFromMultiplier => "podzielona z mnożnika",
-            KnrNormOrigin.WithMultiplier => "z mnożnikiem",
+            KnrNormOrigin.DividedFromMultiplier => "podzielona z mnożnika",
+            KnrNormOrigin.MarkedWithMultiplier => "z mnożnikiem",
             KnrNormOrigin.Manual => "ręczna",
             _ => "brak",
         };
 
         // A multiplier note is added only when the label does not already say so, e.g. "wzór (z
         // mnożnikiem)".
-        return !resource.HasMultiplier || resource.NormOrigin == KnrNormOrigin.WithMultiplier
+        return !resource.HasMultiplier || resource.NormOrigin == KnrNormOrigin.MarkedWithMultiplier
             ? label
             : label + " (z mnożnikiem)";
     }

@@ -24,7 +24,7 @@ public partial class AccountLicenseWindow : Window
 
 	/// <summary>Dla testów UI — sesja demo bez konta.</summary>
 	public AccountLicenseWindow()
-		: this(LicenseSession.ForTests(LicenseState.Demo, authenticated: null)) { }
+		: this(LicenseSession.ForTests(LicenseState.Demo)) { }
 
 	/// <summary>Okno konta na podstawie aktualnej sesji licencji.</summary>
 	public AccountLicenseWindow(LicenseSession session)

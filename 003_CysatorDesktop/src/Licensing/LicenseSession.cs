@@ -268,7 +268,7 @@ public sealed class LicenseSession
     }
 
     /// <summary>Evaluates the cached licence token offline and records the last-seen time it reports.</summary>
-    public void Reevaluate(bool fromOnlineRefresh)
+    public void Reevaluate(bool fromOnlineRefresh = false)
     {
         var record = _cache.Load();
         Snapshot = LicenseEvaluator.Evaluate(

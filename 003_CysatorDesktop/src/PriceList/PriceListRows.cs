@@ -81,10 +81,10 @@ public sealed class PriceSourceRow
         {
             PriceObservationKind.Invoice => "faktura",
             PriceObservationKind.Offer => "oferta",
-            PriceObservationKind.ManualQuote => "ręczne",
-            PriceObservationKind.CysatorImport => "plik CYSATOR",
+            PriceObservationKind.Manual => "ręczne",
+            PriceObservationKind.CysatorFile => "plik CYSATOR",
             PriceObservationKind.GusIndex => "indeks GUS",
-            PriceObservationKind.TenderAward => "przetarg",
+            PriceObservationKind.Tender => "przetarg",
             _ => observation.Kind.ToString(),
         };
         Price = observation.Price.ToString("0.00", culture);

@@ -208,7 +208,7 @@ public sealed class PriceListWorkspace : ITenderPriceListTarget
                 return false;
             }
             var error = string.Empty;
-            if (!GusBdlLookup.TryValorization(transport, Settings, source.Quarter.Next(), DateTimeOffset.UtcNow, ref record, out var settings, out error))
+            if (!GusBdlLookup.TryValorization(transport, Settings, source.Quarter.Next(), DateTimeOffset.UtcNow, out record, out var settings, out error))
             {
                 LastError = error;
                 LastStatus = error;

@@ -36,7 +36,7 @@ public sealed class SharedPriceListWorkspace
     /// </summary>
     public bool TryRefreshAtStartup()
     {
-        var result = _source.TryGetPublishedQuarter(null, preferNetwork: true);
+        var result = _source.TryGetPublishedQuarter(null, allowNetwork: true);
         if (result.IsDisabled)
         {
             Snapshot = null;

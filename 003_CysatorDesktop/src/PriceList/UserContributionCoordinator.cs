@@ -60,8 +60,8 @@ public sealed partial class UserContributionCoordinator
         var request = EstimateUserContribution.FromEstimate(
             estimate,
             observedOn: observedOn,
-            zestEditedSourceUnitNetByIndex: zestPriceEdits,
-            editedLabourNormByIndex: labourNormEdits);
+            zestPriceEdits: zestPriceEdits,
+            labourNormEdits: labourNormEdits);
         return UserContributionBuilder.Build(Consent, request, shared, selectedKeys, blockPricesWithoutSnapshot);
     }
 
@@ -97,10 +97,10 @@ public sealed partial class UserContributionCoordinator
         queue.Add(new UserContributionOutboxItem(
             Guid.NewGuid().ToString("N"),
             preview.PayloadJson,
-            AttemptCount: 0,
-            CreatedAt: now,
-            LastError: null,
-            Sent: false));
+            attempts: 0,
+            nextAttemptUtc: now,
+            lastError: null,
+            parked: false));
         _store.SaveQueue(queue);
         return Flush(now);
     }

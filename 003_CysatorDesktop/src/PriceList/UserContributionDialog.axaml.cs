@@ -63,12 +63,12 @@ public partial class UserContributionDialog : Window
     public UserContributionDialogResult? Result { get; private set; }
 
     private static UserContributionBuildResult EmptyPreview() => new(
-        HasAnchors: false,
-        HasVerifiedProductTrace: null,
-        Rows: [],
-        NoVerifiedAnchorMessage: null,
-        SkippedPublisherNorms: 0,
-        UnanchoredProductCount: 0);
+        consentActive: false,
+        refusal: null,
+        rows: [],
+        payloadJson: null,
+        skippedPublisherNorms: 0,
+        omittedByLimit: 0);
 
     private void OnSaveConsentClick(object? sender, RoutedEventArgs e) => CloseWith(true, false, false);
     private void OnRevokeClick(object? sender, RoutedEventArgs e) => CloseWith(false, true, false);
