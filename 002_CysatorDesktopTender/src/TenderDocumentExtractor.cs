@@ -107,7 +107,7 @@ public static class TenderDocumentExtractor
         return new TenderExtractResult([]);
     }
 
-    private static TenderExtractResult Failed(Exception ex) => new([], FailureReason: Short(ex));
+    private static TenderExtractResult Failed(Exception ex) => new([], failureReason: Short(ex));
 
     /// <summary>
     /// Причина — краткий ярлык: имя типа исключения, а не его сообщение. Само сообщение уезжало бы дальше

@@ -386,18 +386,18 @@ public sealed class TenderWorkspace
             }
 
             var record = new TenderDocumentRecord(
-                Id: Guid.NewGuid().ToString("D"),
-                Version: 1,
-                Url: uri.AbsoluteUri,
-                NoticeId: item.Notice.NoticeId,
-                Ocid: item.Notice.Ocid,
-                Buyer: item.Notice.Buyer,
-                Voivodeship: item.Notice.Voivodeship ?? GuessVoivodeship(item.Notice, query),
-                PriceLevel: null,
-                DeclaredPriceSource: null,
+                id: Guid.NewGuid().ToString("D"),
+                schemaVersion: 1,
+                url: uri.AbsoluteUri,
+                noticeId: item.Notice.NoticeId,
+                ocid: item.Notice.Ocid,
+                buyer: item.Notice.Buyer,
+                voivodeship: item.Notice.Voivodeship ?? GuessVoivodeship(item.Notice, query),
+                priceLevel: null,
+                declaredPriceSource: null,
                 now,
-                Sha256: sha,
-                FileName: fileName);
+                sha256: sha,
+                fileName: fileName);
 
             TenderSourceStoreResult save = _store.TrySaveDocument(record, dl.Bytes);
             if (save.Succeeded && save.Document is not null)
@@ -506,18 +506,18 @@ public sealed class TenderWorkspace
         }
 
         var record = new TenderDocumentRecord(
-            Id: Guid.NewGuid().ToString("D"),
-            Version: 1,
-            Url: "manual://" + fileName,
-            NoticeId: noticeId,
-            Ocid: null,
-            Buyer: "ręczne",
-            Voivodeship: Settings.Voivodeships.FirstOrDefault(),
-            PriceLevel: null,
-            DeclaredPriceSource: null,
+            id: Guid.NewGuid().ToString("D"),
+            schemaVersion: 1,
+            url: "manual://" + fileName,
+            noticeId: noticeId,
+            ocid: null,
+            buyer: "ręczne",
+            voivodeship: Settings.Voivodeships.FirstOrDefault(),
+            priceLevel: null,
+            declaredPriceSource: null,
             now,
-            Sha256: sha,
-            FileName: fileName);
+            sha256: sha,
+            fileName: fileName);
 
         TenderSourceStoreResult save = _store.TrySaveDocument(record, bytes);
         if (save.Succeeded && save.Document is not null)
@@ -840,13 +840,13 @@ public sealed class TenderWorkspace
         // Day progress counts before any document exists; then fold in fetch count for a live bar.
         double fraction = running ? Math.Clamp(day * 0.45 + local * 0.55, 0, 0.99) : 1;
         progress.Report(new TenderRunProgress(
-            Stage: stage,
-            DayIndex: dayIndex, DayCount: Math.Max(1, dayCount),
-            DiscoveredNotices: notices, Documents: documents, Prices: prices,
-            Review: review, Manual: manual,
-            CurrentTitle: title, CurrentBuyer: buyer,
-            Fraction: fraction, Running: running, Cancelled: cancelled,
-            Status: status));
+            stage: stage,
+            dayIndex: dayIndex, dayCount: Math.Max(1, dayCount),
+            notices: notices, documents: documents, prices: prices,
+            review: review, manual: manual,
+            currentTitle: title!, currentBuyer: buyer!,
+            fraction: fraction, running: running, cancelled: cancelled,
+            status: status));
     }
 
     private static TenderNotice StripProceeding(TenderNotice notice) =>

@@ -260,8 +260,8 @@ public partial class MainWindow : Window
                         new Desktop.Tender.HttpTenderDownloadTransport(http, ct),
                         new Desktop.Tender.HttpRobotsTxtTransport(http),
                         DateTimeOffset.UtcNow,
-                        gusBdlTransport: null,
-                        documentSource: new Desktop.Tender.HttpTenderDocumentSource(
+                        gus: null,
+                        documents: new Desktop.Tender.HttpTenderDocumentSource(
                             http,
                             System.IO.Path.Combine(Desktop.Tender.TenderWorkspace.DefaultDirectory, "ezam-cache"),
                             ct),

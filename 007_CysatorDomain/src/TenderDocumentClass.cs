@@ -66,8 +66,8 @@ public static class TenderDocumentClass
     }
 
     /// <summary>
-    /// Only these three kinds yield no prices; Unknown and EstimatePositions are not excluded here.
+    /// Only these two kinds yield no prices; RMS listings carry the resource prices that are read.
     /// </summary>
     public static bool ExtractsNoPrices(TenderDocumentKind kind) =>
-        kind is TenderDocumentKind.BillOfQuantities or TenderDocumentKind.RmsListing or TenderDocumentKind.OfferForm;
+        kind is TenderDocumentKind.BillOfQuantities or TenderDocumentKind.OfferForm;
 }

@@ -137,7 +137,7 @@ public sealed class TenderDocumentRecord
         DateTimeOffset downloadedAt,
         string sha256,
         string fileName,
-        string? localRelativePath)
+        string? localRelativePath = null)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(id);
         ArgumentException.ThrowIfNullOrWhiteSpace(url);
@@ -222,8 +222,8 @@ public sealed class TenderExtractedRow
         decimal unitFactor,
         TenderDocumentRecord document,
         string snippet,
-        int? page,
-        int? line)
+        int? page = null,
+        int? line = null)
     {
         ArgumentNullException.ThrowIfNull(type);
         ArgumentNullException.ThrowIfNull(index);
@@ -278,7 +278,7 @@ public sealed class TenderExtractedRow
 /// <summary>Wiersz niepewny: do kolejki przeglądu, nie do zapisu.</summary>
 public sealed class TenderReviewItem
 {
-    public TenderReviewItem(TenderExtractedRow row, string reason, string? matchedItemId)
+    public TenderReviewItem(TenderExtractedRow row, string reason, string? matchedItemId = null)
     {
         ArgumentNullException.ThrowIfNull(row);
         ArgumentException.ThrowIfNullOrWhiteSpace(reason);

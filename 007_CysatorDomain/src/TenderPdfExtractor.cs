@@ -17,10 +17,10 @@ public sealed class TenderExtractResult
 {
     public TenderExtractResult(
         IReadOnlyList<TenderExtractedRow> rows,
-        string? priceLevel,
-        decimal? laborRate,
-        string? declaredSource,
-        bool scanned,
+        string? priceLevel = null,
+        decimal? laborRate = null,
+        string? declaredSource = null,
+        bool scanned = false,
         string? failureReason = null)
     {
         ArgumentNullException.ThrowIfNull(rows);

@@ -21,7 +21,7 @@ internal static class TestEstimateFile
         "ob=20",
         "jm=m2",
         "cj=25,00",
-        "pd=KNR 2-02 0803-03",
+        "pd=1\tKNR 2-02\t0803\t03",
         "wa=500,00",
         "[PRZEDMIAR]",
         "wo=4*5",
@@ -68,9 +68,9 @@ internal static class TestEstimateFile
         "wa=23",
         "") ;
 
-    public static byte[] Bytes()
+    public static byte[] Bytes(string? text = null)
     {
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-        return Encoding.GetEncoding("windows-1250").GetBytes(Text);
+        return Encoding.GetEncoding("windows-1250").GetBytes(text ?? Text);
     }
 }

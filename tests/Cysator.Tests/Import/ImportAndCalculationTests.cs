@@ -1,4 +1,3 @@
-using System.Text;
 using Cysator.Calculation;
 using Cysator.Domain;
 using Cysator.Import.Cysator;
@@ -43,7 +42,7 @@ public class ImportAndCalculationTests
     {
         var text = TestEstimateFile.Text.Replace("[POZYCJA]\r\nid=2", "[ELEMENT 2]\r\nna=Malowanie\r\n[POZYCJA]\r\nid=2")
             + "[ELEMENT 1]\r\nna=Drugi dział\r\n";
-        var estimate = new CysatorImportScaffold().Import(Encoding.GetEncoding("windows-1250").GetBytes(text)).ReadonlyEstimate;
+        var estimate = new CysatorImportScaffold().Import(TestEstimateFile.Bytes(text)).ReadonlyEstimate;
 
         var roots = CysatorReadonlyElementGroups.Build(estimate.Elements);
         Assert.Equal(2, roots.Count);
@@ -58,7 +57,7 @@ public class ImportAndCalculationTests
     public void Unknown_key_policy_decides_between_warning_partial_record_and_failed_import(
         CysatorUnknownKeyPolicy policy, CysatorPozycjaSemanticStatus firstStatus, bool failed)
     {
-        var bytes = Encoding.GetEncoding("windows-1250").GetBytes(TestEstimateFile.Text.Replace("ob=20\r\njm=m2\r\ncj=25,00\r\npd=", "ob=20\r\njm=m2\r\ncj=25,00\r\nxq=1\r\npd="));
+        var bytes = TestEstimateFile.Bytes(TestEstimateFile.Text.Replace("ob=20\r\njm=m2\r\ncj=25,00\r\npd=", "ob=20\r\njm=m2\r\ncj=25,00\r\nxq=1\r\npd="));
         var semantic = new CysatorImportScaffold(policy).Import(bytes).SemanticEstimate;
 
         Assert.Equal(1, semantic.UnknownKeyOccurrenceCount);
