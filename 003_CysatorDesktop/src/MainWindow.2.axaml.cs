@@ -729,15 +729,15 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Index 0 selects Offer and index 2 selects Estimate. Any other index, or an unassigned box,
-    /// exports Both.
+    /// Index 0 selects Offer and index 2 selects the bill of quantities. Any other index, or an
+    /// unassigned box, exports Both.
     /// </summary>
     private CysatorExportKind SelectedCysatorExportKind() =>
         XamlNamedFieldGuard.CanHandle(_xamlNamedFieldsAssigned, CysatorExportKindBox)
             ? CysatorExportKindBox.SelectedIndex switch
             {
                 0 => CysatorExportKind.Offer,
-                2 => CysatorExportKind.Estimate,
+                2 => CysatorExportKind.BillOfQuantities,
                 _ => CysatorExportKind.Both
             }
             : CysatorExportKind.Both;
