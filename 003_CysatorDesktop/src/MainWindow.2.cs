@@ -420,7 +420,9 @@ namespace Cysator.Desktop
                 {
                     if (gusEnabled && gusHttp is not null)
                     {
-                        gusTransport = new Desktop.PriceList.HttpGusBdlTransport(gusHttp, _priceList.Settings.GusApiKey);
+                        var publicData = Licensing.LicenseClientSettings.ResolvePublicDataUrl("KosztownyTajski");
+                        gusTransport = new Desktop.PriceList.HttpGusBdlTransport(gusHttp, _priceList.Settings.GusApiKey, publicData is null
+                            ? null : new Uri(publicData, new Uri(Desktop.PriceList.HttpGusBdlTransport.DefaultBaseAddress).AbsolutePath));
                     }
                     // When GUS is disabled, a null transport is passed together with gusEnabled
                     // set to false.

@@ -255,6 +255,7 @@ public partial class MainWindow : Window
                     // One client is shared by every transport of this run and disposed when the
                     // run ends, so no transport may keep it past RunNow.
                     using var http = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+                    TenderSearchQueries.UseOrigin(Licensing.LicenseClientSettings.ResolvePublicDataUrl("KosztownyTajski"));
                     _tenders.RunNow(
                         new Desktop.Tender.HttpTenderSearchTransport(http),
                         new Desktop.Tender.HttpTenderDownloadTransport(http, ct),

@@ -6,7 +6,11 @@ namespace Cysator.Domain;
 /// <summary>eZamówienia MP public API — same adresy używa aplikacja (mp-readmodels + mp-web config).</summary>
 public static class TenderEzamowienia
 {
-    public const string Origin = "https://ezamowienia.gov.pl";
+    public const string DefaultOrigin = "https://ezamowienia.gov.pl";
+
+    /// <summary>Origin of the portal: <see cref="DefaultOrigin"/>, unless <see cref="TenderSearchQueries.UseOrigin"/>
+    /// points it at another https origin (a stand-in on this machine).</summary>
+    public static string Origin { get; internal set; } = DefaultOrigin;
 
     public const string ConfigPath = "/mp-web/api/v1/Config";
 

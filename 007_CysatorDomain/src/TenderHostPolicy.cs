@@ -37,7 +37,9 @@ public static class TenderHostPolicy
     public static bool IsOfficialNoticeHost(Uri uri)
     {
         ArgumentNullException.ThrowIfNull(uri);
-        return HostEqualsOrSubdomain(uri.Host, "ezamowienia.gov.pl");
+        // The configured e-Zamówienia origin (the real one unless a setting points elsewhere) counts too.
+        return HostEqualsOrSubdomain(uri.Host, "ezamowienia.gov.pl")
+            || string.Equals(uri.GetLeftPart(UriPartial.Authority), TenderEzamowienia.Origin, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>Official procurement PDF server: pzp.bip.*.pl / *.bip.*.pl.</summary>

@@ -8,10 +8,20 @@ namespace Cysator.Domain;
 public static class TenderSearchQueries
 {
     /// <summary>Adres punktu publicznego BZP — wprost z OpenAPI portalu, nie jako wzorzec.</summary>
-    public const string BzpNoticePath = "https://ezamowienia.gov.pl/mo-board/api/v1/notice";
+    public static string BzpNoticePath => TenderEzamowienia.Origin + "/mo-board/api/v1/notice";
 
     /// <summary>Punkt wyszukiwania TED (TED Search API v3).</summary>
-    public const string TedSearchUrl = "https://api.ted.europa.eu/v3/notices/search";
+    public const string DefaultTedSearchUrl = "https://api.ted.europa.eu/v3/notices/search";
+
+    public static string TedSearchUrl { get; private set; } = DefaultTedSearchUrl;
+
+    /// <summary>Serves BZP, TED and the e-Zamówienia portal from one https origin (client.json "publicDataUrl",
+    /// e.g. a stand-in on this machine), each real address keeping its path; null restores the real hosts.</summary>
+    public static void UseOrigin(Uri? origin)
+    {
+        TenderEzamowienia.Origin = origin?.GetLeftPart(UriPartial.Authority) ?? TenderEzamowienia.DefaultOrigin;
+        TedSearchUrl = origin is null ? DefaultTedSearchUrl : new Uri(origin, new Uri(DefaultTedSearchUrl).AbsolutePath).AbsoluteUri;
+    }
 
     /// <summary>CPV „roboty budowlane" — cała gałąź 45.</summary>
     public const string CpvConstruction = "45";

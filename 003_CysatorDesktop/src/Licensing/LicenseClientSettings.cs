@@ -91,6 +91,34 @@ public static class LicenseClientSettings
         }
     }
 
+    /// <summary>
+    /// Optional origin that serves the public data hosts (the e-Zamówienia tender board, TED and GUS BDL) instead of
+    /// the real ones, e.g. a stand-in on this machine: client.json "publicDataUrl", https only. Null (the real hosts)
+    /// when the file or the field is missing or unreadable.
+    /// </summary>
+    public static Uri? ResolvePublicDataUrl(string dataFolderName)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(dataFolderName);
+        var path = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            dataFolderName,
+            LicenseCacheFolderName,
+            "client.json");
+        try
+        {
+            using var document = System.Text.Json.JsonDocument.Parse(File.ReadAllText(path));
+            return document.RootElement.TryGetProperty("publicDataUrl", out var value)
+                   && Uri.TryCreate(value.GetString(), UriKind.Absolute, out var uri)
+                   && uri.Scheme == Uri.UriSchemeHttps
+                ? new Uri(uri.GetLeftPart(UriPartial.Authority))
+                : null;
+        }
+        catch (Exception)
+        {
+            return null;
+        }
+    }
+
     private readonly record struct LoadedFile(bool Exists, Cysator.Domain.SharedPriceListSettings Settings);
 
     /// <summary>
