@@ -7,12 +7,10 @@ namespace Cysator.Tests.Desktop;
 
 public class KnrAndContributionTests
 {
-    private static string TempDir() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "cysator-test-" + Guid.NewGuid().ToString("N"))).FullName;
-
     [Fact]
     public void AddCysatorFiles_adds_the_positions_of_an_estimate_file_and_saves_the_library()
     {
-        var path = Path.Combine(TempDir(), "knr-library.json");
+        var path = Path.Combine(TestDirectory.Create(), "knr-library.json");
         var workspace = new KnrLibraryWorkspace(new FileSystemKnrLibraryStore(path));
         Assert.True(workspace.Load());
 
@@ -33,7 +31,7 @@ public class KnrAndContributionTests
         var bytes = unknownKey is null
             ? "PK\u0003\u0004"u8.ToArray()
             : TestEstimateFile.Bytes(TestEstimateFile.Text.Replace("jm=m2\r\n", "jm=m2\r\n" + unknownKey));
-        var path = Path.Combine(TempDir(), "knr-library.json");
+        var path = Path.Combine(TestDirectory.Create(), "knr-library.json");
         var workspace = new KnrLibraryWorkspace(new FileSystemKnrLibraryStore(path));
         workspace.Load();
 
@@ -57,7 +55,7 @@ public class KnrAndContributionTests
     [Fact]
     public void Flush_sends_the_queue_and_keeps_a_refused_package_with_its_error()
     {
-        var store = new FileUserContributionStore(TempDir());
+        var store = new FileUserContributionStore(TestDirectory.Create());
         var transport = new Transport(json => json.Contains("odrzuc")
             ? UserContributionSendResult.Park("invalid_payload")
             : UserContributionSendResult.Ok());

@@ -18,7 +18,7 @@ public class MainWindowHeadlessTests
     [Fact]
     public async Task Main_window_from_its_XAML_opens_an_estimate_file_to_the_stored_grid_in_demo()
     {
-        var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "cysator-ui-" + Guid.NewGuid().ToString("N"))).FullName;
+        var dir = TestDirectory.Create();
         // Four positions: the demo shows the amounts of the first three only.
         var text = TestEstimateFile.Text.Replace("[RMS ZEST 1]",
             "[POZYCJA]\r\nid=3\r\nna=Gruntowanie\r\nob=20\r\njm=m2\r\ncj=3,00\r\n[POZYCJA]\r\nid=4\r\nna=Listwy\r\nob=10\r\njm=m\r\ncj=7,50\r\n[RMS ZEST 1]");

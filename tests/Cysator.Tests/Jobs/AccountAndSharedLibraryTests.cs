@@ -10,9 +10,6 @@ namespace Cysator.Tests.Jobs;
 /// <summary>J13 account and licence, J16 shared KNR libraries — over a fake HTTP handler.</summary>
 public class AccountAndSharedLibraryTests
 {
-    private static string TempDir() =>
-        Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "cysator-jobs-" + Guid.NewGuid().ToString("N"))).FullName;
-
     private const string AccessToken = "access-token-0123456789abcdef";
 
     // ---- J13 ----
@@ -26,7 +23,7 @@ public class AccountAndSharedLibraryTests
         var http = new FakeHttp(r => r.RequestUri!.AbsolutePath.EndsWith("/auth/v1/token", StringComparison.Ordinal)
             ? (HttpStatusCode.OK, $"{{\"access_token\":\"{AccessToken}\",\"refresh_token\":\"r1\",\"expires_in\":3600}}")
             : (activation, activationBody));
-        var session = new LicenseSession(new LicenseCacheStore(TempDir()), new FixedMachineGuidSource("komputer-1"),
+        var session = new LicenseSession(new LicenseCacheStore(TestDirectory.Create()), new FixedMachineGuidSource("komputer-1"),
             new FixedLicenseClock(new DateTimeOffset(2026, 10, 29, 12, 0, 0, TimeSpan.Zero)),
             settings: () => new SharedPriceListSettings("https://auth.example", "anon-key"), httpFactory: http.Client);
 
@@ -57,7 +54,7 @@ public class AccountAndSharedLibraryTests
     public async Task Failed_sign_in_makes_no_activation_call_and_stores_no_token(HttpStatusCode status, string body, string message)
     {
         var http = new FakeHttp(_ => (status, body));
-        var session = new LicenseSession(new LicenseCacheStore(TempDir()), new FixedMachineGuidSource("komputer-1"),
+        var session = new LicenseSession(new LicenseCacheStore(TestDirectory.Create()), new FixedMachineGuidSource("komputer-1"),
             settings: () => new SharedPriceListSettings("https://auth.example", "anon-key"), httpFactory: http.Client);
 
         var result = await session.SignInAsync("jan@firma.example", "zle");
@@ -89,7 +86,7 @@ public class AccountAndSharedLibraryTests
         // The path of the settings URL is dropped: PostgREST sits at the origin.
         var source = new HttpSharedKnrLibrarySource(http.Client(), new SharedPriceListSettings("https://kt.example/projekt", "anon-key"));
         var shared = new SharedKnrLibraryWorkspace(source, LicenseSession.ForTests(LicenseState.Active));
-        var path = Path.Combine(TempDir(), "knr-library.json");
+        var path = Path.Combine(TestDirectory.Create(), "knr-library.json");
         var local = new KnrLibraryWorkspace(new FileSystemKnrLibraryStore(path));
         Assert.True(local.Load());
 

@@ -11,15 +11,12 @@ namespace Cysator.Tests.Jobs;
 /// <summary>J15 KNR library, J17/J18 own price list, J21 access-request letter, J23 quote workshop.</summary>
 public class CatalogAndToolJobsTests
 {
-    private static string TempDir() =>
-        Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "cysator-jobs-" + Guid.NewGuid().ToString("N"))).FullName;
-
     // ---- J15 ----
 
     [Fact]
     public void Manual_norm_is_added_edited_and_removed_in_the_library_file()
     {
-        var path = Path.Combine(TempDir(), "knr-library.json");
+        var path = Path.Combine(TestDirectory.Create(), "knr-library.json");
         var library = new KnrLibraryWorkspace(new FileSystemKnrLibraryStore(path));
         Assert.True(library.Load());
         // As KnrLibraryEditorDialog builds it from its boxes.
@@ -47,7 +44,7 @@ public class CatalogAndToolJobsTests
     [Fact]
     public void Unreadable_library_file_blocks_every_write_and_stays_as_it_was()
     {
-        var path = Path.Combine(TempDir(), "knr-library.json");
+        var path = Path.Combine(TestDirectory.Create(), "knr-library.json");
         File.WriteAllText(path, "{ zepsuty");
         var library = new KnrLibraryWorkspace(new FileSystemKnrLibraryStore(path));
         var manual = KnrLibraryExtractor.CreateManual("KNR 1", "KNR", "1", "1", "W", "Opis", "m", []);
@@ -64,7 +61,7 @@ public class CatalogAndToolJobsTests
     [Fact]
     public void Price_list_is_seeded_from_an_estimate_and_extended_by_a_csv_table()
     {
-        var dir = TempDir();
+        var dir = TestDirectory.Create();
         var prices = new PriceListWorkspace(new FileSystemPriceListStore(dir));
         Assert.True(prices.Load());
         var fileDate = new DateTimeOffset(2026, 3, 2, 10, 0, 0, TimeSpan.Zero);
@@ -101,7 +98,7 @@ public class CatalogAndToolJobsTests
 
     private static PriceListWorkspace QuarterWithPrices(out PriceListDocument source)
     {
-        var prices = new PriceListWorkspace(new FileSystemPriceListStore(TempDir()));
+        var prices = new PriceListWorkspace(new FileSystemPriceListStore(TestDirectory.Create()));
         Assert.True(prices.Load());
         source = new PriceListDocument("2025-q4", 1, new PriceListQuarter(2025, 4), PriceListStatus.Approved,
             [new PriceListItem("r", "R", "999", "Robotnicy", "r-g", 30m, [], 1, null, null),
@@ -161,7 +158,7 @@ public class CatalogAndToolJobsTests
     [Fact]
     public void Access_request_letter_names_the_buyer_and_notice_and_is_not_saved()
     {
-        var dir = TempDir();
+        var dir = TestDirectory.Create();
         var tenders = new TenderWorkspace(new FileSystemTenderSourceStore(dir));
 
         var letter = tenders.GenerateLetter("Gmina Łódź", "2026/BZP 00012345", null);

@@ -13,9 +13,6 @@ namespace Cysator.Tests.Jobs;
 /// <summary>J2, J6/J7, J8/J9 and J12 through the session, presenters and workspaces MainWindow calls.</summary>
 public class EstimateJobsTests
 {
-    private static string TempDir() =>
-        Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "cysator-jobs-" + Guid.NewGuid().ToString("N"))).FullName;
-
     /// <summary>Opens the sample the way RunOpenFileAsync does: import, release the document, make the working copy.</summary>
     private static ImportViewerSession OpenInto(DocumentWorkspace documents, ImportViewerSession session, string? text = null)
     {
@@ -29,7 +26,7 @@ public class EstimateJobsTests
     private static ImportViewerSession Open(string? text = null)
     {
         var session = new ImportViewerSession();
-        return OpenInto(new DocumentWorkspace(session, new FileSystemEstimateDocumentStore(Path.Combine(TempDir(), "documents"))), session, text);
+        return OpenInto(new DocumentWorkspace(session, new FileSystemEstimateDocumentStore(Path.Combine(TestDirectory.Create(), "documents"))), session, text);
     }
 
     // ---- J2: own catalogue fill and research of what is missing ----
@@ -41,7 +38,7 @@ public class EstimateJobsTests
     public async Task Catalogue_fill_prices_the_covered_resource_and_researches_the_other_into_the_draft()
     {
         var session = Open();
-        var dir = TempDir();
+        var dir = TestDirectory.Create();
         var priceList = new PriceListWorkspace(new FileSystemPriceListStore(dir));
         Assert.True(priceList.Load());
         PriceListItem[] catalog = [new("m1", "M", "1900", "Zaprawa tynkarska", "kg", 1.60m, [], 1, 1.60m, 1.60m)];
@@ -177,7 +174,7 @@ public class EstimateJobsTests
     [Fact]
     public void Saved_working_copy_is_listed_locked_while_open_and_reopens_with_its_edit()
     {
-        var root = Path.Combine(TempDir(), "documents");
+        var root = Path.Combine(TestDirectory.Create(), "documents");
         var session = new ImportViewerSession();
         var documents = new DocumentWorkspace(session, new FileSystemEstimateDocumentStore(root));
         OpenInto(documents, session);
@@ -211,7 +208,7 @@ public class EstimateJobsTests
     [Fact]
     public void Save_without_a_working_copy_is_refused_and_writes_nothing()
     {
-        var root = Path.Combine(TempDir(), "documents");
+        var root = Path.Combine(TestDirectory.Create(), "documents");
         var session = new ImportViewerSession();
         using var documents = new DocumentWorkspace(session, new FileSystemEstimateDocumentStore(root));
         session.BeginLoading();
