@@ -628,9 +628,9 @@ namespace Cysator.Desktop
             PriceListItemGrid.ItemsSource = items;
             var doc = _priceList.Selected;
             var writeAllowed = _license.Allows(Cysator.Licensing.Feature.CatalogsAndInventory);
-            // Approve and reject are only enabled for a version whose status is Proposed.
-            PriceListApproveButton.IsEnabled = writeAllowed && doc is not null && doc.Status == Cysator.Domain.PriceListStatus.Proposed;
-            PriceListRejectButton.IsEnabled = writeAllowed && doc is not null && doc.Status == Cysator.Domain.PriceListStatus.Proposed;
+            // Approve and reject are only enabled for a draft version.
+            PriceListApproveButton.IsEnabled = writeAllowed && doc is not null && doc.Status == Cysator.Domain.PriceListStatus.Draft;
+            PriceListRejectButton.IsEnabled = writeAllowed && doc is not null && doc.Status == Cysator.Domain.PriceListStatus.Draft;
             PriceListUseL2Button.IsEnabled = writeAllowed && doc is not null;
             // A new quarter needs at least one existing version, whether selected or not, to build
             // from.

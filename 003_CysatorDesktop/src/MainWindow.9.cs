@@ -1,5 +1,6 @@
 using System.Globalization;
 using Avalonia.Controls;
+using Avalonia.Interactivity;
 using Cysator.Calculation;
 using Cysator.Desktop.ImportViewer;
 using Cysator.Desktop.PriceDraft;
@@ -11,7 +12,7 @@ namespace Cysator.Desktop;
 
 /// <summary>
 /// The catalogue fill after an open, the rates question and the notice of a bill quote, the price-search
-/// call of the licence session, the diagnostic groups and the L2 norm overrides.
+/// call of the licence session, the price proposal of a position, the diagnostic groups and the L2 norm overrides.
 /// </summary>
 public partial class MainWindow
 {
@@ -30,7 +31,12 @@ public partial class MainWindow
     /// A VAT rate written in the bills' text fills the box; otherwise the AI looks for it in the tender.</summary>
     private async Task<QuoteAsk?> AskQuoteVatAsync(IReadOnlyList<PrzedmiarBatchQuote.PdfFile> bills, string title)
     {
-        var text = string.Join("\n", bills.Select(bill => string.Join(" ", TenderPdfPigReader.ReadWords(bill.Bytes).Select(word => word.Text))));
+        // A bill whose text cannot be read gives no VAT hint; the others still do.
+        var text = string.Join("\n", bills.Select(bill =>
+        {
+            try { return string.Join(" ", TenderPdfPigReader.ReadWords(bill.Bytes).Select(word => word.Text)); }
+            catch (Exception) { return string.Empty; }
+        }));
         var server = await PriceSearchCallAsync();
         Func<CancellationToken, Task<decimal?>>? askAi = PublicOfferSearch.CanSearch(server)
             ? token => QuoteVatLookup.FindAsync(_priceSearchHttp, server, title, token)
@@ -97,7 +103,7 @@ public partial class MainWindow
                 _priceSearchCts.Token);
         }
         catch (OperationCanceledException) { return null; }
-        if (result.UpdatedDraft is not null) _priceList.Save(result.UpdatedDraft);
+        if (result.UpdatedDraft is not null && _priceList.Save(result.UpdatedDraft)) ApplyPriceListToUi();
         if (!result.ShouldShow) return null;
 
         var rows = new List<CatalogFillRow>();
@@ -130,6 +136,37 @@ public partial class MainWindow
         MarkSessionStale();
         ApplySessionToUi();
         return true;
+    }
+
+    /// <summary>"Propozycja ceny i RMS…" for the working position selected in the grid: public offers for its
+    /// name and unit; the median of the chosen material lines becomes the price of its one material.</summary>
+    private async void OnRmsDraftClick(object? sender, RoutedEventArgs e)
+    {
+        if (StoredEstimateGrid.SelectedItem is not StoredEstimateGridRow { Kind: StoredEstimateRowKind.Position, WorkingLineId: { } id } row
+            || _session.Working?.Lines.FirstOrDefault(line => line.LineId == id) is not { } line
+            || _session.Source?.ReadonlyEstimate is not { } estimate) return;
+        try
+        {
+            var dialog = new RmsDraftWindow(row.Description, row.Unit, _license.Allows(Feature.CalculationL2ResourceEdits), await PriceSearchCallAsync());
+            await dialog.ShowDialog(this);
+            if (dialog.MaterialPriceToApply is not { } price) return;
+            var position = estimate.Elements.SelectMany(element => element.Positions).Concat(estimate.OrphanPositions)
+                .First(p => p.SectionIndex == line.SourceSectionIndex);
+            var materials = position.ResourceInputs
+                .Where(input => string.Equals(input.ResolvedType, "M", StringComparison.OrdinalIgnoreCase) && input.ResolvedDictionaryIndex is not null)
+                .Select(input => estimate.ResourceDictionary[input.ResolvedDictionaryIndex!.Value]).Distinct().ToArray();
+            if (materials.Length != 1)
+            {
+                WindowStatusText.Text = materials.Length == 0
+                    ? "Pozycja nie ma materiału — cena z propozycji nie została wstawiona."
+                    : "Pozycja ma kilka materiałów — nie wiadomo, któremu wstawić cenę z propozycji.";
+                return;
+            }
+            var material = materials[0];
+            InsertCatalogOffer(new CatalogPendingOffer(material.SectionIndex, material.Type, material.Name, material.Unit, price,
+                dialog.ChosenLines.First(chosen => chosen.Kind == RmsDraftKind.Material)));
+        }
+        catch (Exception ex) { ReportUiException("Propozycja ceny i RMS", ex); }
     }
 
     /// <summary>Fills the diagnostic groups for the whole file, or for the section of the selected row.</summary>

@@ -476,8 +476,7 @@ public enum KnrNormOrigin
 public enum PriceListStatus
 {
     Draft,
-    Approved,
-    Proposed
+    Approved
 }
 
 public enum PriceObservationKind

@@ -13,7 +13,7 @@ public sealed class OfferCoverWindow : Window {
     private readonly TextBox _investment, _investor, _contractor, _cpv, _style;
     public OfferCoverWindow() {
         Title = "Strona tytułowa oferty";
-        Width = 460; Height = 320; WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        Width = 460; SizeToContent = SizeToContent.Height; WindowStartupLocation = WindowStartupLocation.CenterOwner;
         CanResize = false;
 
         _investment = new TextBox { PlaceholderText = "nazwa" };

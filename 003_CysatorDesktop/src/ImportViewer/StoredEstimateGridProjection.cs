@@ -597,7 +597,7 @@ public static class StoredEstimateGridProjection
                             " Różnica = netto sesji (bez VAT) − zapisana wartość pozycji (wa albo ob×cj).";
         // The stored display text is parsed again from its formatted form. A "—" or an empty text
         // fails to parse, so the branch below shows "—" as the difference.
-        if (CysatorStoredPreviewRules.TryDisplayNumber(new CysatorStoredNumberField(stored.Text, null, CysatorStoredParseStatus.Ok), out var storedNumber)
+        if (CysatorStoredPreviewRules.TryDisplayNumber(new CysatorStoredNumberField(stored.Text, null, CysatorStoredParseStatus.Unparsed), out var storedNumber)
             && netto is { } net)
         {
             // The difference is rounded to money precision before the comparison with zero, so

@@ -80,7 +80,7 @@ internal sealed class VelopackUpdateService
         try
         {
             var manager = new UpdateManager(
-                new SimpleWebSource("https://updates.example/win"));
+                new SimpleWebSource(AppUpdateFeed.BaseUrl));
             // A manager that is not running from an installed Velopack app yields no service, so
             // callers must handle null.
             return manager.IsInstalled ? new VelopackUpdateService(manager) : null;

@@ -155,6 +155,20 @@ public class EstimateJobsTests
         Assert.NotEmpty(view.ReportText);
     }
 
+    [Fact]
+    public void Recalculation_shows_the_session_netto_and_difference_on_the_position_rows_of_the_grid()
+    {
+        var session = Open();
+        var estimate = session.Source!.ReadonlyEstimate;
+        var view = SessionCalculationPresenter.PresentL2(session.Working!, estimate, new L2CalculationSettings(null, null, 23m));
+
+        // As ApplySessionToUi: the stored grid projected with the session overlay.
+        var roots = StoredEstimateGridProjection.Project(estimate, session.Working, new StoredSessionOverlay(view.Result, DateTimeOffset.UtcNow, isStale: false));
+
+        var first = roots.SelectMany(r => r.Children).First(r => r.Kind == StoredEstimateRowKind.Position);
+        Assert.Equal(("888,00", "388,00", true), (first.Calculated.Text, first.Difference.Text, first.HasSessionDifference));
+    }
+
     [Theory]
     [InlineData("", true, null)]
     [InlineData("23", true, 23.0)]

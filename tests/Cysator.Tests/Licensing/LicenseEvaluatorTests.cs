@@ -43,7 +43,7 @@ public class LicenseEvaluatorTests
         Assert.False(snapshot.AllowsWork);
     }
 
-    private static string Sign(ECDsa key, string payloadJson)
+    internal static string Sign(ECDsa key, string payloadJson)
     {
         var bytes = Encoding.UTF8.GetBytes(payloadJson);
         var signature = key.SignData(bytes, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
