@@ -423,10 +423,9 @@ public sealed class L2CalculationEngine
             return true;
         }
 
-        // A norm counts as missing when its tab field is absent or did not parse, even if the
-        // field itself is Ok.
+        // A norm counts as missing when its tab field is absent, even if the field itself is Ok.
         if (input.Nz.Status == CysatorStoredParseStatus.Missing
-            || (input.Nz.Status == CysatorStoredParseStatus.Ok && input.Nz.Tab.Status != CysatorStoredParseStatus.Ok))
+            || (input.Nz.Status == CysatorStoredParseStatus.Ok && !input.Nz.Tab.KeyPresent))
         {
             refusal = MissingNormReason;
             return false;
@@ -435,7 +434,7 @@ public sealed class L2CalculationEngine
         var normVector = input.Nz.WithWhitespaceSplit(expectedSlots: 3);
         var primary = normVector.Numbers.Count > 0
             ? normVector.Numbers[0]
-            : new CysatorStoredNumberField(normVector.Tab.Raw, null, CysatorStoredParseStatus.Missing);
+            : CysatorStoredNumberField.Missing();
 
         if (primary.Status == CysatorStoredParseStatus.Ok && primary.Value.HasValue)
         {

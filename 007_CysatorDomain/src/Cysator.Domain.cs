@@ -413,7 +413,7 @@ public enum CysatorUnknownKeyPolicy
     WarningOnly = WarnContinue,
     RejectUnknownKeys = ErrorPosition,
     StopFile = ErrorImport,
-    Strict = ErrorImport
+    Strict = ErrorPosition
 }
 
 public interface IGusBdlTransport
@@ -487,7 +487,7 @@ public enum PriceObservationKind
     CysatorFile,
     GusIndex,
     Tender,
-    TableImport
+    TableImport = Manual
 }
 
 public enum QuoteCalcMode

@@ -525,7 +525,7 @@ public static class StoredValueReportComposer
                     }
 
                     var first = CysatorDisplayText.FirstTabSegment(entry.RawValue);
-                    var field = new CysatorStoredNumberField(first, null, CysatorStoredParseStatus.Parsed);
+                    var field = new CysatorStoredNumberField(first, null, CysatorStoredParseStatus.Unparsed);
                     if (CysatorStoredPreviewRules.TryDisplayNumber(field, out var value))
                     {
                         return value;

@@ -90,7 +90,7 @@ public static class WorkingViewerProjection
         return field.Presence switch
         {
             WorkingFieldPresence.Missing when field.CurrentRaw is null => "(brak)",
-            WorkingFieldPresence.Present when field.CurrentRaw is "" => "(puste)",
+            WorkingFieldPresence.Empty or WorkingFieldPresence.Present when field.CurrentRaw is "" => "(puste)",
             _ when field.CurrentRaw is null => "(brak)",
             _ => ImportViewerProjection.FormatLiteralRaw(field.CurrentRaw),
         };

@@ -79,10 +79,14 @@ public class ImportAndCalculationTests
         Assert.Empty(source.SemanticEstimate.PozycjaRecords);
     }
 
-    [Fact]
-    public void Imported_estimate_calculates_with_L1_and_L2()
+    [Theory]
+    [InlineData("nz=0,5", 888.00)]
+    [InlineData("nz=0,5\t0\t0", 888.00)] // a norm with all three columns filled
+    [InlineData("nz=", 360.00)]           // an empty norm counts as zero: M 12×1,50 = 18 × 20
+    public void Imported_estimate_calculates_with_L1_and_L2(string firstNorm, double firstLine)
     {
-        var source = ImportSample();
+        var source = new CysatorImportScaffold(CysatorUnknownKeyPolicy.RejectUnknownKeys)
+            .Import(TestEstimateFile.Bytes(TestEstimateFile.Text.Replace("[RMS 1]\r\nnz=0,5", "[RMS 1]\r\n" + firstNorm)));
         var working = WorkingEstimate.TryCreateFromSemantic(source).Working!;
 
         var l1 = new L1CalculationEngine().Calculate(working, new CalculationSettings(23m));
@@ -91,8 +95,8 @@ public class ImportAndCalculationTests
 
         var l2 = new L2CalculationEngine().Calculate(working, source.ReadonlyEstimate, new L2CalculationSettings(null, null, 23m));
         // R 0,5×30 + M 12×1,50 = 33; Kp 60% of R+S = 9; Z 10% of R+S+Kp = 2,40 → cj 44,40 × 20.
-        Assert.Equal(888.00m, l2.Lines[0].LineValue);
-        Assert.Equal(44.40m, l2.Lines[0].ComputedUnitPrice);
-        Assert.Equal(888.00m + 211.20m, l2.Netto);
+        Assert.Equal((decimal)firstLine, l2.Lines[0].LineValue);
+        Assert.Equal((decimal)firstLine / 20, l2.Lines[0].ComputedUnitPrice);
+        Assert.Equal((decimal)firstLine + 211.20m, l2.Netto);
     }
 }

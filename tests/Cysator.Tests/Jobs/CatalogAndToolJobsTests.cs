@@ -83,7 +83,8 @@ public class CatalogAndToolJobsTests
         var zaprawa = items.Single(i => i.Index == "1900");
         Assert.Equal((1.60m, 2), (zaprawa.NetPrice, zaprawa.Sources.Count));
         Assert.Equal(30.00m, items.Single(i => i.Type == "R").NetPrice);
-        Assert.Equal(("M", 1.20m, "Skład"), items.Where(i => i.Name == "Cegła pełna").Select(i => (i.Type, i.NetPrice!.Value, i.Sources[0].Supplier!)).Single());
+        Assert.Equal(("M", 1.20m, "Skład", "ręczne / import tabeli"), items.Where(i => i.Name == "Cegła pełna")
+            .Select(i => (i.Type, i.NetPrice!.Value, i.Sources[0].Supplier!, i.Sources[0].SourceNote)).Single());
     }
 
     // ---- J18 ----

@@ -191,7 +191,8 @@ public class EstimateJobsTests
         var root = Path.Combine(TestDirectory.Create(), "documents");
         var session = new ImportViewerSession();
         var documents = new DocumentWorkspace(session, new FileSystemEstimateDocumentStore(root));
-        OpenInto(documents, session);
+        // An unknown key in the first position: the reopen must rebuild the source as the open did.
+        OpenInto(documents, session, TestEstimateFile.Text.Replace("cj=25,00\r\npd=", "cj=25,00\r\nxq=1\r\npd="));
         var line = session.Working!.Lines[1];
         Assert.True(session.TryUpdateWorkingLineRawField(line.LineId, WorkingEditableRawField.Quantity, "35").Succeeded);
         documents.NotifyWorkingEdited();
@@ -212,6 +213,7 @@ public class EstimateJobsTests
         documents.Dispose();
 
         Assert.True(otherDocuments.TryOpenDocument(id).Succeeded, otherDocuments.LastError);
+        Assert.Equal(session.ScreenState, other.ScreenState);
         Assert.Equal("35", other.Working!.Lines[1].Quantity.CurrentRaw);
         Assert.Equal(TestEstimateFile.FirstPositionName, other.Working.Lines[0].Name.CurrentRaw);
         Assert.Equal(2, other.Source!.ReadonlyEstimate.Elements[0].Positions.Count);

@@ -29,6 +29,15 @@ public class ReportRenderingTests
         Regex.Matches(Encoding.Latin1.GetString(pdf), @"/Type\s*/Page(?![a-z])").Count;
 
     [Fact]
+    public void Stored_summary_takes_vat_and_gross_from_the_checksum_section()
+    {
+        var text = TestEstimateFile.Text + "[SUMA KONTROLNA]\r\nVAT=230,00\r\nwbr=1230,00\r\n";
+        var summary = StoredValueReportComposer.ComposeSummary(new CysatorImportScaffold().Import(TestEstimateFile.Bytes(text)).ReadonlyEstimate);
+
+        Assert.Equal((230.00m, 1230.00m), (summary.VatAmount, summary.Brutto));
+    }
+
+    [Fact]
     public void Stored_value_report_composes_and_renders_as_xlsx_and_pdf()
     {
         var source = ImportSample();
