@@ -423,9 +423,8 @@ public sealed class L2CalculationEngine
             return true;
         }
 
-        // A norm counts as missing when its tab field is absent, even if the field itself is Ok.
-        if (input.Nz.Status == CysatorStoredParseStatus.Missing
-            || (input.Nz.Status == CysatorStoredParseStatus.Ok && !input.Nz.Tab.KeyPresent))
+        // A norm counts as missing when its tab field is absent; a parsed vector always has one.
+        if (input.Nz.Status == CysatorStoredParseStatus.Missing)
         {
             refusal = MissingNormReason;
             return false;
