@@ -10,6 +10,10 @@ public static class LicenseClientSettings
 {
     internal const string LicenseCacheFolderName = "license";
 
+    /// <summary>The licence client.json of the application's data folder under <paramref name="appDataRoot"/>.</summary>
+    private static string ClientJsonPath(string dataFolderName, string appDataRoot) =>
+        Path.Combine(appDataRoot, dataFolderName, LicenseCacheFolderName, "client.json");
+
     public static Cysator.Domain.SharedPriceListSettings Resolve(string dataFolderName)
     {
         return Resolve(
@@ -25,11 +29,7 @@ public static class LicenseClientSettings
 
         // The license client.json override wins; then the legacy
         // shared-price-list/settings.json.
-        var overridePath = Path.Combine(
-            appDataRoot,
-            dataFolderName,
-            LicenseCacheFolderName,
-            "client.json");
+        var overridePath = ClientJsonPath(dataFolderName, appDataRoot);
         // Both files are probed up front, so a broken licence file does not stop the shared file
         // from being used.
         var licenseFile = TryLoad(overridePath);
@@ -69,11 +69,7 @@ public static class LicenseClientSettings
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(dataFolderName);
 
-        var path = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            dataFolderName,
-            LicenseCacheFolderName,
-            "client.json");
+        var path = ClientJsonPath(dataFolderName, Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData));
         // Any read or parse failure falls back to the default site, so this method never throws
         // for a bad file.
         try
@@ -99,11 +95,7 @@ public static class LicenseClientSettings
     public static Uri? ResolvePublicDataUrl(string dataFolderName)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(dataFolderName);
-        var path = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            dataFolderName,
-            LicenseCacheFolderName,
-            "client.json");
+        var path = ClientJsonPath(dataFolderName, Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData));
         try
         {
             using var document = System.Text.Json.JsonDocument.Parse(File.ReadAllText(path));
