@@ -273,8 +273,10 @@ public static partial class SharedBackend
 
     /// <summary>
     /// Offers whose name or keywords share a word stem with the position name, of the requested kind (R, M, S;
-    /// empty = any), best match first (more shared words, then the position's unit, then the lower price), at
-    /// most eight — as the JSON text a model would answer with.
+    /// empty = any); of each kind only those that share as many words as that kind's best match, so a search
+    /// answers the searched position's lines, not every product with one word in common. Best match first
+    /// (more shared words, then the position's unit, then the lower price), at most eight — as the JSON text a
+    /// model would answer with.
     /// </summary>
     private static string LinesContent(JsonArray offers, string positionName, string unit, string kind)
     {
@@ -289,6 +291,8 @@ public static partial class SharedBackend
                 return (Offer: o, Score: wanted.Count(w => terms.Any(t => StandInData.SameStem(w, t))));
             })
             .Where(m => m.Score > 0)
+            .GroupBy(m => (string?)m.Offer["kind"])
+            .SelectMany(g => g.Where(m => m.Score == g.Max(x => x.Score)))
             .OrderByDescending(m => m.Score)
             .ThenByDescending(m => unit.Length > 0 && string.Equals((string?)m.Offer["unit"], unit, StringComparison.OrdinalIgnoreCase))
             .ThenBy(m => (decimal?)m.Offer["unitPriceNet"] ?? decimal.MaxValue)
