@@ -469,11 +469,20 @@ public sealed class ExcelStoredValueReportRenderer
             // Note shape ids start at 1025 to fall in the block reserved by idmap data="1" (ids
             // 1025 to 2048). The first comment gets _x0000_s1025, the second 1026, and so on.
             var shapeId = 1025 + i;
+            var (column, row) = ParseCellRef(comments[i].CellRef);
+            var anchor = string.Join(", ", new[] { column + 1, 15, Math.Max(0, row - 1), 2, column + 3, 15, row + 3, 16 }
+                .Select(v => v.ToString(CultureInfo.InvariantCulture)));
             vml.Append("<v:shape id=\"_x0000_s")
                 .Append(shapeId.ToString(CultureInfo.InvariantCulture))
                 .Append("\" type=\"#_x0000_t202\" style=\"position:absolute;margin-left:50pt;margin-top:50pt;width:120pt;height:60pt;z-index:1;visibility:hidden\" fillcolor=\"#ffffe1\" o:insetmode=\"auto\">")
                 .Append("<v:fill color2=\"#ffffe1\"/><v:shadow on=\"t\" color=\"black\" obscured=\"t\"/><v:path o:connecttype=\"none\"/><v:textbox style=\"mso-direction-alt:auto\"><div style=\"text-align:left\"></div></v:textbox>")
-                .Append("<x:ClientData ObjectType=\"Note\"><x:MoveWithCells/><x:SizeWithCells/><x:Anchor>1, 15, 0, 2, 3, 15, 5, 16</x:Anchor></x:ClientData></v:shape>");
+                .Append("<x:ClientData ObjectType=\"Note\"><x:MoveWithCells/><x:SizeWithCells/><x:Anchor>")
+                .Append(anchor)
+                .Append("</x:Anchor><x:Row>")
+                .Append(row.ToString(CultureInfo.InvariantCulture))
+                .Append("</x:Row><x:Column>")
+                .Append(column.ToString(CultureInfo.InvariantCulture))
+                .Append("</x:Column></x:ClientData></v:shape>");
         }
 
         vml.Append("</xml>");
@@ -482,6 +491,19 @@ public sealed class ExcelStoredValueReportRenderer
 
     private static Column Col(uint index, double width) =>
         new() { Min = index, Max = index, Width = width, CustomWidth = true };
+
+    private static (int Column, int Row) ParseCellRef(string cellRef)
+    {
+        var column = 0;
+        var i = 0;
+        while (i < cellRef.Length && char.IsLetter(cellRef[i]))
+        {
+            column = column * 26 + (cellRef[i] - 'A' + 1);
+            i++;
+        }
+
+        return (column - 1, int.Parse(cellRef[i..], CultureInfo.InvariantCulture) - 1);
+    }
 
     private static string Ref(int column, uint row)
     {
