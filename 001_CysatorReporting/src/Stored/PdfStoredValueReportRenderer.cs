@@ -318,10 +318,16 @@ public sealed class PdfStoredValueReportRenderer
             Ensure(separator + 16f); // header for the table.
             used += separator;
 
+            // The summary reserve is only charged when totals exist, because only a totals chunk
+            // shows the summary. With multipliers and a session it is 16 + 42 + 80 = 138 points.
+            var summaryReserve = (document.Multipliers.Count > 0 ? 16f : 0f)
+                + FooterHeight + (document.HasSession ? 80f : 0f);
+            var totalIndex = 0;
+
             foreach (var dzial in document.DzialTotals)
             {
                 var rowHeight = SimpleRowHeight(dzial.Name, font, divNameWidth);
-                Ensure(rowHeight);
+                Ensure(rowHeight + (++totalIndex == document.DzialTotals.Count ? summaryReserve : 0f));
                 if (currentTotals.Count == 0 && used == 0f)
                 {
                     used += 22f;
@@ -331,10 +337,6 @@ public sealed class PdfStoredValueReportRenderer
                 used += rowHeight;
             }
 
-            // The summary reserve is only charged when totals exist, because only a totals chunk
-            // shows the summary. With multipliers and a session it is 16 + 42 + 80 = 138 points.
-            var summaryReserve = (document.Multipliers.Count > 0 ? 16f : 0f)
-                + FooterHeight + (document.HasSession ? 80f : 0f);
             Ensure(summaryReserve);
             used += summaryReserve;
         }
