@@ -54,7 +54,7 @@ internal static class ProtectedKeyFile
             Save(path, legacy, protector);
             return legacy;
         }
-        catch (Exception ex) when (ex is IOException
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
             or CryptographicException or PlatformNotSupportedException)
         {
             return null;
