@@ -479,6 +479,7 @@ internal static class DocumentSummaryJsonReader
         var title = titleElement.GetString() ?? string.Empty;
 
         if (!root.TryGetProperty("createdUtc", out var createdElement)
+            || createdElement.ValueKind != JsonValueKind.String
             || !createdElement.TryGetDateTimeOffset(out var createdUtc))
         {
             return DocumentStoreOperationResult.Failed(
@@ -487,6 +488,7 @@ internal static class DocumentSummaryJsonReader
         }
 
         if (!root.TryGetProperty("modifiedUtc", out var modifiedElement)
+            || modifiedElement.ValueKind != JsonValueKind.String
             || !modifiedElement.TryGetDateTimeOffset(out var modifiedUtc))
         {
             return DocumentStoreOperationResult.Failed(
