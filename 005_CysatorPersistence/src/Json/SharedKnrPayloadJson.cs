@@ -94,7 +94,8 @@ public static class SharedKnrPayloadJson
 
         // A missing or non-numeric schemaVersion counts as 0 and is rejected as unsupported.
         var schemaVersion = element.TryGetProperty("schemaVersion", out var sv) && sv.ValueKind == JsonValueKind.Number
-            ? sv.GetInt32()
+            && sv.TryGetInt32(out var svValue)
+            ? svValue
             : 0;
         if (schemaVersion != 1)
         {
@@ -157,7 +158,8 @@ public static class SharedKnrPayloadJson
             TableColumn: Str(element, "tableColumn"),
             Publisher: Str(element, "publisher"),
             OccurrenceCount: element.TryGetProperty("occurrenceCount", out var oc) && oc.ValueKind == JsonValueKind.Number
-                ? Math.Max(1, oc.GetInt32())
+                && oc.TryGetInt32(out var ocValue)
+                ? Math.Max(1, ocValue)
                 : 1,
             Resources: resources);
         return true;
