@@ -208,7 +208,9 @@ public sealed class CysatorReadonlyHierarchyInterpreter
     {
         // Key order sets precedence: "wo" wins over "wy", then "w", "ob" and "pr". The result
         // takes "ww" before "il".
-        var expression = FirstRawAny(section.Entries, "wo", "wy", "w", "ob", "pr");
+        var expression = new[] { "wo", "wy", "w", "ob", "pr" }
+            .Select(key => FirstRaw(section.Entries, key))
+            .FirstOrDefault(raw => !string.IsNullOrEmpty(raw));
         var result = FirstRawAny(section.Entries, "ww", "il");
         if (expression is null)
         {
