@@ -378,8 +378,8 @@ public static class CysatorStoredPreviewRules
         // Sources are tried in a fixed order: the amount stored with the overhead, the header VAT
         // (VAT only), an extra column in the rate text, checksum entries, and finally the summed
         // wn slots.
-        var inline = CysatorPolishNumberFormat.Display(overhead.StoredValue, decimals: 2).Text;
-        if (inline.Length > 0)
+        var (inline, inlineIsPlaceholder) = CysatorPolishNumberFormat.Display(overhead.StoredValue, decimals: 2);
+        if (inline.Length > 0 && !inlineIsPlaceholder)
         {
             return inline;
         }
