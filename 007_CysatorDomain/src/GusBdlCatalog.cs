@@ -79,11 +79,11 @@ public static class GusBdlCatalog
 
             foreach (var point in values.EnumerateArray())
             {
-                var yearRaw = ReadString(point, "year");
+                var yearRaw = ReadScalar(point, "year");
                 // "val" is tried first and "value" is the fallback. Numbers are parsed with the
                 // invariant culture; points with a missing or unparsable year or value are
                 // dropped.
-                var valueRaw = ReadString(point, "val") ?? ReadString(point, "value");
+                var valueRaw = ReadScalar(point, "val") ?? ReadScalar(point, "value");
                 if (yearRaw is null
                     || valueRaw is null
                     || !int.TryParse(yearRaw, System.Globalization.NumberStyles.Integer,
@@ -170,5 +170,16 @@ public static class GusBdlCatalog
 
         var value = prop.GetString();
         return string.IsNullOrWhiteSpace(value) ? null : value;
+    }
+
+    private static string? ReadScalar(System.Text.Json.JsonElement element, string name)
+    {
+        if (element.TryGetProperty(name, out var prop)
+            && prop.ValueKind == System.Text.Json.JsonValueKind.Number)
+        {
+            return prop.GetRawText();
+        }
+
+        return ReadString(element, name);
     }
 }
