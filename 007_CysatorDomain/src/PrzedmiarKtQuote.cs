@@ -933,7 +933,7 @@ public static class PrzedmiarKtQuote
         // a 15/30 cm wall, never the 20 *mm* branch-hole card. Only widths that
         // do not continue as a word, and not in milli-/micrometres (mm/µm).
         var found = new HashSet<string>(StringComparer.Ordinal);
-        for (var index = 0; index + 2 < text.Length; index++)
+        for (var index = 0; index + 1 < text.Length; index++)
         {
             // Only "cm" not followed by a letter is read, so "cmx" or words ending in "cm" are
             // skipped. Values outside 1–100 are dropped.
