@@ -70,10 +70,10 @@ public static class TenderAutoApprove
 
             foreach (var candidate in groupRows)
             {
-                // Acceptance is found by looking for the row's document hash inside the accepted
-                // observation's SourceNote, so this relies on ProvenanceNote containing that hash.
-                var accepted = aggregation.Accepted.Any(a =>
-                    a.SourceNote.Contains(candidate.Row.Document.Sha256, StringComparison.Ordinal));
+                // Acceptance is found by looking for the row's own observation among the accepted
+                // observations, so two rows from one document are judged separately.
+                var observation = observations[Array.IndexOf(groupRows, candidate)];
+                var accepted = aggregation.Accepted.Contains(observation);
 
                 // The independence check comes before the median check, so a lone document always
                 // goes to review even if it would be accepted.
