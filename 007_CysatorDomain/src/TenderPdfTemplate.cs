@@ -150,9 +150,9 @@ public static class TenderPdfTemplate
     public static decimal? ReadLaborRate(IReadOnlyList<TenderPdfWord> words)
     {
         var text = string.Join(' ', words.Select(w => w.Text));
-        // Takes the first decimal number found within 12 non-digit characters after "r-g"; whole
-        // numbers without a decimal part are not matched.
-        var match = Regex.Match(text, @"r\s*-?\s*g[^\d]{0,12}(\d+[,\.]\d+)", RegexOptions.IgnoreCase);
+        // Takes the first decimal number found within 12 non-digit characters after an "r-g" that
+        // starts a word ("r-godz." too); whole numbers without a decimal part are not matched.
+        var match = Regex.Match(text, @"\br\s*-?\s*g[^\d]{0,12}(\d+[,\.]\d+)", RegexOptions.IgnoreCase);
         return match.Success && TenderPlNumber.TryParse(match.Groups[1].Value, out var value) ? value : null;
     }
 
@@ -193,9 +193,9 @@ public static class TenderPdfTemplate
 
         string? index, name, unitRaw, priceRaw;
 
-        // The column path is used only for tables that have a price column and no quantity column;
+        // The column path is used for tables that have a price column;
         // anything else uses positional guessing.
-        if (header is not null && header.HasPrice && !header.HasQuantity)
+        if (header is not null && header.HasPrice)
         {
             // Wykazy: kolumny Lp. | Podstawa | Nazwa | J.m. | Cena.
             index = TenderPdfColumns.TextIn(line, header, TenderPdfColumnRole.Index)
