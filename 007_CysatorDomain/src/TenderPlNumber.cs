@@ -47,7 +47,7 @@ public static class TenderPlNumber
         // dots covers dot-decimal text like "1.5".
         return decimal.TryParse(
                    compact,
-                   System.Globalization.NumberStyles.Number,
+                   System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands,
                    System.Globalization.CultureInfo.GetCultureInfo("pl-PL"),
                    out value)
                || decimal.TryParse(
