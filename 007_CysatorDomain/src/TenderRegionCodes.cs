@@ -111,13 +111,13 @@ public static class TenderRegionCodes
         }
 
         // The raw code is read both as TERYT and as NUTS, because the portal is not known here.
-        // "PL22" therefore matches both pomorskie and śląskie. Matching is by substring after
+        // "PL22" therefore matches both pomorskie and śląskie. Matching is by exact equality after
         // folding.
         return new[]
         {
             KnrSearchText.Fold(voivodeshipName),
             KnrSearchText.Fold(FromTeryt(rawCode)),
             KnrSearchText.Fold(FromNuts(rawCode))
-        }.Any(n => n.Length > 0 && (n == wantedFolded || n.Contains(wantedFolded, StringComparison.Ordinal)));
+        }.Any(n => n.Length > 0 && n == wantedFolded);
     }
 }
