@@ -69,6 +69,7 @@ public static class TenderRobotsTxt
         List<(bool Allow, string Path)> current = [];
         bool currentIsStar = false;
         bool currentMatches = false;
+        bool lastWasAgent = false;
 
         // Closes the collected group. Rules of groups for other named agents are dropped.
         void Flush()
@@ -119,13 +120,20 @@ public static class TenderRobotsTxt
 
             if (field == "user-agent")
             {
-                // Each User-agent line closes the previous group before starting a new one.
-                Flush();
+                // A User-agent line after rules closes the previous group; consecutive User-agent
+                // lines share one group.
+                if (!lastWasAgent)
+                {
+                    Flush();
+                }
+
                 string agent = KnrSearchText.Fold(value);
-                currentIsStar = agent == "*";
+                bool isStar = agent == "*";
+                currentIsStar |= isStar;
                 // A group is ours when its agent token occurs in our full folded agent name or in
                 // its short name. "*" is kept apart as the fallback group.
-                currentMatches = agent.Length > 0 && !currentIsStar && (ua.Contains(agent, StringComparison.Ordinal) || shortName.Contains(agent, StringComparison.Ordinal));
+                currentMatches |= agent.Length > 0 && !isStar && (ua.Contains(agent, StringComparison.Ordinal) || shortName.Contains(agent, StringComparison.Ordinal));
+                lastWasAgent = true;
                 continue;
             }
 
@@ -133,6 +141,8 @@ public static class TenderRobotsTxt
             {
                 continue;
             }
+
+            lastWasAgent = false;
 
             // Pusty Disallow w RFC znaczy „nie dotyczy" (bez efektu) — pomijamy, nie pozwalamy.
             if (field == "disallow" && value.Length == 0)
