@@ -333,11 +333,11 @@ public static class UserContributionBuilder
                 });
             }
 
-            // A selected eligible row is recreated with Suggested set to true. IncludedCount,
-            // which requires Eligible and Suggested, then counts rows the user picked even when
-            // they were not suggested.
-            rows.Add(selected && row.Eligible
-                ? new UserContributionPreviewRow(row.Key, row.Kind, row.Label, row.Unit, row.Value, true, true, row.Reason)
+            // Under active consent an eligible row is recreated with Suggested set to whether it was
+            // selected, so IncludedCount, which requires Eligible and Suggested, counts exactly the
+            // rows that are in the payload. Without consent rows keep their suggestion.
+            rows.Add(consent.IsActive && row.Eligible
+                ? new UserContributionPreviewRow(row.Key, row.Kind, row.Label, row.Unit, row.Value, true, selected, row.Reason)
                 : row);
         }
 
@@ -361,8 +361,8 @@ public static class UserContributionBuilder
                 });
             }
 
-            rows.Add(selected && row.Eligible
-                ? new UserContributionPreviewRow(row.Key, row.Kind, row.Label, row.Unit, row.Value, true, true, row.Reason)
+            rows.Add(consent.IsActive && row.Eligible
+                ? new UserContributionPreviewRow(row.Key, row.Kind, row.Label, row.Unit, row.Value, true, selected, row.Reason)
                 : row);
         }
 
@@ -385,8 +385,8 @@ public static class UserContributionBuilder
                 });
             }
 
-            rows.Add(selected && row.Eligible
-                ? new UserContributionPreviewRow(row.Key, row.Kind, row.Label, row.Unit, row.Value, true, true, row.Reason)
+            rows.Add(consent.IsActive && row.Eligible
+                ? new UserContributionPreviewRow(row.Key, row.Kind, row.Label, row.Unit, row.Value, true, selected, row.Reason)
                 : row);
         }
 
