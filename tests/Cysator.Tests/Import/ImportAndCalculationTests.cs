@@ -20,7 +20,7 @@ public class ImportAndCalculationTests
         Assert.Equal(2, element.Positions.Count);
         var first = element.Positions[0];
         Assert.Equal(TestEstimateFile.FirstPositionName, first.Name);
-        Assert.Single(first.Measurements);
+        Assert.Equal("4*5", Assert.Single(first.Measurements).ExpressionRaw);
         Assert.Equal(2, first.ResourceInputs.Count);
         Assert.Equal(2, estimate.ResourceDictionary.Count);
         Assert.Equal(3, estimate.Overheads.Count);
@@ -35,6 +35,10 @@ public class ImportAndCalculationTests
         Assert.False(source.SemanticEstimate.ImportFailed);
         Assert.Equal(1, source.SemanticEstimate.PendingKeyOccurrenceCount);
         Assert.Equal(1, source.SemanticEstimate.OutOfScopeKeyOccurrenceCount);
+
+        // An empty "wo" gives way to the next expression key.
+        var emptyWo = new CysatorImportScaffold().Import(TestEstimateFile.Bytes(TestEstimateFile.Text.Replace("wo=4*5", "wo=\r\nw=4*5")));
+        Assert.Equal("4*5", Assert.Single(emptyWo.ReadonlyEstimate.Elements[0].Positions[0].Measurements).ExpressionRaw);
     }
 
     [Fact]

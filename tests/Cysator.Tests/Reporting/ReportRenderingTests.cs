@@ -60,6 +60,17 @@ public class ReportRenderingTests
         Assert.Contains(TestEstimateFile.FirstPositionName, kosztorys);
         Assert.Contains("Robotnicy", kosztorys);
         Assert.Contains(kosztorys, t => t.StartsWith("Kosztorys — ", StringComparison.Ordinal));
+        using (var spreadsheet = SpreadsheetDocument.Open(new MemoryStream(excel.Content), false))
+        {
+            // Each note is tied to the row and column of its comment's cell.
+            var part = spreadsheet.WorkbookPart!.WorksheetParts.Single(p => p.WorksheetCommentsPart is not null);
+            var cells = part.WorksheetCommentsPart!.Comments!.Descendants<Comment>().Select(c => c.Reference!.Value!).ToList();
+            var vml = new StreamReader(part.VmlDrawingParts.Single().GetStream()).ReadToEnd();
+            var notes = Regex.Matches(vml, @"<x:Row>(\d+)</x:Row><x:Column>(\d+)</x:Column>")
+                .Select(m => $"{(char)('A' + int.Parse(m.Groups[2].Value))}{int.Parse(m.Groups[1].Value) + 1}");
+            Assert.NotEmpty(cells);
+            Assert.Equal(cells, notes);
+        }
 
         var pdf = new PdfStoredValueReportRenderer().Render(document);
         Assert.Null(pdf.Status);

@@ -62,6 +62,7 @@ public class TenderDocumentTests
 
     [Theory]
     [InlineData("zestawienie.pdf")]
+    [InlineData("zestawienie-wartosci.pdf")]
     [InlineData("ceny.csv")]
     [InlineData("ceny.xlsx")]
     public void Extractor_takes_priced_rows_from_a_pdf_listing_a_csv_and_a_workbook(string fileName)
@@ -69,10 +70,15 @@ public class TenderDocumentTests
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         var bytes = Path.GetExtension(fileName) switch
         {
-            ".pdf" => Pdf(null,
+            ".pdf" when fileName == "zestawienie.pdf" => Pdf(null,
                 [(50, "Zestawienie materialow")],
                 [(50, "Lp."), (80, "Indeks"), (150, "Nazwa"), (350, "j.m."), (420, "Cena")],
                 [(50, "1"), (80, "1900"), (150, "Zaprawa tynkarska"), (350, "kg"), (420, "1,50")]),
+            // With quantity and value columns the price is still read from the price column.
+            ".pdf" => Pdf(null,
+                [(50, "Zestawienie materialow")],
+                [(50, "Lp."), (80, "Indeks"), (150, "Nazwa"), (300, "j.m."), (350, "Ilosc"), (420, "Cena"), (480, "Wartosc")],
+                [(50, "1"), (80, "1900"), (150, "Zaprawa tynkarska"), (300, "kg"), (350, "40,00"), (420, "1,50"), (480, "60,00")]),
             // windows-1250, quoted field with the separator inside.
             ".csv" => CodePagesEncodingProvider.Instance.GetEncoding(1250)!.GetBytes("Typ;Indeks;Nazwa;j.m.;Cena netto\r\nM;1900;\"Zaprawa tynkarska\";kg;1,50\r\nM;1901;\"Cegła; pełna\";szt;2,10\r\n"),
             _ => Xlsx(["Typ", "Indeks", "Nazwa", "j.m.", "Cena netto"], ["M", "1900", "Zaprawa tynkarska", "kg", "1.5"]),
@@ -85,6 +91,23 @@ public class TenderDocumentTests
         Assert.Equal(("M", "1900", "kg", 1.50m), (row.Type, row.Index, row.Unit, row.Price));
         if (fileName.EndsWith(".csv"))
             Assert.Contains(result.Rows, r => r.Name == "Cegła; pełna" && r.Price == 2.10m);
+    }
+
+    [Fact]
+    public void Auto_approve_takes_rows_near_the_median_of_two_documents_and_sends_an_outlier_to_review()
+    {
+        static TenderDocumentRecord Doc(string sha, string notice) => new("d-" + sha, 1, "https://bip.gmina.pl/" + sha + ".pdf", notice,
+            null, "Gmina", null, null, null, DateTimeOffset.UtcNow, sha, sha + ".pdf");
+        static TenderExtractedRow Row(TenderDocumentRecord document, decimal price) =>
+            new("M", "1900", "Zaprawa tynkarska", "kg", price, 1m, document, "1900 Zaprawa tynkarska kg");
+        var (first, second) = (Doc("aa11", "BZP 1"), Doc("bb22", "BZP 2"));
+        var item = new PriceListItem("m-1900", "M", "1900", "Zaprawa tynkarska", "kg", 1.50m, [], 0, null, null);
+
+        // The outlier comes from the same document as an accepted row.
+        var decision = TenderAutoApprove.Decide([Row(first, 1.50m), Row(second, 1.55m), Row(first, 4.50m)], [item]);
+
+        Assert.Equal([1.50m, 1.55m], decision.AutoApproved.Select(r => r.Price));
+        Assert.Equal((4.50m, "odstająca od mediany grupy"), (Assert.Single(decision.Review).Row.Price, decision.Review[0].Reason));
     }
 
     [Fact]
@@ -155,6 +178,8 @@ public class TenderSearchTests
         Assert.Equal(("Polska-Warszawa: Roboty", "mazowieckie"), (kept[1].Title, kept[1].Voivodeship));
         Assert.Empty(TenderNoticeCatalog.ParseBzp("<html>błąd</html>"));
         Assert.StartsWith("BZP próbka: tablica 3", TenderNoticeCatalog.DescribeBzpSample(Bzp));
+        // "śląskie" does not take in dolnośląskie (PL02).
+        Assert.Empty(TenderNoticeCatalog.FilterConstruction(bzp, Query("śląskie")));
     }
 
     private sealed class Search : ITenderSearchTransport
@@ -174,13 +199,13 @@ public class TenderSearchTests
         }
     }
 
-    private sealed class Robots : IRobotsTxtTransport
+    private sealed class Robots(string text = "User-agent: *\nDisallow: /private/\n") : IRobotsTxtTransport
     {
         public List<Uri> Asked { get; } = [];
         public TenderHttpResult GetText(Uri robotsTxtUri)
         {
             Asked.Add(robotsTxtUri);
-            return TenderHttpResult.OkText("User-agent: *\nDisallow: /private/\n");
+            return TenderHttpResult.OkText(text);
         }
     }
 
@@ -198,12 +223,15 @@ public class TenderSearchTests
         return workspace;
     }
 
-    [Fact]
-    public void Run_finds_notices_downloads_what_robots_allow_and_queues_review()
+    [Theory]
+    [InlineData("User-agent: *\nDisallow: /private/\n")]
+    // Consecutive User-agent lines share one group of rules.
+    [InlineData("User-agent: KosztownyTajski\nUser-agent: innybot\nDisallow: /private/\n")]
+    public void Run_finds_notices_downloads_what_robots_allow_and_queues_review(string robotsTxt)
     {
         var workspace = Workspace();
         var download = new Download();
-        var robots = new Robots();
+        var robots = new Robots(robotsTxt);
 
         Assert.True(workspace.RunNow(new Search(), download, robots, DateTimeOffset.UtcNow,
             documents: new Documents(TenderDocumentListResult.Ok([]))));
