@@ -1,6 +1,6 @@
 // STAND-IN for the licence server's functions (hosts.md §2): POST functions/v1/license-activate,
 // license-refresh and license-deactivate, written from the caller LicenseApiClient and LicenseSession.ReadSeatPayload
-// (003_CysatorDesktop/src/Licensing). It ALWAYS refuses and never issues a licence token: a signed-in user
+// (Cysator.Desktop/src/Licensing). It ALWAYS refuses and never issues a licence token: a signed-in user
 // gets 403 with a `message`, an `error` code and the seat information the client reads (transfers_used_this_year,
 // transfers_limit, activations[] with is_this_device worked out from the request's device_hash), taken from
 // data/licenses.json for the account the access token belongs to.

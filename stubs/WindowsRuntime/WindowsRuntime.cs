@@ -1,4 +1,4 @@
-// STAND-IN for the Windows Runtime APIs that 003_CysatorDesktop/src/Tender/PrzedmiarWindowsScan.cs calls
+// STAND-IN for the Windows Runtime APIs that Cysator.Desktop/src/Tender/PrzedmiarWindowsScan.cs calls
 // (Windows.Media.Ocr, Windows.Data.Pdf, Windows.Graphics.Imaging, Windows.Storage.Streams, Windows.Globalization).
 // They exist only on Windows. This stand-in declares the members that file calls and reports that no OCR
 // engine is available on this machine (as on Windows without an OCR language), so the bill quote takes its
