@@ -6,7 +6,7 @@ using Cysator.Persistence.Json;
 namespace Cysator.Persistence;
 
 /// <summary>
-/// Cache-first wspólny cennik: settings.json + cache.json (AD-007). Odczyt synchroniczny; sieć tylko opcjonalne odświeżenie.
+/// Cache-first wspólny cennik: settings.json + cache.json. Odczyt synchroniczny; sieć tylko opcjonalne odświeżenie.
 /// </summary>
 public sealed class CachingSharedPriceListSource : ISharedPriceListSource
 {

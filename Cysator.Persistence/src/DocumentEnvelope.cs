@@ -3,17 +3,17 @@ using Cysator.Domain;
 namespace Cysator.Persistence;
 
 /// <summary>
-/// Logical on-disk `document.json` root (AD-002): storage schema version, metadata,
+/// Logical on-disk `document.json` root: storage schema version, metadata,
 /// the immutable `source.cysator` bytes, and the mutable `WorkingEstimate`.
 ///
 /// The root stays storage-aware (knows what to serialize). `WorkingEstimate` stays pure domain.
-/// Bitwise round-trip (SC-002) is guaranteed by carrying the source bytes unchanged in
-/// `sourceCysator` (base64url in the Utf8Json codec) and decoding them to UTF-16 *only in memory*
-/// through `DecodedEstimateAuthority` — never written back to disk by reformatting.
+/// Bitwise round-trip is guaranteed by writing the source bytes unchanged to the `source.cysator`
+/// file next to `document.json` and decoding them to UTF-16 *only in memory* — never written back
+/// to disk by reformatting.
 /// </summary>
 public sealed class DocumentEnvelope
 {
-    /// <summary>Storage schema version recorded in `document.json` (AD-002).</summary>
+    /// <summary>Storage schema version recorded in `document.json`.</summary>
     public const int SchemaVersionV1 = 1;
 
     public DocumentEnvelope(
@@ -52,7 +52,7 @@ public sealed class DocumentEnvelope
         Working = working;
     }
 
-    /// <summary>Stable application-level document identity (AD-002).</summary>
+    /// <summary>Stable application-level document identity.</summary>
     public Guid DocumentId { get; }
 
     /// <summary>UI title, taken from the working estimate.</summary>
@@ -62,7 +62,7 @@ public sealed class DocumentEnvelope
 
     public DateTimeOffset ModifiedUtc { get; }
 
-    /// <summary>UTF-16 LE (no BOM) at FR-011.</summary>
+    /// <summary>UTF-16 LE (no BOM).</summary>
     public string EncodingName { get; }
 
     /// <summary>Original opened file name (may be null).</summary>
@@ -70,7 +70,7 @@ public sealed class DocumentEnvelope
 
     public SourceCysatorDescriptor SourceCysator { get; }
 
-    /// <summary>Bitwise original `.cysator` bytes carried through the persistence round trip unchanged (SC-002).</summary>
+    /// <summary>Bitwise original `.cysator` bytes carried through the persistence round trip unchanged.</summary>
     public ReadOnlyMemory<byte> SourceCysatorBytes { get; }
 
     public WorkingEstimate Working { get; }

@@ -1,8 +1,8 @@
 namespace Cysator.Persistence;
 
 /// <summary>
-/// Result of encoding/decoding a logical `document.json` (AD-002), reusing the codec-result/
-/// stable-failure-key model from the Domain codec (constitution III: no throw for domain
+/// Result of encoding/decoding a logical `document.json`, reusing the codec-result/
+/// stable-failure-key model from the Domain codec (no throw for domain
 /// failures; `FailureCode` is the stable sentinel, `FailureReason` is the human diagnostic).
 /// </summary>
 public sealed class DocumentJsonCodecResult

@@ -1,8 +1,8 @@
 namespace Cysator.Persistence;
 
 /// <summary>
-/// Controlled I/O fault injection for the contract's write-failure scenarios without
-/// touching the real filesystem from the test side (research R9 / AD-011). Production
+/// Controlled I/O fault injection for write-failure tests without
+/// touching the real filesystem from the test side. Production
 /// store constructor leaves both hooks null; only the test factory injects them.
 /// </summary>
 public sealed class DocumentStoreIoFaultInjector

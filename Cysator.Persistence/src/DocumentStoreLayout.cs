@@ -1,10 +1,9 @@
 namespace Cysator.Persistence;
 
 /// <summary>
-/// Deterministic on-disk layout for the persistence application service (AD-001, AD-003,
-/// data-model layout): all names are pure functions of `rootDirectory + documentId`, which
-/// is what makes `ListDocuments` able to skip a `<guid>.writing/` leftover without
-/// false-positively treating it as an active document (contract write-failure scenario).
+/// Deterministic on-disk layout for the persistence application service: all names are pure functions of `rootDirectory + documentId`, which
+/// is what makes `ListSummaries` able to skip a `<guid>.writing/` leftover without
+/// false-positively treating it as an active document.
 /// </summary>
 public sealed class DocumentStoreLayout
 {
@@ -51,7 +50,7 @@ public sealed class DocumentStoreLayout
     /// <summary>
     /// Recognizes only the exact `<guid>`, `<guid>.writing` and `<guid>.bak` shapes;
     /// anything else (`<guid>.corrupt-…`, arbitrary names) is rejected so the store never
-    /// treats unrelated directories as documents (AD-003 / contract ListDocuments).
+    /// treats unrelated directories as documents.
     /// </summary>
     public static bool TryParseDocumentDirectoryName(string directoryName, out Guid documentId)
     {

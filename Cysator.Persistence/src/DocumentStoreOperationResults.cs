@@ -2,8 +2,8 @@ namespace Cysator.Persistence;
 
 /// <summary>
 /// Result of a simple store operation (Save/Delete/Move/Copy) reusing the codec-result/
-/// stable-failure-key model (constitution III, AD-011). `SaveDocument` returns its lock
-/// session here on success; `OpenDocument` returns a dedicated `DocumentOpenResult` below.
+/// stable-failure-key model. `Save` returns its lock
+/// session here on success; `TryOpen` returns a dedicated `DocumentOpenResult` below.
 /// </summary>
 public sealed class DocumentStoreOperationResult
 {
@@ -51,9 +51,8 @@ public sealed class DocumentStoreOperationResult
 }
 
 /// <summary>
-/// Result of `OpenDocument` (contract): `Succeeded` ⇔ `Opened` is set; a failed
-/// open reports `FailureCode`/`FailureReason` and never returns an editable open state
-/// (FR-006 / FR-011 / SC-007 / AD-009).
+/// Result of `TryOpen`: `Succeeded` ⇔ `Opened` is set; a failed
+/// open reports `FailureCode`/`FailureReason` and never returns an editable open state.
 /// </summary>
 public sealed class DocumentOpenResult
 {

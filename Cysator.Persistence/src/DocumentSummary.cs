@@ -1,7 +1,7 @@
 namespace Cysator.Persistence;
 
 /// <summary>
-/// Readable document listing projection for the file-mode library (data-model `DocumentSummary`),
+/// Readable document listing projection for the file-mode library,
 /// built from valid `document.json` directories only. Writing/backup leftovers and corrupt
 /// directories are reported as `DocumentListSkip` rather than surfaced here.
 /// </summary>

@@ -87,18 +87,18 @@ public sealed class FileSystemEstimateDocumentStore : IEstimateDocumentStore
 
         // 64 MiB, the same ceiling enforced on source.cysator when loading, so anything saved can also
         // be read back.
-        if (document.SourceCysatorBytes.Length > 67108864)
+        if (document.SourceCysatorBytes.Length > DocumentJsonLimits.MaxSourceCysatorBytes)
         {
             return DocumentStoreOperationResult.Failed(
                 "CYSATOR_DOC_SIZE_LIMIT",
-                $"source.cysator size {document.SourceCysatorBytes.Length} exceeds limit {67108864}.");
+                $"source.cysator size {document.SourceCysatorBytes.Length} exceeds limit {DocumentJsonLimits.MaxSourceCysatorBytes}.");
         }
 
-        if (document.Working.Lines.Count > 50000)
+        if (document.Working.Lines.Count > DocumentJsonLimits.MaxWorkingLines)
         {
             return DocumentStoreOperationResult.Failed(
                 "CYSATOR_DOC_SIZE_LIMIT",
-                $"Working lines count {document.Working.Lines.Count} exceeds limit {50000}.");
+                $"Working lines count {document.Working.Lines.Count} exceeds limit {DocumentJsonLimits.MaxWorkingLines}.");
         }
 
         lock (_gate)
@@ -568,19 +568,19 @@ public sealed class FileSystemEstimateDocumentStore : IEstimateDocumentStore
 
             var jsonInfo = new FileInfo(jsonPath);
             // 32 MiB cap, checked before ReadAllBytes so a huge file is never loaded into memory.
-            if (jsonInfo.Length > 33554432L)
+            if (jsonInfo.Length > DocumentJsonLimits.MaxJsonBytes)
             {
                 return LoadResult.Fail(
                     "CYSATOR_DOC_SIZE_LIMIT",
-                    $"document.json size {jsonInfo.Length} exceeds limit {33554432}.");
+                    $"document.json size {jsonInfo.Length} exceeds limit {DocumentJsonLimits.MaxJsonBytes}.");
             }
 
             var sourceInfo = new FileInfo(sourcePath);
-            if (sourceInfo.Length > 67108864L)
+            if (sourceInfo.Length > DocumentJsonLimits.MaxSourceCysatorBytes)
             {
                 return LoadResult.Fail(
                     "CYSATOR_DOC_SIZE_LIMIT",
-                    $"source.cysator size {sourceInfo.Length} exceeds limit {67108864}.");
+                    $"source.cysator size {sourceInfo.Length} exceeds limit {DocumentJsonLimits.MaxSourceCysatorBytes}.");
             }
 
             var jsonBytes = File.ReadAllBytes(jsonPath);

@@ -12,13 +12,13 @@ public sealed class DocumentJsonV1Codec
     /// The line limit is checked on both encode and decode, so a document saved here always passes
     /// the decode check.
     /// </summary>
-    private const int MaxLines = 50000;
+    private const int MaxLines = DocumentJsonLimits.MaxWorkingLines;
     /// <summary>
     /// 33554432 bytes is 32 × 1024 × 1024, that is 32 MiB. The same limit applies to encoded output
     /// and decoded input, so anything this codec writes can also be read back.
     /// </summary>
-    private const int MaxJsonBytes = 33554432;
-    private const int ExpectedSchemaVersion = 1;
+    private const int MaxJsonBytes = DocumentJsonLimits.MaxJsonBytes;
+    private const int ExpectedSchemaVersion = DocumentEnvelope.SchemaVersionV1;
 
     private const string JsonInvalidCode = "CYSATOR_DOC_JSON_INVALID";
     private const string SizeLimitCode = "CYSATOR_DOC_SIZE_LIMIT";

@@ -42,11 +42,11 @@ internal static class DocumentSummaryJsonReader
 
             // 33554432 bytes is 32 MiB, the same cap the span reader and the library codec apply,
             // checked before any bytes are read.
-            if (fileInfo.Length > 33554432L)
+            if (fileInfo.Length > DocumentJsonLimits.MaxJsonBytes)
             {
                 return DocumentStoreOperationResult.Failed(
                     "CYSATOR_DOC_SIZE_LIMIT",
-                    $"document.json size {fileInfo.Length} exceeds limit {33554432}.");
+                    $"document.json size {fileInfo.Length} exceeds limit {DocumentJsonLimits.MaxJsonBytes}.");
             }
 
             if (fileInfo.Length == 0)
@@ -162,11 +162,11 @@ internal static class DocumentSummaryJsonReader
 
         // The span overload can be called directly, so the size cap is repeated here and not left
         // to the file path.
-        if (utf8Json.Length > 33554432)
+        if (utf8Json.Length > DocumentJsonLimits.MaxJsonBytes)
         {
             return DocumentStoreOperationResult.Failed(
                 "CYSATOR_DOC_SIZE_LIMIT",
-                $"JSON size {utf8Json.Length} exceeds limit {33554432}.");
+                $"JSON size {utf8Json.Length} exceeds limit {DocumentJsonLimits.MaxJsonBytes}.");
         }
 
         try
@@ -551,7 +551,7 @@ internal static class DocumentSummaryJsonReader
                 "schemaVersion missing.");
         }
 
-        if (schema.Value != 1)
+        if (schema.Value != DocumentEnvelope.SchemaVersionV1)
         {
             return DocumentStoreOperationResult.Failed(
                 "CYSATOR_DOC_SCHEMA_UNSUPPORTED",

@@ -97,11 +97,11 @@ public sealed class KnrLibraryJsonV1Codec
                 "Required field 'schemaVersion' is missing.");
         }
 
-        if (dto.SchemaVersion.Value != 1)
+        if (dto.SchemaVersion.Value != KnrLibraryDocument.SchemaVersionV1)
         {
             return KnrLibraryStoreResult.Failed(
                 "CYSATOR_DOC_SCHEMA_UNSUPPORTED",
-                $"Unsupported schemaVersion '{dto.SchemaVersion.Value}'; only {1} is supported.");
+                $"Unsupported schemaVersion '{dto.SchemaVersion.Value}'; only {KnrLibraryDocument.SchemaVersionV1} is supported.");
         }
 
         var positions = new List<KnrLibraryPosition>();
@@ -126,7 +126,7 @@ public sealed class KnrLibraryJsonV1Codec
         {
             // The version is hard-coded because only version 1 reaches this point.
             return KnrLibraryStoreResult.Ok(new KnrLibraryDocument(
-                1,
+                KnrLibraryDocument.SchemaVersionV1,
                 positions));
         }
         catch (ArgumentException ex)

@@ -99,7 +99,7 @@ public sealed class PriceListJsonV1Codec
     {
         // The version is checked before any other field, so a future schema is reported as
         // unsupported rather than as incomplete.
-        if (dto.SchemaVersion != 1)
+        if (dto.SchemaVersion != PriceListDocument.SchemaVersionV1)
             return PriceListStoreResult.Failed("CYSATOR_DOC_SCHEMA_UNSUPPORTED",
                 $"Unsupported schemaVersion '{dto.SchemaVersion}'.");
         // A missing createdAt is rejected here, not defaulted. Status must match an enum name
@@ -155,7 +155,7 @@ public sealed class PriceListJsonV1Codec
             // The schema version is passed as the literal 1, which is the only value that can
             // reach this point.
             return PriceListStoreResult.Ok(new PriceListDocument(
-                dto.Id!, 1, quarter, status, items, FromSettingsDto(dto.Settings),
+                dto.Id!, PriceListDocument.SchemaVersionV1, quarter, status, items, FromSettingsDto(dto.Settings),
                 dto.PreviousDocumentId, valorization, dto.CreatedAt.Value));
         }
         catch (ArgumentException ex)

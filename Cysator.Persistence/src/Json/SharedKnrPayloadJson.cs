@@ -97,7 +97,7 @@ public static class SharedKnrPayloadJson
             && sv.TryGetInt32(out var svValue)
             ? svValue
             : 0;
-        if (schemaVersion != 1)
+        if (schemaVersion != SharedKnrPayload.SchemaVersionV1)
         {
             error = "Nieobsługiwana wersja payload: " + schemaVersion.ToString(System.Globalization.CultureInfo.InvariantCulture) + ".";
             return false;

@@ -119,7 +119,7 @@ public sealed class SharedPriceListJsonV1Codec
 
             // A missing schemaVersion is accepted here as version 1; the cache envelope requires
             // it.
-            if (dto.SchemaVersion is not null && dto.SchemaVersion != 1)
+            if (dto.SchemaVersion is not null && dto.SchemaVersion != SharedPriceListSettings.SchemaVersionV1)
             {
                 return SharedPriceListResult.Failed(
                     "CYSATOR_DOC_SCHEMA_UNSUPPORTED",
@@ -139,7 +139,7 @@ public sealed class SharedPriceListJsonV1Codec
         ArgumentNullException.ThrowIfNull(settings);
         var dto = new SharedPriceSettingsDto
         {
-            SchemaVersion = 1,
+            SchemaVersion = SharedPriceListSettings.SchemaVersionV1,
             SupabaseUrl = settings.SupabaseUrl ?? string.Empty,
             AnonKey = settings.AnonKey ?? string.Empty,
         };

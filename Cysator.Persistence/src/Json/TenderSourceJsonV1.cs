@@ -200,7 +200,7 @@ internal static class TenderSourceJsonV1
             period,
             dto.LookbackDays,
             dto.MaxDocuments,
-            dto.MaxFileBytes == 0 ? 15 * 1024 * 1024 : dto.MaxFileBytes);
+            dto.MaxFileBytes == 0 ? TenderSettings.DefaultMaxFileBytes : dto.MaxFileBytes);
     }
 
     public static byte[] Document(TenderDocumentRecord document) =>
@@ -342,7 +342,7 @@ internal static class TenderSourceJsonV1
         }
         return new TenderDocumentRecord(
             dto.Id,
-            dto.SchemaVersion < 1 ? 1 : dto.SchemaVersion,
+            dto.SchemaVersion < TenderDocumentRecord.SchemaVersionV1 ? TenderDocumentRecord.SchemaVersionV1 : dto.SchemaVersion,
             dto.Url,
             dto.NoticeId,
             dto.Ocid,
