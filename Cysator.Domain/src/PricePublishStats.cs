@@ -33,13 +33,13 @@ public static class PricePublishStats
 
         // The copy is not sorted here; TrimmedMean sorts its own copy and Min and Max do not need
         // order.
-        var sorted = prices.ToArray();
+        var copy = prices.ToArray();
         return new Result(
-            Median: PriceAggregation.Median(sorted),
-            TrimmedMean: TrimmedMean(sorted),
-            Min: sorted.Min(),
-            Max: sorted.Max(),
-            SourceCount: sorted.Length);
+            Median: PriceAggregation.Median(copy),
+            TrimmedMean: TrimmedMean(copy),
+            Min: copy.Min(),
+            Max: copy.Max(),
+            SourceCount: copy.Length);
     }
 
     public static decimal TrimmedMean(

@@ -76,9 +76,9 @@ public static class PrzedmiarKtQuote
                 continue;
             }
 
-            var description = book.Find(code);
+            var norm = book.Find(code);
             var aliasText = Prepare(alias);
-            var describedText = Prepare(alias + " " + (description?.Description ?? string.Empty));
+            var describedText = Prepare(alias + " " + (norm?.Description ?? string.Empty));
             var overlap = PrefixOverlap(query, Prepare(reference));
             // Prefix candidates are gathered before the token score check, so a card can win on a
             // long shared reference prefix even when its tokens score zero.
@@ -128,12 +128,11 @@ public static class PrzedmiarKtQuote
             return fromNorm;
         }
 
-        var glazed = GlazedLeafOverPointTwo(query, unit);
-        if (glazed is { } runtime)
+        if (GlazedLeafOverPointTwo(query, unit) is { } glazedPrice)
         {
             return line with
             {
-                UnitPriceNet = runtime,
+                UnitPriceNet = glazedPrice,
                 BasisCode = null,
                 Components = null,
             };
@@ -302,14 +301,14 @@ public static class PrzedmiarKtQuote
             return null;
         }
 
-        var description = book.Find(code);
-        if (description is null || !UnitsMatch(code, unit, description.Unit))
+        var norm = book.Find(code);
+        if (norm is null || !UnitsMatch(code, unit, norm.Unit))
         {
             return null;
         }
 
         var components = new List<PrzedmiarRmsComponent>();
-        foreach (var entry in description.Components)
+        foreach (var entry in norm.Components)
         {
             // Robocizna a live Cysator.Cost stawka; m-g / wskaźnik / — → bill's median.
             var price = entry.Type == "R" ? rates.LaborPerHour : entry.MedianPrice;
@@ -323,7 +322,7 @@ public static class PrzedmiarKtQuote
             ? null
             : line with
             {
-                BasisCode = description.Code,
+                BasisCode = norm.Code,
                 Components = components,
             };
     }
@@ -643,10 +642,10 @@ public static class PrzedmiarKtQuote
         {
             // A pattern like digit, 'x', digit, then ',' or '.' followed by a digit is treated as
             // a decimal second dimension. Only one digit on each side of the separator is handled.
-            var range = char.IsDigit(folded[index]) && index + 3 < folded.Length &&
+            var decimalDimension = char.IsDigit(folded[index]) && index + 3 < folded.Length &&
                 folded[index + 1] == 'x' && char.IsDigit(folded[index + 2]) &&
                 folded[index + 3] is ',' or '.';
-            if (range && index + 4 < folded.Length && char.IsDigit(folded[index + 4]))
+            if (decimalDimension && index + 4 < folded.Length && char.IsDigit(folded[index + 4]))
             {
                 // A decimal second dimension ("3x2,5") collapses to "3x25".
                 builder.Append(folded[index]).Append('x').Append(folded[index + 2]).Append(folded[index + 4]);
@@ -982,17 +981,17 @@ public static class PrzedmiarKtQuote
         var found = new HashSet<string>(StringComparer.Ordinal);
         for (var index = 0; index < text.Length; index++)
         {
-            var omega = text[index] is 'ø' or 'φ';
-            var word = !omega && IsDiameterWord(text, index);
-            if (!omega && !word)
+            var isDiameterSign = text[index] is 'ø' or 'φ';
+            var word = !isDiameterSign && IsDiameterWord(text, index);
+            if (!isDiameterSign && !word)
             {
                 continue;
             }
 
             // A symbol diameter starts reading right after the ø/φ sign. The "sr" word skips two
             // characters plus an optional dot, so "sr.20", "sr 20" and "ø20" all read 20.
-            var start = omega ? index + 1 : index + 2;
-            if (!omega && start < text.Length && text[start] == '.')
+            var start = isDiameterSign ? index + 1 : index + 2;
+            if (!isDiameterSign && start < text.Length && text[start] == '.')
             {
                 start++;
             }
@@ -1004,7 +1003,7 @@ public static class PrzedmiarKtQuote
 
             // "zewn" (outer) and the rest of that word are skipped before the number, so "sr.
             // zewn. 25" reads 25.
-            if (!omega && start + 4 <= text.Length && text.AsSpan(start, 4).SequenceEqual("zewn"))
+            if (!isDiameterSign && start + 4 <= text.Length && text.AsSpan(start, 4).SequenceEqual("zewn"))
             {
                 start += 4;
                 while (start < text.Length && (char.IsLetter(text[start]) || text[start] is ' ' or '.'))

@@ -33,14 +33,14 @@ public static class PrzedmiarPriceComposer
 
         // A null result lets callers tell "nothing priced" apart from a zero price.
         if (!hasPart) return null;
-        var deviation = nets;
+        var unitNet = nets;
         foreach (var group in perUnit.GroupBy(part => part.Kind))
         {
             var values = group.Select(part => part.Price).OrderBy(value => value).ToArray();
-            deviation += Median(values);
+            unitNet += Median(values);
         }
 
-        return decimal.Round(deviation, 2, MidpointRounding.AwayFromZero);
+        return decimal.Round(unitNet, 2, MidpointRounding.AwayFromZero);
     }
 
     /// Composes a per-unit R/M/S breakdown from the RMS draft.

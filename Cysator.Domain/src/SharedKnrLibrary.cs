@@ -31,8 +31,8 @@ public static class SharedKnrLibraryMapping
         ArgumentNullException.ThrowIfNull(path);
         // Both separators are checked, so Windows and Unix paths yield the bare file name; a
         // trailing separator gives an empty name.
-        var unix = path.LastIndexOfAny(new[] { '/', '\\' });
-        return unix < 0 ? path : path[(unix + 1)..];
+        var lastSeparator = path.LastIndexOfAny(new[] { '/', '\\' });
+        return lastSeparator < 0 ? path : path[(lastSeparator + 1)..];
     }
 
     public static string Sha256Hex(ReadOnlySpan<byte> bytes)
@@ -47,9 +47,9 @@ public static class SharedKnrLibraryMapping
         var summary = position.Description.Trim().Length == 0
             ? position.BasisCode
             : position.Description.Trim();
-        // The leading 1 is the payload schema version; the resource note is always null on export.
+        // The resource note is always null on export.
         var payload = new SharedKnrPayload(
-            1,
+            SharedKnrPayload.SchemaVersionV1,
             position.CatalogKind,
             position.Catalog,
             position.TableColumn,

@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 namespace Cysator.Domain;
 
 /// <summary>Rozpoznaje, co znaleziono w dokumencie — same pozycje doszłoby do stawki,
-/// resztę trzeba odsiać (F-PRICE-03). Gdy nie wiadomo, co to: "nierozpoznano", nic nie gubimy.</summary>
+/// resztę trzeba odsiać. Gdy nie wiadomo, co to: "nierozpoznano", nic nie gubimy.</summary>
 public static class TenderDocumentClass
 {
     /// <summary>
@@ -23,7 +23,7 @@ public static class TenderDocumentClass
             body.Contains("formularz ofertow", StringComparison.Ordinal) ||
             body.Contains("kosztorys ofertow", StringComparison.Ordinal))
         {
-            // F-PRICE-03: offer forms do not anchor industry medians.
+            // Offer forms do not anchor industry medians.
             return TenderDocumentKind.OfferForm;
         }
 

@@ -141,7 +141,7 @@ public static class TenderEzamowienia
                 continue;
             }
 
-            var doc2 = new TenderEzamDocument(
+            var document = new TenderEzamDocument(
                 objectId,
                 Read(item, "name"),
                 Read(item, "fileName"),
@@ -152,12 +152,12 @@ public static class TenderEzamowienia
                 ReadDate(item, "deleteDate"),
                 Read(item, "deleteReason"));
             // Only published, not deleted documents are returned.
-            if (!doc2.IsActive)
+            if (!document.IsActive)
             {
                 continue;
             }
 
-            result.Add(doc2);
+            result.Add(document);
         }
 
         return result;
@@ -170,7 +170,7 @@ public static class TenderEzamowienia
         @"\bki\b",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
-    /// <summary>Tylko to, co ma sens dla stawki — rozszerzenie + nazwa (D-PRICE-09).</summary>
+    /// <summary>Tylko to, co ma sens dla stawki — rozszerzenie + nazwa.</summary>
     public static bool ShouldDownload(string? name, string? fileName)
     {
         // The extension comes from fileName when present, otherwise from name.
@@ -242,7 +242,7 @@ public static class TenderEzamowienia
     public static int Priority(string? name, string? fileName)
     {
         var ext = Path.GetExtension(fileName ?? name ?? string.Empty);
-        var hay = KiToken.IsMatch(KnrSearchText.Fold(((name ?? string.Empty) + " " + (fileName ?? string.Empty)).Trim()));
+        var hasKiToken = KiToken.IsMatch(KnrSearchText.Fold(((name ?? string.Empty) + " " + (fileName ?? string.Empty)).Trim()));
         var folded = KnrSearchText.Fold(((name ?? string.Empty) + " " + (fileName ?? string.Empty)).Trim());
 
         if (HasExtension(ext, ".cysator"))
@@ -250,7 +250,7 @@ public static class TenderEzamowienia
             return 0;
         }
 
-        if (folded.Contains("kosztorys", StringComparison.Ordinal) || folded.Contains("inwestorski", StringComparison.Ordinal) || hay)
+        if (folded.Contains("kosztorys", StringComparison.Ordinal) || folded.Contains("inwestorski", StringComparison.Ordinal) || hasKiToken)
         {
             return 1;
         }

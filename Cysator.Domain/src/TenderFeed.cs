@@ -1,11 +1,11 @@
 namespace Cysator.Domain;
 
-/// <summary>Auto-approved tender rows become median observations on the microfirm cost list (F-PRICE-04).
-/// Auto-approved ceny rynkowe trafiają do listy kosztów mikrofirmy jako obserwacje median (F-PRICE-04).</summary>
+/// <summary>Auto-approved tender rows become median observations on the microfirm cost list.
+/// Auto-approved ceny rynkowe trafiają do listy kosztów mikrofirmy jako obserwacje median.</summary>
 public static class TenderFeed
 {
     /// <summary>Bez draftu tworzy nowy projekt mikrofirmy; przy innym kwartale nie stosuje
-    /// starych korekt B (D-PRICE-15) — listę wycenianą buduje GUS.</summary>
+    /// starych korekt B — listę wycenianą buduje GUS.</summary>
     public static PriceListDocument Apply(
         PriceListDocument? current,
         IReadOnlyList<TenderExtractedRow> autoApproved,
@@ -57,7 +57,7 @@ public static class TenderFeed
         // an edit in place.
         return new PriceListDocument(
             Guid.NewGuid().ToString("D"),
-            schemaVersion: 1,
+            schemaVersion: PriceListDocument.SchemaVersionV1,
             quarter,
             PriceListStatus.Draft,
             merged,

@@ -1,7 +1,7 @@
 namespace Cysator.Domain;
 
 /// <summary>Odfiltrowuje oczywiste śmieci z „Do ręcznego pobrania”: instrukcje, regulaminy,
-/// rejestracja, strony informacyjne — nie są rynkowymi cenami (F-PRICE-02).</summary>
+/// rejestracja, strony informacyjne — nie są rynkowymi cenami.</summary>
 public static class TenderManualLinks
 {
     private static readonly string[] SkipFolded =

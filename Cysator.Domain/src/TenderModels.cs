@@ -147,7 +147,7 @@ public sealed class TenderDocumentRecord
         ArgumentException.ThrowIfNullOrWhiteSpace(fileName);
         // Version 0 and negative versions are rejected; versions above SchemaVersionV1 are
         // accepted.
-        if (schemaVersion < 1)
+        if (schemaVersion < SchemaVersionV1)
         {
             throw new ArgumentOutOfRangeException(nameof(schemaVersion));
         }

@@ -315,7 +315,7 @@ public static class UserContributionBuilder
                 // When the cap is reached, the row is counted in omittedByLimit and skipped by
                 // continue. It is therefore not added to rows either, so the preview never shows
                 // it.
-                if (prices.Count >= 200)
+                if (prices.Count >= UserContributionLimits.MaxPrices)
                 {
                     omittedByLimit++;
                     continue;
@@ -347,7 +347,7 @@ public static class UserContributionBuilder
             var selected = selection is null ? row.Suggested : selection.Contains(row.Key);
             if (selected && row.Eligible)
             {
-                if (norms.Count >= 100)
+                if (norms.Count >= UserContributionLimits.MaxNorms)
                 {
                     omittedByLimit++;
                     continue;
@@ -372,7 +372,7 @@ public static class UserContributionBuilder
             var selected = selection is null ? row.Suggested : selection.Contains(row.Key);
             if (selected && row.Eligible)
             {
-                if (rates.Count >= 8)
+                if (rates.Count >= UserContributionLimits.MaxRates)
                 {
                     omittedByLimit++;
                     continue;
@@ -430,7 +430,7 @@ public static class UserContributionBuilder
                 return new UserContributionBuildResult(true, anonymityError, rows, null, skipped, omittedByLimit);
             // The limit is 64 * 1024 = 65536 bytes of UTF-8, not characters. Polish letters take
             // two bytes each.
-            if (EncodingUtf8Length(payload) > 64 * 1024)
+            if (EncodingUtf8Length(payload) > UserContributionLimits.MaxPayloadBytes)
                 return new UserContributionBuildResult(true, "Paczka przekracza limit rozmiaru. Wyślij mniejszy zestaw.", rows, null, skipped, omittedByLimit);
         }
 
