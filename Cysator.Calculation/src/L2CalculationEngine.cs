@@ -81,13 +81,13 @@ public sealed class L2CalculationEngine
                 : LineCalculation.Refused(working.Lines[i].LineId, vatRefusal, null);
         }
 
-        var session = vatRefusal is null;
+        var vatAccepted = vatRefusal is null;
         decimal? totalWithoutVat = null;
         decimal? totalVat = null;
         decimal? totalGross = null;
         // Totals are aggregated only when at least one line was calculated; otherwise they stay
         // null rather than zero.
-        if (session && lines.Any(line => !line.IsRefused))
+        if (vatAccepted && lines.Any(line => !line.IsRefused))
         {
             SessionVatAggregation.Apply(lines, vatRate, out var netTotal, out var vatTotal, out var grossTotal);
             totalWithoutVat = netTotal;
@@ -101,10 +101,10 @@ public sealed class L2CalculationEngine
 
         return CalculationResult.Session(
             reasonSummary,
-            session ? "settings+file" : "refused",
-            session ? settings.KpPercent : null,
-            session ? settings.ZPercent : null,
-            session ? vatRate : null,
+            vatAccepted ? "settings+file" : "refused",
+            vatAccepted ? settings.KpPercent : null,
+            vatAccepted ? settings.ZPercent : null,
+            vatAccepted ? vatRate : null,
             lines,
             totalWithoutVat,
             totalVat,
@@ -195,19 +195,19 @@ public sealed class L2CalculationEngine
 
         if (settings.OverheadMode == L2OverheadMode.FromTotals)
         {
-            var lineSubtotalJ = CysatorNumericContract.RoundMoney(quantity.Value * rj);
+            var lineSubtotalR = CysatorNumericContract.RoundMoney(quantity.Value * rj);
             var lineSubtotalM = CysatorNumericContract.RoundMoney(quantity.Value * mj);
             var lineSubtotalS = CysatorNumericContract.RoundMoney(quantity.Value * sj);
 
             // From-totals mode applies the rates to rounded line subtotals rather than unit costs,
             // so totals can differ by rounding from per-unit mode for the same inputs.
-            var kpBasis = BasisAmount(lineSubtotalJ, lineSubtotalM, lineSubtotalS, kpFlags, precedingAmount: 0m);
+            var kpBasis = BasisAmount(lineSubtotalR, lineSubtotalM, lineSubtotalS, kpFlags, precedingAmount: 0m);
             var kp = CysatorNumericContract.RoundL2Money(kpRate * kpBasis / 100m);
             // Z is always given Kp as its preceding amount; the flags decide whether it is
             // counted.
-            var zBasis = BasisAmount(lineSubtotalJ, lineSubtotalM, lineSubtotalS, zFlags, precedingAmount: kp);
+            var zBasis = BasisAmount(lineSubtotalR, lineSubtotalM, lineSubtotalS, zFlags, precedingAmount: kp);
             var z = CysatorNumericContract.RoundL2Money(zRate * zBasis / 100m);
-            var lineTotalNetto = CysatorNumericContract.RoundL2Money(lineSubtotalJ + lineSubtotalM + lineSubtotalS + kp + z);
+            var lineTotalNetto = CysatorNumericContract.RoundL2Money(lineSubtotalR + lineSubtotalM + lineSubtotalS + kp + z);
             // A zero quantity yields zero per-unit values instead of dividing by zero; the line is
             // still calculated, not refused.
             var totalPerUnit = quantity.Value == 0m ? 0m : CysatorNumericContract.RoundL2Money(lineTotalNetto / quantity.Value);
@@ -221,7 +221,7 @@ public sealed class L2CalculationEngine
                 rj, mj, sj,
                 kpPerUnit, zPerUnit,
                 totalPerUnit,
-                lineSubtotalJ, lineSubtotalM, lineSubtotalS,
+                lineSubtotalR, lineSubtotalM, lineSubtotalS,
                 kp, z, lineTotalNetto);
         }
 
@@ -453,9 +453,9 @@ public sealed class L2CalculationEngine
         // Only text that looks like arithmetic is handed to the evaluator; a plain unparsable
         // token is refused as an invalid norm.
         if (LooksLikeExpression(raw)
-            && CysatorSafeArithmeticExpression.TryEvaluate(raw, out var expression))
+            && CysatorSafeArithmeticExpression.TryEvaluate(raw, out var evaluatedNorm))
         {
-            nz = expression;
+            nz = evaluatedNorm;
             return true;
         }
 
@@ -580,28 +580,28 @@ public sealed class L2CalculationEngine
             return labor + equipment + precedingAmount;
         }
 
-        var s = 0m;
+        var basis = 0m;
         if (flags.IncludeLabor)
         {
-            s += labor;
+            basis += labor;
         }
 
         if (flags.IncludeMaterial)
         {
-            s += material;
+            basis += material;
         }
 
         if (flags.IncludeEquipment)
         {
-            s += equipment;
+            basis += equipment;
         }
 
         if (flags.IncludePreceding)
         {
-            s += precedingAmount;
+            basis += precedingAmount;
         }
 
-        return s;
+        return basis;
     }
 
     private static string? ResolveRate(

@@ -62,13 +62,11 @@ internal sealed class L2EstimateIndex
             decimal? dzialZValue = ReadRate(estimate.Overheads, "Z", dzialOnly: true, afterSection: element.SectionIndex, beforeSection: nextAnyElement);
             if (dzialKpValue.HasValue)
             {
-                var rate = dzialKpValue.GetValueOrDefault();
-                dzialKp[element.SectionIndex] = rate;
+                dzialKp[element.SectionIndex] = dzialKpValue.Value;
             }
             if (dzialZValue.HasValue)
             {
-                var rate = dzialZValue.GetValueOrDefault();
-                dzialZ[element.SectionIndex] = rate;
+                dzialZ[element.SectionIndex] = dzialZValue.Value;
             }
 
             OverheadBasisFlags dzialKpFlagsValue = ReadFlags(estimate.Overheads, "Kp", dzialOnly: true, afterSection: element.SectionIndex, beforeSection: nextAnyElement);
@@ -316,8 +314,7 @@ internal sealed class L2EstimateIndex
                 var rate = overhead.Rate.Value;
                 if (rate.HasValue)
                 {
-                    var value = rate.Value;
-                    result = value;
+                    result = rate.Value;
                 }
             }
         }

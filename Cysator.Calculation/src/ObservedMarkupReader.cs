@@ -107,10 +107,10 @@ public static class ObservedMarkupReader
             return false;
         }
 
-        var field = wa.Split('\t');
+        var fields = wa.Split('\t');
         // Only the first tab-separated field holds the rate. Missing, refused and negative values
         // are rejected, but zero is accepted.
-        CysatorNumericToken token = CysatorNumericContract.Parse(field[0].Trim(), 2);
+        CysatorNumericToken token = CysatorNumericContract.Parse(fields[0].Trim(), 2);
         if (token.IsMissing || token.IsRefused || token.Value < 0m)
         {
             return false;
