@@ -119,7 +119,7 @@ public static class SessionReportComposer
 
         // Refused lines are counted apart from computed ones. For example, 10 lines with 3 refused
         // report 7 computed and 3 refused.
-        var estimateCount = working.Lines.Count - refusedCount;
+        var computedCount = working.Lines.Count - refusedCount;
         string status;
         // The "refused" rate source marks a refusal of the whole calculation. Its reason is taken
         // from the first line's refusal and falls back to the status message when there are no
@@ -133,11 +133,11 @@ public static class SessionReportComposer
         }
         else if (refusedCount == 0)
         {
-            status = $"Przeliczono {estimateCount} linii. {EstimateTotals(calculation)} Wynik jest tylko w tej sesji i nie trafia do zapisu. To nie jest L3 kosztorysu.";
+            status = $"Przeliczono {computedCount} linii. {EstimateTotals(calculation)} Wynik jest tylko w tej sesji i nie trafia do zapisu. To nie jest L3 kosztorysu.";
         }
         else
         {
-            status = $"Przeliczono {estimateCount} linii, odmówiono {refusedCount}. {EstimateTotals(calculation)} Wynik jest tylko w tej sesji i nie trafia do zapisu. To nie jest L3 kosztorysu.";
+            status = $"Przeliczono {computedCount} linii, odmówiono {refusedCount}. {EstimateTotals(calculation)} Wynik jest tylko w tej sesji i nie trafia do zapisu. To nie jest L3 kosztorysu.";
         }
 
         return new SessionReport(status, lines, ReportLicenseMark.Line(licenseNumber));
@@ -193,8 +193,8 @@ public static class SessionReportComposer
 
         // The full R/M/S/Kp/Z breakdown appears only when a unit price was computed. Otherwise the
         // line shows only the direct quantity × cj value.
-        var text = calculated.ComputedUnitPrice is { } rate
-            ? $"{prefix} — wartość {Money(calculated.LineValue)}; cj {Money(rate)}; R {Money(calculated.Rj)}; M {Money(calculated.Mj)}; S {Money(calculated.Sj)}; Kp {Money(calculated.KpAmount)}; Z {Money(calculated.ZAmount)}"
+        var text = calculated.ComputedUnitPrice is { } unitPrice
+            ? $"{prefix} — wartość {Money(calculated.LineValue)}; cj {Money(unitPrice)}; R {Money(calculated.Rj)}; M {Money(calculated.Mj)}; S {Money(calculated.Sj)}; Kp {Money(calculated.KpAmount)}; Z {Money(calculated.ZAmount)}"
             : $"{prefix} — wartość {Money(calculated.LineValue)}; ob×cj {Money(calculated.Direct)}";
 
         return calculated.Warning is null ? text : text + " — " + ReasonText(calculated.Warning);
@@ -235,7 +235,7 @@ public static class SessionReportComposer
         var name = line.Name.CurrentRaw;
         // A null or empty name prints as "bez nazwy", so every line still has a visible target.
         var target = string.IsNullOrEmpty(name) ? "bez nazwy" : name;
-        var scale = catalogs is not null
+        var catalogPrefix = catalogs is not null
             && catalogs.TryGetValue(line.SourceSectionIndex, out var filename)
             && filename.Length > 0
             ? filename + " — "
@@ -243,7 +243,7 @@ public static class SessionReportComposer
 
         // Example output is "Sekcja 3 — Wykop", or with a catalog name it becomes "Sekcja 3 —
         // <catalog> — Wykop".
-        return $"Sekcja {line.SourceSectionIndex} — {scale}{target}";
+        return $"Sekcja {line.SourceSectionIndex} — {catalogPrefix}{target}";
     }
 
     /// <summary>

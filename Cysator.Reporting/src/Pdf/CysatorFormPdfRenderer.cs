@@ -5,14 +5,14 @@ using Cysator.Reporting.Stored;
 
 /// <summary>
 /// Formatted (non-canonical) PDF output for an CYSATOR document, clearly marked as
-/// not a Norm file (spec §3.2, §7, §4.3). The text is the mandated
+/// not a Norm file. The text is the mandated
 /// StoredCysatorFormReportFormatter layout; the PDF itself is presentation only and
 /// never impersonates a .kt file. Deterministic for the same inputs; never
 /// touches the OS default printer.
 /// </summary>
 public sealed class CysatorFormPdfRenderer
 {
-    /// <summary>Mandatory document-level line (spec §3.2); identical on every page.</summary>
+    /// <summary>Mandatory document-level line; identical on every page.</summary>
     public const string Disclaimer = "Zapis KT. To nie jest plik Normy. Suma kontrolna nie jest liczona. Odczyt w programie bierze dopisek CYSATOR z końca tego PDF.";
 
     /// <summary>
@@ -25,7 +25,7 @@ public sealed class CysatorFormPdfRenderer
     /// <param name="kindLabel">Form kind label, e.g. "Usuwanie".</param>
     /// <param name="licenseNumber">
     /// Decimal license number to show as "licencja nr N" in each running footer;
-    /// null or non-positive shows nothing (spec §11). Only a caller-verified
+    /// null or non-positive shows nothing. Only a caller-verified
     /// license passes this.
     /// </param>
     /// <exception cref="ArgumentNullException">cysatorText is null.</exception>

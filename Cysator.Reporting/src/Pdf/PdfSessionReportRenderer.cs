@@ -18,8 +18,8 @@ public sealed class PdfSessionReportRenderer : IReportRenderer
     /// <param name="catalogs">STABLE CYSATOR source id to Polish name for the WZORNIK catalog file.</param>
     /// <param name="elements">STABLE CYSATOR source id to Polish name for the WZORNIK element file.</param>
     /// <param name="licenseNumber">
-    /// Decimal license number shown as the mandated provenance mark
-    /// (spec §11); null or non-positive shows nothing.
+    /// Decimal license number shown as the mandated provenance mark;
+    /// null or non-positive shows nothing.
     /// </param>
     public PdfSessionReportRenderer(
         IReadOnlyDictionary<int, string>? catalogs = null,

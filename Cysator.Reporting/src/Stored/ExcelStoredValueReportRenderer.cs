@@ -453,9 +453,9 @@ public sealed class ExcelStoredValueReportRenderer
         // The worksheet must already be assigned, which is why AttachComments is called only after
         // BuildWorksheet. LegacyDrawing is appended last, after PageSetup, which is where the
         // schema expects it.
-        var commonWorksheet = worksheetPart.Worksheet
+        var worksheet = worksheetPart.Worksheet
             ?? throw new InvalidOperationException("brak arkusza");
-        commonWorksheet.AppendChild(new LegacyDrawing { Id = worksheetPart.GetIdOfPart(vmlPart) });
+        worksheet.AppendChild(new LegacyDrawing { Id = worksheetPart.GetIdOfPart(vmlPart) });
     }
 
     private static string BuildVml(IReadOnlyList<(string CellRef, string Text)> comments)

@@ -881,11 +881,11 @@ public sealed class PdfStoredValueReportRenderer
 
     internal static float RowHeight(string description, SKFont font, int? wrapCount = null, bool session = false)
     {
-        var y = wrapCount ?? Wrap(description, font, DescriptionWidth(session)).Count();
-        y = Math.Max(1, y);
+        var lineCount = wrapCount ?? Wrap(description, font, DescriptionWidth(session)).Count();
+        lineCount = Math.Max(1, lineCount);
         // This is the same height rule as SimpleRowHeight. A wrap count of zero is still charged
         // as one line.
-        return Math.Max(16f, y * (font.Size * 1.35f) + 4f);
+        return Math.Max(16f, lineCount * (font.Size * 1.35f) + 4f);
     }
 
     private static float DescriptionWidth(bool session = false) => ColumnLayout(session)[3].Width - 6f;

@@ -431,13 +431,13 @@ public static class StoredValueReportComposer
         // null.
         var labor = CysatorStoredPreviewRules.TryDisplayNumber(first.Labor, out var laborValue)
             ? laborValue
-            : (decimal?)first.Labor.Value;
+            : first.Labor.Value;
         var material = CysatorStoredPreviewRules.TryDisplayNumber(first.Material, out var materialValue)
             ? materialValue
-            : (decimal?)first.Material.Value;
+            : first.Material.Value;
         var equipment = CysatorStoredPreviewRules.TryDisplayNumber(first.Equipment, out var equipmentValue)
             ? equipmentValue
-            : (decimal?)first.Equipment.Value;
+            : first.Equipment.Value;
         return
         [
             new StoredValueReportMultiplier(
@@ -648,19 +648,19 @@ public static class StoredValueReportComposer
 
     private static string Catalog(CysatorReadonlyPosition position)
     {
-        var builder = string.Join(" ", new[]
+        var basisLabel = string.Join(" ", new[]
         {
             position.CatalogBasis.CatalogFamily,
             position.CatalogBasis.Table,
             position.CatalogBasis.Column,
         }.Where(part => !string.IsNullOrEmpty(part)));
         // When family, table and column are all empty, the short label is used instead.
-        if (string.IsNullOrEmpty(builder))
+        if (string.IsNullOrEmpty(basisLabel))
         {
-            builder = position.CatalogBasis.ShortLabel ?? string.Empty;
+            basisLabel = position.CatalogBasis.ShortLabel ?? string.Empty;
         }
 
-        return CysatorDisplayText.ForSingleLine(builder);
+        return CysatorDisplayText.ForSingleLine(basisLabel);
     }
 
     private static int RankOverhead(string abbreviation)
