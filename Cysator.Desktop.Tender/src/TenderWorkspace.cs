@@ -132,7 +132,7 @@ public sealed class TenderWorkspace
         // The search window is LookbackDays back from now, up to now. It is split into per-day BZP
         // windows below.
         DateTimeOffset since = now.AddDays(-Settings.LookbackDays);
-        var query = new TenderSearchQuery(Settings.Voivodeships, since, now, cpvPrefix: "45");
+        var query = new TenderSearchQuery(Settings.Voivodeships, since, now, cpvPrefix: TenderSearchQueries.CpvConstruction);
 
         IReadOnlyList<TenderSearchQuery> dayWindows = TenderSearchQueries.BzpDayWindows(query);
         var notices = new List<TenderNotice>();
@@ -387,7 +387,7 @@ public sealed class TenderWorkspace
 
             var record = new TenderDocumentRecord(
                 id: Guid.NewGuid().ToString("D"),
-                schemaVersion: 1,
+                schemaVersion: TenderDocumentRecord.SchemaVersionV1,
                 url: uri.AbsoluteUri,
                 noticeId: item.Notice.NoticeId,
                 ocid: item.Notice.Ocid,
@@ -417,17 +417,17 @@ public sealed class TenderWorkspace
             // MaxDocuments budget.
             documentCount++;
 
-            TenderExtractResult ex;
+            TenderExtractResult extraction;
             try
             {
-                ex = TenderDocumentExtractor.Extract(dl.Bytes, fileName, record, _importer);
+                extraction = TenderDocumentExtractor.Extract(dl.Bytes, fileName, record, _importer);
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                ex = new TenderExtractResult(Array.Empty<TenderExtractedRow>(), null, null, null, false, ex2.GetType().Name);
+                extraction = new TenderExtractResult(Array.Empty<TenderExtractedRow>(), null, null, null, false, ex.GetType().Name);
             }
 
-            record = record.WithProvenance(ex.PriceLevel, ex.DeclaredSource);
+            record = record.WithProvenance(extraction.PriceLevel, extraction.DeclaredSource);
             // The store is written a second time only when extraction changed the price level or
             // declared source compared with the stored copy. When the first save failed, the
             // stored values compare as null.
@@ -439,38 +439,38 @@ public sealed class TenderWorkspace
                 {
                     // Provenance is reapplied on top of what the store returns, so the extractor's
                     // values win over whatever the store kept.
-                    record = save.Document.WithProvenance(ex.PriceLevel, ex.DeclaredSource);
+                    record = save.Document.WithProvenance(extraction.PriceLevel, extraction.DeclaredSource);
                 }
             }
 
             // Rows are rebound to the final record, so they carry the stored id and provenance,
             // not the record the extractor saw.
-            ex = new TenderExtractResult(
-                ex.Rows.Select(r => r.WithDocument(record)).ToArray(),
-                ex.PriceLevel,
-                ex.LaborRate,
-                ex.DeclaredSource,
-                ex.Scanned,
-                ex.FailureReason);
+            extraction = new TenderExtractResult(
+                extraction.Rows.Select(r => r.WithDocument(record)).ToArray(),
+                extraction.PriceLevel,
+                extraction.LaborRate,
+                extraction.DeclaredSource,
+                extraction.Scanned,
+                extraction.FailureReason);
 
             TenderPayloadKind payload = TenderPayload.Detect(dl.Bytes, dl.ContentType, fileName);
             // Precedence is: an extraction failure makes the file Unreadable, whatever its type.
             // Otherwise an CYSATOR payload is PriceData even with zero rows. Only the rest are
             // classified by name, row count and scan flag.
-            TenderFetchedKind verdict = ex.FailureReason is not null
+            TenderFetchedKind verdict = extraction.FailureReason is not null
                 ? TenderFetchedKind.Unreadable
                 : payload == TenderPayloadKind.Cysator
                     ? TenderFetchedKind.PriceData
-                    : TenderPayload.ClassifySaved(fileName, ex.Rows.Count, ex.Scanned);
-            _fetched.Add(new TenderFetchedDocument(fileName, verdict, ex.Rows.Count, item.Notice.NoticeId, item.Notice.Buyer, uri.AbsoluteUri, ex.FailureReason));
+                    : TenderPayload.ClassifySaved(fileName, extraction.Rows.Count, extraction.Scanned);
+            _fetched.Add(new TenderFetchedDocument(fileName, verdict, extraction.Rows.Count, item.Notice.NoticeId, item.Notice.Buyer, uri.AbsoluteUri, extraction.FailureReason));
 
-            if (ex.FailureReason is not null)
+            if (extraction.FailureReason is not null)
             {
-                log.Line($"nieczytelny {fileName} {ex.FailureReason}");
+                log.Line($"nieczytelny {fileName} {extraction.FailureReason}");
                 continue;
             }
 
-            if (ex.Scanned)
+            if (extraction.Scanned)
             {
                 // Placeholder row with price 0 and quantity 1. It only flags the scan in the
                 // review queue. FinishRun keeps it because its reason contains "skan".
@@ -480,8 +480,8 @@ public sealed class TenderWorkspace
                 continue;
             }
 
-            extracted.AddRange(ex.Rows);
-            log.Line($"zapisano {fileName} cen={ex.Rows.Count}");
+            extracted.AddRange(extraction.Rows);
+            log.Line($"zapisano {fileName} cen={extraction.Rows.Count}");
         }
 
         return FinishRun(
@@ -507,7 +507,7 @@ public sealed class TenderWorkspace
 
         var record = new TenderDocumentRecord(
             id: Guid.NewGuid().ToString("D"),
-            schemaVersion: 1,
+            schemaVersion: TenderDocumentRecord.SchemaVersionV1,
             url: "manual://" + fileName,
             noticeId: noticeId,
             ocid: null,
@@ -525,17 +525,17 @@ public sealed class TenderWorkspace
             record = save.Document;
         }
 
-        TenderExtractResult ex;
+        TenderExtractResult extraction;
         try
         {
-            ex = TenderDocumentExtractor.Extract(bytes, fileName, record, _importer);
+            extraction = TenderDocumentExtractor.Extract(bytes, fileName, record, _importer);
         }
-        catch (Exception ex2)
+        catch (Exception ex)
         {
-            ex = new TenderExtractResult(Array.Empty<TenderExtractedRow>(), null, null, null, false, ex2.GetType().Name);
+            extraction = new TenderExtractResult(Array.Empty<TenderExtractedRow>(), null, null, null, false, ex.GetType().Name);
         }
 
-        record = record.WithProvenance(ex.PriceLevel, ex.DeclaredSource);
+        record = record.WithProvenance(extraction.PriceLevel, extraction.DeclaredSource);
         // The provenance write is repeated only when the first save succeeded, and its result is
         // ignored.
         if (save.Succeeded)
@@ -543,32 +543,32 @@ public sealed class TenderWorkspace
             _store.TrySaveDocument(record, bytes);
         }
 
-        ex = new TenderExtractResult(
-            ex.Rows.Select(r => r.WithDocument(record)).ToArray(),
-            ex.PriceLevel,
-            ex.LaborRate,
-            ex.DeclaredSource,
-            ex.Scanned,
-            ex.FailureReason);
+        extraction = new TenderExtractResult(
+            extraction.Rows.Select(r => r.WithDocument(record)).ToArray(),
+            extraction.PriceLevel,
+            extraction.LaborRate,
+            extraction.DeclaredSource,
+            extraction.Scanned,
+            extraction.FailureReason);
 
-        if (ex.FailureReason is not null)
+        if (extraction.FailureReason is not null)
         {
-            LastStatus = $"Upuść: nieczytelny: {ex.FailureReason} ({fileName}).";
+            LastStatus = $"Upuść: nieczytelny: {extraction.FailureReason} ({fileName}).";
             return false;
         }
 
         // A scanned file that somehow has rows returns true without applying them. An empty result
         // returns false.
-        if (ex.Scanned || ex.Rows.Count == 0)
+        if (extraction.Scanned || extraction.Rows.Count == 0)
         {
             LastStatus = $"Upuść: brak cen do wczytania ({fileName}).";
-            return ex.Rows.Count > 0;
+            return extraction.Rows.Count > 0;
         }
 
-        LastExtracted = ex.Rows.ToArray();
+        LastExtracted = extraction.Rows.ToArray();
 
         IReadOnlyList<PriceListItem> current = PriceList?.Selected?.Items ?? Array.Empty<PriceListItem>();
-        TenderAutoApprove.Decision decision = TenderAutoApprove.Decide(ex.Rows, current);
+        TenderAutoApprove.Decision decision = TenderAutoApprove.Decide(extraction.Rows, current);
         LastDecision = decision;
         // Review items are appended to the existing queue here, unlike a run, which rebuilds it.
         _review.AddRange(decision.Review);
@@ -585,7 +585,7 @@ public sealed class TenderWorkspace
             PriceList.Save(next);
         }
 
-        LastStatus = $"Upuść {fileName}: {ex.Rows.Count} cen, {decision.AutoApproved.Count} auto, {decision.Review.Count} do sprawdzenia.";
+        LastStatus = $"Upuść {fileName}: {extraction.Rows.Count} cen, {decision.AutoApproved.Count} auto, {decision.Review.Count} do sprawdzenia.";
         return true;
     }
 
@@ -643,7 +643,7 @@ public sealed class TenderWorkspace
 
             // Keeps every attachment that is not a proceeding page. These links are reused for
             // notices without an OCID or with a failed list.
-            List<TenderAttachmentLink> proceeding = notice.Attachments
+            List<TenderAttachmentLink> nonProceedingLinks = notice.Attachments
                 .Where(link => !TenderProceedingPage.IsProceedingUrl(link.Url))
                 .ToList();
 
@@ -655,7 +655,7 @@ public sealed class TenderWorkspace
                     log.Line($"brak OCID {notice.NoticeId} — pomijam listę dokumentów");
                 }
 
-                built.Add(notice.WithOcid(ocid).WithAttachments(proceeding));
+                built.Add(notice.WithOcid(ocid).WithAttachments(nonProceedingLinks));
                 continue;
             }
 
@@ -672,14 +672,14 @@ public sealed class TenderWorkspace
             {
                 stopReason = StopReason(list.StatusCode);
                 log.Line($"STOP e-Zamówienia HTTP {list.StatusCode} {ezamUrl} {list.FailureReason ?? "odmowa"}");
-                built.Add(notice.WithOcid(ocid).WithAttachments(proceeding));
+                built.Add(notice.WithOcid(ocid).WithAttachments(nonProceedingLinks));
                 return built;
             }
 
             if (!list.Succeeded)
             {
                 log.Line($"lista dokumentów HTTP {list.StatusCode?.ToString() ?? "?"} {ezamUrl} {list.FailureReason ?? "błąd"}");
-                built.Add(notice.WithOcid(ocid).WithAttachments(proceeding));
+                built.Add(notice.WithOcid(ocid).WithAttachments(nonProceedingLinks));
                 continue;
             }
 
@@ -704,13 +704,13 @@ public sealed class TenderWorkspace
                 .ToList();
             // Keeps links whose URL cannot be parsed or that point outside an official notice
             // host.
-            List<TenderAttachmentLink> official = proceeding
+            List<TenderAttachmentLink> nonOfficialLinks = nonProceedingLinks
                 .Where(link => !Uri.TryCreate(link.Url, UriKind.Absolute, out Uri? uri) || !TenderHostPolicy.IsOfficialNoticeHost(uri))
                 .ToList();
 
             // API links come first, so on a URL clash DistinctBy keeps the API form with its
             // object id.
-            TenderAttachmentLink[] merged = apiOrdered.Concat(official).DistinctBy(l => l.Url, StringComparer.OrdinalIgnoreCase).ToArray();
+            TenderAttachmentLink[] merged = apiOrdered.Concat(nonOfficialLinks).DistinctBy(l => l.Url, StringComparer.OrdinalIgnoreCase).ToArray();
             log.Line($"OCID {ocid} dokumentów={apiOrdered.Count}");
             // Progress is logged on every 25th notice added.
             if ((built.Count + 1) % 25 == 0)
@@ -836,9 +836,9 @@ public sealed class TenderWorkspace
         // example, day 3/6 and 10 documents give 0.5*0.45 + 0.2*0.55 = 0.335. While running the
         // bar is capped at 0.99. Only the final report shows 1.
         double day = dayCount <= 0 ? 0 : (double)dayIndex / dayCount;
-        double local = (double)documents / Math.Max(1, 50);
+        double documentShare = (double)documents / Math.Max(1, 50);
         // Day progress counts before any document exists; then fold in fetch count for a live bar.
-        double fraction = running ? Math.Clamp(day * 0.45 + local * 0.55, 0, 0.99) : 1;
+        double fraction = running ? Math.Clamp(day * 0.45 + documentShare * 0.55, 0, 0.99) : 1;
         progress.Report(new TenderRunProgress(
             stage: stage,
             dayIndex: dayIndex, dayCount: Math.Max(1, dayCount),
