@@ -1,6 +1,6 @@
 // STAND-IN for the shared backend's account sign-in (hosts.md §1): POST auth/v1/token?grant_type=password,
 // POST auth/v1/token?grant_type=refresh_token, POST auth/v1/signup and POST auth/v1/logout, written from the
-// caller SupabaseAuthClient (Cysator.Desktop/src/Licensing/SupabaseAuthClient.2.cs). A plain stand-in, not the
+// caller SupabaseAuthClient (Cysator.Desktop/src/Licensing/SupabaseAuthClient.cs). A plain stand-in, not the
 // real service: the accounts are data/accounts.json plus the sign-ups kept in state/accounts.json (passwords as
 // SHA-256 of "email:password"); tokens are random opaque strings kept in memory only (a restart signs everyone
 // out). Refusals carry the error codes the client maps in SupabaseAuthErrors (invalid_credentials,
