@@ -32,17 +32,17 @@ public partial class MainWindow : Window
 
     private async Task<PrzedmiarBatchQuote.Report> RunBillQuoteAsync(
         IReadOnlyList<PrzedmiarBatchQuote.PdfFile> files, PrzedmiarQuoteRates rates,
-        QuoteCalcMode dialogMode, int? dialogVat2From, decimal? dialogVat2)
+        QuoteCalcMode dialogMode, int? secondVatFromPosition, decimal? secondVatPercent)
     {
         WindowStatusText.Text = "Wyceniam przedmiary z biblioteki KT…";
-        var learnedSaved = LearnedQuoteStore.TryLoad(out var learned);
+        var learnedLoaded = LearnedQuoteStore.TryLoad(out var learned);
         var server = await PriceSearchCallAsync();
         // Stays null when public search is unavailable, so no lookup delegate is passed on.
-        Func<string, string, CancellationToken, Task<PrzedmiarAiHit?>>? ask = null;
+        Func<string, string, CancellationToken, Task<PrzedmiarAiHit?>>? askHit = null;
         if (PublicOfferSearch.CanSearch(server))
         {
             WindowStatusText.Text = "Brak w bibliotece pójdzie do AI, najwyżej 5 pozycji…";
-            ask = async (name, unit, token) =>
+            askHit = async (name, unit, token) =>
             {
                 var quotes = await PublicOfferSearch.SearchAsync(
                     _priceSearchHttp, name, unit, null, token, server);
@@ -58,13 +58,13 @@ public partial class MainWindow : Window
         // run cannot be cancelled from here.
         var report = await Cysator.Desktop.Tender.PrzedmiarBatchQuote.RunAsync(
             files, learned, null, 5, CancellationToken.None,
-            rates.VatPercent, rates.KpPercent, rates.ZPercent, rates.KzPercent, ask,
+            rates.VatPercent, rates.KpPercent, rates.ZPercent, rates.KzPercent, askHit,
             PrzedmiarWindowsScan.ReadLinesAsync, dialogMode,
-            dialogVat2From, dialogVat2);
+            secondVatFromPosition, secondVatPercent);
         // The library is saved back only if it loaded, so a failed load never overwrites the
         // stored file with a partial library. Write or permission errors are swallowed, so the
         // report is still returned.
-        if (learnedSaved)
+        if (learnedLoaded)
         {
             try { LearnedQuoteStore.Save(learned); }
             catch (IOException) { }

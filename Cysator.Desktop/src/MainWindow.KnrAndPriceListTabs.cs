@@ -649,10 +649,10 @@ namespace Cysator.Desktop
             {
                 status += $" Sugerowana r-g: {suggested.ToString("0.00", pl)} (wynagrodzenie × {_priceList.Settings.LaborCostFactor.ToString("0.##", pl)} / {_priceList.Settings.LaborHoursPerMonth.ToString("0.##", pl)}).";
             }
-            var l2 = _priceList.ActiveForL2;
-            if (l2 is not null)
+            var l2PriceList = _priceList.ActiveForL2;
+            if (l2PriceList is not null)
             {
-                status += $" L2: {l2.Quarter.Label}.";
+                status += $" L2: {l2PriceList.Quarter.Label}.";
             }
             PriceListStatusText.Text = status;
             PriceListDiffGrid.ItemsSource = _priceList.DiffAgainstPrevious()

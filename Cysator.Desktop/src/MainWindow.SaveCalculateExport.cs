@@ -110,13 +110,13 @@ public partial class MainWindow
             // handler yields, so setting it later would let the window close while the dialog is
             // still open.
             e.Cancel = true;
-            var dialog = await ShowUnsavedChangesDialogAsync();
-            if (dialog == UnsavedChangesDecision.Cancel)
+            var decision = await ShowUnsavedChangesDialogAsync();
+            if (decision == UnsavedChangesDecision.Cancel)
             {
                 return; // Anuluj — zostań w aplikacji
             }
 
-            if (dialog == UnsavedChangesDecision.Discard)
+            if (decision == UnsavedChangesDecision.Discard)
             {
                 // Discard closes the document session and clears the drafts before the flag is set
                 // and Close() re-enters this handler.
@@ -127,19 +127,19 @@ public partial class MainWindow
                 return;
             }
 
-            var close = await TrySaveWithImportGapGateAsync(asNew: false);
+            var saveResult = await TrySaveWithImportGapGateAsync(asNew: false);
             // A null result means no save outcome. The window stays open because Cancel is already
             // true.
-            if (close is null)
+            if (saveResult is null)
             {
                 ApplySessionToUi();
                 return;
             }
 
-            if (!close.Succeeded)
+            if (!saveResult.Succeeded)
             {
                 ApplySessionToUi(true, false);
-                ShowErrorBanner($"Zapis przed zamknięciem nieudany: {close.FailureReason ?? _documents.LastError}. Aplikacja pozostaje otwarta.");
+                ShowErrorBanner($"Zapis przed zamknięciem nieudany: {saveResult.FailureReason ?? _documents.LastError}. Aplikacja pozostaje otwarta.");
                 return;
             }
 
@@ -193,14 +193,14 @@ public partial class MainWindow
             return true;
         }
 
-        var dialog = await ShowUnsavedChangesDialogAsync();
-        if (dialog == UnsavedChangesDecision.Cancel)
+        var decision = await ShowUnsavedChangesDialogAsync();
+        if (decision == UnsavedChangesDecision.Cancel)
         {
             ApplySessionToUi();
             return false;
         }
 
-        if (dialog == UnsavedChangesDecision.Discard)
+        if (decision == UnsavedChangesDecision.Discard)
         {
             // Discard passes the gate without touching the document. The caller goes on to replace
             // it.
@@ -377,7 +377,7 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// CMP-14/15 L2 presentation: reads the inline settings strip, checks its rates, presents L2
+    /// L2 presentation: reads the inline settings strip, checks its rates, presents L2
     /// with the edited resource overrides.
     /// </summary>
     private SessionCalculationView PresentL2Session()
@@ -418,7 +418,7 @@ public partial class MainWindow
             _ => L2CalculationEngine.DetectUnitCostDecimals(source)
         };
 
-        var l2 = new L2CalculationSettings(
+        var l2Settings = new L2CalculationSettings(
             kp, z, vat,
             decimals,
             PreviewOverheadModeBox!.SelectedIndex == 1
@@ -431,14 +431,14 @@ public partial class MainWindow
             null);
 
         return SessionCalculationPresenter.PresentL2(
-            _session.Working!, source, l2, CurrentCatalogs(), CurrentElements(), CurrentLicenseNumber());
+            _session.Working!, source, l2Settings, CurrentCatalogs(), CurrentElements(), CurrentLicenseNumber());
     }
 
-    /// <summary>CMP-15: the mode selector — the native value, found next to the Odczyt controls.</summary>
+    /// <summary>The mode selector — the native value, found next to the Odczyt controls.</summary>
     private bool IsL2Mode() => XamlNamedFieldGuard.IsL2Mode(PreviewCalcModeBox?.SelectedIndex);
 
     /// <summary>
-    /// CMP-15 NAV-1: the one handler for the mode selector. Applies the chrome FIRST, then
+    /// The one handler for the mode selector. Applies the chrome FIRST, then
     /// marks an existing result stale and repaints.
     /// </summary>
     private void OnPreviewCalcModeChanged(object? sender, SelectionChangedEventArgs e)
@@ -479,7 +479,7 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// CMP-15 IN-2: one end-edit per cell, two steps — (1) store the edited row in the
+    /// One end-edit per cell, two steps — (1) store the edited row in the
     /// working copy's resource edits, (2) mark a calculation that already ran as stale
     /// and repaint.
     /// </summary>
@@ -495,7 +495,7 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// CMP-15 MA-6: store one edited resource cell (price or norm) under its section index
+    /// Stores one edited resource cell (price or norm) under its section index
     /// in the working copy's resource edits; the source stays as opened.
     /// </summary>
     private void SyncResourceEditToWorking(object row)
@@ -529,7 +529,7 @@ public partial class MainWindow
         _documents.NotifyWorkingEdited();
     }
 
-    /// <summary>CMP-15 NB-3: only the first tab segment of a pair is a resource value.</summary>
+    /// <summary>Only the first tab segment of a pair is a resource value.</summary>
     private static string FirstTabSegment(string? text)
     {
         // For example, "1.25\tx" gives "1.25". Text without a tab is returned whole, and null
@@ -607,7 +607,7 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// CMP-13.0 — the opened CYSATOR form is written again with the session edits,
+    /// The opened CYSATOR form is written again with the session edits,
     /// as a PDF (with two cover values) or as an CYSATOR file. The opened file is never overwritten.
     /// </summary>
     private async Task SaveCysatorFormAsync(bool pdf)
@@ -628,7 +628,7 @@ public partial class MainWindow
 
         var kind = SelectedCysatorExportKind();
 
-        // CMP-13.0.1: the PDF asks for its two cover values first — a cancelled dialog saves nothing.
+        // The PDF asks for its two cover values first — a cancelled dialog saves nothing.
         OfferCover? cover = null;
         PrintStyle? style = null;
         if (pdf)
@@ -754,7 +754,7 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// CMP-14.4: exports the preview of the values stored in the file as Excel.
+    /// Exports the preview of the values stored in the file as Excel.
     /// The working copy, drafts and JSON document are not changed.
     /// </summary>
     private async void OnSaveStoredExcelClick(

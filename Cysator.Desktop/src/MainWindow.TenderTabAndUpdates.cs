@@ -37,18 +37,18 @@ public partial class MainWindow : Window
         var factor = _priceList.Settings.LaborCostFactor;
         // Polish format is tried first (comma decimal, for example "1,5"), then invariant ("1.5");
         // if both fail, the stored value is kept instead of being reset.
-        if (decimal.TryParse(PriceListHoursBox.Text, System.Globalization.NumberStyles.Number, culture, out var h)
+        if (decimal.TryParse(PriceListHoursBox.Text, System.Globalization.NumberStyles.Number, culture, out var parsedHours)
             || decimal.TryParse(PriceListHoursBox.Text, System.Globalization.NumberStyles.Number,
-                System.Globalization.CultureInfo.InvariantCulture, out h))
+                System.Globalization.CultureInfo.InvariantCulture, out parsedHours))
         {
-            hours = h;
+            hours = parsedHours;
         }
 
-        if (decimal.TryParse(PriceListFactorBox.Text, System.Globalization.NumberStyles.Number, culture, out var f)
+        if (decimal.TryParse(PriceListFactorBox.Text, System.Globalization.NumberStyles.Number, culture, out var parsedFactor)
             || decimal.TryParse(PriceListFactorBox.Text, System.Globalization.NumberStyles.Number,
-                System.Globalization.CultureInfo.InvariantCulture, out f))
+                System.Globalization.CultureInfo.InvariantCulture, out parsedFactor))
         {
-            factor = f;
+            factor = parsedFactor;
         }
 
         // Only hours, factor and the GUS key come from the UI; both variable ids are carried over
@@ -588,10 +588,10 @@ public partial class MainWindow
                 dialogResult.SelectedKeys, DateOnly.FromDateTime(now.UtcDateTime), blockPrices);
             WindowStatusText.Text = coordinator.EnqueueAndFlush(selectedPreview, now);
         }
-        catch (Exception f)
+        catch (Exception ex)
         {
-            DesktopExceptionGuard.Report(f);
-            WindowStatusText.Text = "Wkład: " + f.Message;
+            DesktopExceptionGuard.Report(ex);
+            WindowStatusText.Text = "Wkład: " + ex.Message;
         }
     }
 }

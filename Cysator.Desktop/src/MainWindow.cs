@@ -280,11 +280,11 @@ public partial class MainWindow : Window
             }
             var bill = new BillBatch.PdfFile(file.Name, bytes);
             // Ask for the cost structure and VAT first.
-            var rates = await AskQuoteVatAsync([bill], Path.GetFileNameWithoutExtension(file.Name));
+            var quoteAsk = await AskQuoteVatAsync([bill], Path.GetFileNameWithoutExtension(file.Name));
             // Null means the cost-structure step was cancelled; no bill has been processed yet, so
             // there is nothing to undo.
-            if (rates is null) return; // cancel from the cost-structure step = nothing processed
-            var report = await RunBillQuoteAsync([bill], rates.Rates, rates.Mode, rates.SecondVatFromPosition, rates.SecondVatPercent);
+            if (quoteAsk is null) return; // cancel from the cost-structure step = nothing processed
+            var report = await RunBillQuoteAsync([bill], quoteAsk.Rates, quoteAsk.Mode, quoteAsk.SecondVatFromPosition, quoteAsk.SecondVatPercent);
             // Exactly one file went in, so the report holds exactly one outcome.
             var outcome = report.Files[0];
             if (outcome.Cysator is null || outcome.Positions == 0)
@@ -297,11 +297,11 @@ public partial class MainWindow : Window
             // Set just before the open: a generated quote is priced from the chosen rates, so the
             // catalog fill that follows an open is skipped for this one file.
             _skipNextCatalogFill = true;
-            var opened2 = await RunOpenFileAsync(cysatorPath);
+            var quoteOpened = await RunOpenFileAsync(cysatorPath);
             // After a successful open the calculation mode is switched to Płatnik.
-            if (opened2 && PreviewCalcModeBox.SelectedIndex != 1) PreviewCalcModeBox.SelectedIndex = 1;
-            if (opened2) OnCalculateSessionClick(this, new RoutedEventArgs());
-            await ShowCatalogNoticeAsync(QuoteNotice(report, null, rates.Rates.VatPercent));
+            if (quoteOpened && PreviewCalcModeBox.SelectedIndex != 1) PreviewCalcModeBox.SelectedIndex = 1;
+            if (quoteOpened) OnCalculateSessionClick(this, new RoutedEventArgs());
+            await ShowCatalogNoticeAsync(QuoteNotice(report, null, quoteAsk.Rates.VatPercent));
         }
         catch (Exception ex) { ReportUiException("Wycena z przedmiaru", ex); }
     }
@@ -342,13 +342,13 @@ public partial class MainWindow : Window
                 bills.Add(new BillBatch.PdfFile(Path.GetFileName(path), opened.Bytes));
             }
             if (bills.Count == 0) { ShowErrorBanner("W folderze nie ma PDF, które da się odczytać."); return; }
-            var rates = await AskQuoteVatAsync(bills, Path.GetFileName(folderPath));
-            if (rates is null) return; // cancel before the sweep = nothing processed
-            var report = await RunBillQuoteAsync(bills, rates.Rates, rates.Mode, rates.SecondVatFromPosition, rates.SecondVatPercent);
+            var quoteAsk = await AskQuoteVatAsync(bills, Path.GetFileName(folderPath));
+            if (quoteAsk is null) return; // cancel before the sweep = nothing processed
+            var report = await RunBillQuoteAsync(bills, quoteAsk.Rates, quoteAsk.Mode, quoteAsk.SecondVatFromPosition, quoteAsk.SecondVatPercent);
             var written = 0;
             foreach (var file in report.Files)
                 if (file.Cysator is not null && file.Positions > 0) { WriteQuoteCysator(file.Name, file.Cysator); written++; }
-            await ShowCatalogNoticeAsync(QuoteNotice(report, written, rates.Rates.VatPercent));
+            await ShowCatalogNoticeAsync(QuoteNotice(report, written, quoteAsk.Rates.VatPercent));
         }
         catch (Exception ex) { ReportUiException("Wycena folderu przedmiarów", ex); }
     }

@@ -37,7 +37,7 @@ internal static class MainWindowStartupProbe
                 ?? new FileSystemKnrLibraryStore(Cysator.Desktop.KnrLibrary.KnrLibraryWorkspace.DefaultLibraryFilePath);
             IPriceListStore priceStore = priceListStore
                 ?? new FileSystemPriceListStore(Cysator.Desktop.PriceList.PriceListWorkspace.DefaultDirectory);
-            ITenderSourceStore tenders = tenderStore
+            ITenderSourceStore tenderSourceStore = tenderStore
                 ?? new FileSystemTenderSourceStore(Cysator.Desktop.Tender.TenderWorkspace.DefaultDirectory);
 
             // The window is discarded unshown; only whether its constructor throws matters. The
@@ -47,7 +47,7 @@ internal static class MainWindowStartupProbe
                 store,
                 libraryStore,
                 priceStore,
-                tenders,
+                tenderSourceStore,
                 sharedPriceList,
                 Cysator.Desktop.Licensing.LicenseSession.ForTests(Cysator.Licensing.LicenseState.Sealed));
             return null;

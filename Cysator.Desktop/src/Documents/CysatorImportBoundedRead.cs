@@ -1,6 +1,6 @@
 namespace Cysator.Desktop.Documents;
 
-/// <summary>N2R2-D1 desktop CYSATOR source read boundary: bounded before binary model layer.</summary>
+/// <summary>Desktop CYSATOR source read boundary: bounded before binary model layer.</summary>
 public static class CysatorImportBoundedRead
 {
     public const int DefaultChunkBytes = 64 * 1024;

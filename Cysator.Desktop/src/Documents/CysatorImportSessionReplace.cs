@@ -4,7 +4,7 @@ using Cysator.Domain;
 namespace Cysator.Desktop.Documents;
 
 /// <summary>
-/// N2R2-D1 import-with-replace: session import commit before document workspace release.
+/// Import-with-replace: session import commit before document workspace release.
 /// UI may bind workspace to published import state after success.
 /// </summary>
 public static class CysatorImportSessionReplace

@@ -1,6 +1,6 @@
 namespace Cysator.Desktop.Documents;
 
-/// <summary>N2R2-D1 open-other-document replace gate — picker → unsaved/save → replace.</summary>
+/// <summary>Open-other-document replace gate — picker → unsaved/save → replace.</summary>
 public static class DocumentOpenReplaceFlow
 {
     public enum UnsavedGate

@@ -81,15 +81,15 @@ public sealed class ImportViewerSnapshot
     public int OutOfScopeKeyOccurrenceCount { get; }
     public int UnknownKeyOccurrenceCount { get; }
     public int NonPozycjaSectionCount { get; }
-    /// <summary>Sekcje .cysator inne niż exact <c>POZYCJA</c> — nie interpretowane semantycznie (F.1A-IMPORT-MULTI).</summary>
+    /// <summary>Sekcje .cysator inne niż exact <c>POZYCJA</c> — nie interpretowane semantycznie.</summary>
     public IReadOnlyList<NonPozycjaSectionDisplayRow> NonPozycjaSections { get; }
-    /// <summary>Lekko typowany podgląd grafu wartości store (F.1B-VALUE-GRAPH-SNAPSHOT-5).</summary>
+    /// <summary>Lekko typowany podgląd grafu wartości store.</summary>
     public IReadOnlyList<StoredValueTreeNode> StoredValueTree { get; }
-    /// <summary>Read-only podgląd definicji narzutów ze store (F.1B-VALUE-GRAPH-SNAPSHOT-6).</summary>
+    /// <summary>Read-only podgląd definicji narzutów ze store.</summary>
     public IReadOnlyList<StoredOverheadDisplayRow> StoredOverheads { get; }
-    /// <summary>Jawne wartości skumulowane ze store (F.1B-VALUE-GRAPH-SNAPSHOT-7).</summary>
+    /// <summary>Jawne wartości skumulowane ze store.</summary>
     public IReadOnlyList<StoredTotalDisplayRow> StoredTotals { get; }
-    /// <summary>Siatka kosztorysu ze store (F.1B-VALUE-GRAPH-SNAPSHOT-8).</summary>
+    /// <summary>Siatka kosztorysu ze store.</summary>
     public IReadOnlyList<StoredEstimateGridRow> StoredGridRows { get; }
     public ImportViewerScreenState ScreenState { get; }
 

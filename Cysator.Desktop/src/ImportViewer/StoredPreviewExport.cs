@@ -4,7 +4,7 @@ using Cysator.Reporting.Stored;
 
 namespace Cysator.Desktop.ImportViewer;
 
-/// <summary>T040 — eksport PDF/Excel wartości zapisanych z pliku oraz bezpieczeństwo ścieżek wyjścia.</summary>
+/// <summary>Eksport PDF/Excel wartości zapisanych z pliku oraz bezpieczeństwo ścieżek wyjścia.</summary>
 public static class StoredPreviewExport
 {
     public const string Disclaimer = "wartości z pliku — bez przeliczenia";

@@ -5,7 +5,7 @@ using Cysator.Desktop.Themes;
 
 namespace Cysator.Desktop.ImportViewer;
 
-/// <summary>Liczba ze stanem rozbioru pliku (T023) — kursywa, gdy nie da się odczytać liczby.</summary>
+/// <summary>Liczba ze stanem rozbioru pliku — kursywa, gdy nie da się odczytać liczby.</summary>
 public sealed class StoredDisplayValue
 {
     private static readonly IBrush ParsedBrush =
@@ -29,7 +29,7 @@ public sealed class StoredDisplayValue
         Foreground = IsUnparsed ? UnparsedBrush : ParsedBrush;
     }
 
-    /// <summary>Wartość wyliczona z wyrażenia (T035) — wprost w podglądzie, nie jako szkic edycji.</summary>
+    /// <summary>Wartość wyliczona z wyrażenia — wprost w podglądzie, nie jako szkic edycji.</summary>
     public static StoredDisplayValue FromExpression(string formatted)
     {
         return new StoredDisplayValue(formatted, isUnparsed: false, isExpression: true);
@@ -78,7 +78,7 @@ public sealed class StoredDisplayValue
     public IBrush Foreground { get; }
 }
 
-/// <summary>Wiersz widoku odczytanych wartości. Zapis do pliku wyłączony w T023; T024 = K1/K2/K3; T036 = opis, jm, ilość.</summary>
+/// <summary>Wiersz widoku odczytanych wartości. Zapis do pliku wyłączony; kolumny K1/K2/K3 oraz opis, jm, ilość.</summary>
 public sealed class StoredEstimateGridRow
 {
     /// <summary>
@@ -188,7 +188,7 @@ public sealed class StoredEstimateGridRow
         UnitPriceCurrentRaw = unitPriceCurrentRaw;
     }
 
-    /// <summary>T038 — kopia wiersza z zamaskowanymi kolumnami kwot.</summary>
+    /// <summary>Kopia wiersza z zamaskowanymi kolumnami kwot.</summary>
     public StoredEstimateGridRow WithLicenseMask(bool hideMonetary, bool canEdit, IReadOnlyList<StoredEstimateGridRow>? children = null)
     {
         // One shared "—" value replaces every monetary column; null means the original values pass
@@ -339,7 +339,7 @@ public sealed class StoredEstimateGridRow
 
     public bool HasSessionDifference { get; }
 
-    /// <summary>T039 — obliczenie istnieje, ale szkic użytkownika zmienił założenia kosztu linii.</summary>
+    /// <summary>Obliczenie istnieje, ale szkic użytkownika zmienił założenia kosztu linii.</summary>
     public bool SessionStale { get; }
 
     public string SessionTooltip { get; }

@@ -2,7 +2,7 @@ using Cysator.Domain;
 
 namespace Cysator.Desktop.ImportViewer;
 
-/// <summary>Teksty tooltipów podglądu — spójne z T032–T034 i czytelne dla użytkownika.</summary>
+/// <summary>Teksty tooltipów podglądu — spójne i czytelne dla użytkownika.</summary>
 public static class StoredPreviewTooltip
 {
     public static string FormatStatus(CysatorStoredParseStatus status) => status switch

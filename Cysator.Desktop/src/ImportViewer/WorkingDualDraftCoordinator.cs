@@ -9,7 +9,7 @@ namespace Cysator.Desktop.ImportViewer;
 public readonly record struct WorkingDraftSyncPlan(bool SyncName, bool SyncUnit, bool SyncQuantity);
 
 /// <summary>
-/// N3.1.7 / N3.1.1 / N3.1.8 — per-field dual-draft authority + clear-aware soft re-select.
+/// Per-field dual-draft authority + clear-aware soft re-select.
 /// </summary>
 public sealed class WorkingDualDraftCoordinator
 {
@@ -18,9 +18,9 @@ public sealed class WorkingDualDraftCoordinator
     public WorkingRawFieldEditState QuantityEdit { get; } = new();
 
     public Guid? BoundLineId { get; private set; }
-    /// <summary>N3.1.8: after Remove+Insert</summary>
+    /// <summary>After Remove+Insert</summary>
     public Guid? SoftReselectLineId { get; private set; }
-    /// <summary>N3.1.8: clear-on-remove — reloaded editor text wins over stale focused control (N3.1.10)</summary>
+    /// <summary>Clear-on-remove — reloaded editor text wins over stale focused control</summary>
     public WorkingEditableRawField? ForceSyncField { get; private set; }
 
     /// <summary>
@@ -40,7 +40,7 @@ public sealed class WorkingDualDraftCoordinator
     }
 
     /// <summary>
-    /// N3.1.8: false when dispatch listbox clear is the Remove+Insert re-select artifact.
+    /// False when dispatch listbox clear is the Remove+Insert re-select artifact.
     /// Real selection clear must call OnWorkingCleared.
     /// </summary>
     public bool OnSelectionCleared()
@@ -80,7 +80,7 @@ public sealed class WorkingDualDraftCoordinator
         QuantityEdit.ResetCleared();
     }
 
-    /// <summary>N3.1.7: the applied field and clean peers sync after success; dirty peers keep their drafts.</summary>
+    /// <summary>The applied field and clean peers sync after success; dirty peers keep their drafts.</summary>
     public WorkingDraftSyncPlan PlanSyncAfterSuccessfulApply(WorkingEditableRawField appliedField) =>
         new(
             appliedField == WorkingEditableRawField.Name || !NameEdit.CanApply,

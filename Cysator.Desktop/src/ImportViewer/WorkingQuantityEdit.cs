@@ -3,7 +3,7 @@ using System.Globalization;
 
 namespace Cysator.Desktop.ImportViewer;
 
-/// <summary>N3.1 pure Quantity raw composition for MVVM command path.</summary>
+/// <summary>Pure Quantity raw composition for MVVM command path.</summary>
 public static class WorkingQuantityEdit
 {
     public static string ToRaw(string? typed, string existingRaw)

@@ -2,7 +2,7 @@ using Cysator.Domain;
 
 namespace Cysator.Desktop.ImportViewer;
 
-/// <summary>N3.1.7 per-field programmatic vs user-edited (dirty) authority.</summary>
+/// <summary>Per-field programmatic vs user-edited (dirty) authority.</summary>
 public sealed class WorkingRawFieldEditState
 {
     bool _programmatic;

@@ -2,7 +2,7 @@ using Cysator.Domain;
 
 namespace Cysator.Desktop.KnrLibrary;
 
-/// <summary>Wiersz siatki katalog pozycji biblioteki KNR (T3.005: ekran listowy w GUI).</summary>
+/// <summary>Wiersz siatki katalog pozycji biblioteki KNR (ekran listowy w GUI).</summary>
 public sealed class KnrLibraryGridRow
 {
     public KnrLibraryGridRow(KnrLibraryPosition position)
@@ -40,7 +40,7 @@ public sealed class KnrLibraryGridRow
     public string ResourceCount { get; }
 }
 
-/// <summary>Wiersz siatki zasobów wybranej pozycji – każdy osobny (faza 2.9: bez zbiorczego „3/75").</summary>
+/// <summary>Wiersz siatki zasobów wybranej pozycji – każdy osobny (bez zbiorczego „3/75").</summary>
 public sealed class KnrLibraryResourceRow
 {
     public KnrLibraryResourceRow(KnrLibraryResource resource)

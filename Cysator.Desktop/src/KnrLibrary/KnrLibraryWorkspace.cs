@@ -6,7 +6,7 @@ using Cysator.Persistence;
 namespace Cysator.Desktop.KnrLibrary;
 
 /// <summary>
-/// Warstwa desktopowa ekranu 6: wczytuje bibliotekę KNR z <see cref="IKnrLibraryStore"/>, scala
+/// Warstwa desktopowa ekranu biblioteki KNR: wczytuje bibliotekę KNR z <see cref="IKnrLibraryStore"/>, scala
 /// dodawane pliki .cysator przez <see cref="KnrLibraryMerger"/>, zapisuje bibliotekę i opisuje wynik
 /// każdej operacji w <see cref="LastStatus"/> i <see cref="LastError"/>.
 /// </summary>
@@ -139,7 +139,7 @@ public sealed class KnrLibraryWorkspace
         return new KnrLibraryIngestSummary(okFiles, failedFiles, positions, saved);
     }
 
-    /// <summary>Dodaje ręczną pozycję (faza 21.8) – trafia do tej samej biblioteki KNR. False przy nieczytelnej bibliotece.</summary>
+    /// <summary>Dodaje ręczną pozycję – trafia do tej samej biblioteki KNR. False przy nieczytelnej bibliotece.</summary>
     public bool TryAddManual(KnrLibraryPosition position)
     {
         ArgumentNullException.ThrowIfNull(position);
