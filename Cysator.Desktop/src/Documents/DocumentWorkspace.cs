@@ -66,7 +66,7 @@ public class DocumentWorkspace : IDisposable
         // The store listing lacks the just-saved document, so a summary is rebuilt from the last
         // saved envelope and merged in, newest first.
         var env = _lastSavedEnvelope;
-        var removed = new DocumentSummary(
+        var savedSummary = new DocumentSummary(
             env.DocumentId,
             env.Title,
             env.CreatedUtc,
@@ -74,7 +74,7 @@ public class DocumentWorkspace : IDisposable
             env.SourceFileName);
 
         var merged = fromStore.Summaries
-            .Concat(new[] { removed })
+            .Concat(new[] { savedSummary })
             .OrderByDescending(s => s.ModifiedUtc)
             .ToList();
 

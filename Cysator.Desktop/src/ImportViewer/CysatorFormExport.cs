@@ -97,10 +97,10 @@ public static class CysatorFormExport
 
         // 64 MiB cap (64 × 1024 × 1024) on the extracted payload; on refusal cysator is reset to empty
         // so callers never see oversized bytes.
-        if (cysator.Length > 67108864)
+        if (cysator.Length > Documents.CysatorImportBoundedRead.MaxSourceCysatorBytes)
         {
             cysator = Array.Empty<byte>();
-            error = "Dopisek CYSATOR w PDF przekracza limit " + 67108864 + " bajtów.";
+            error = "Dopisek CYSATOR w PDF przekracza limit " + Documents.CysatorImportBoundedRead.MaxSourceCysatorBytes + " bajtów.";
             return false;
         }
 

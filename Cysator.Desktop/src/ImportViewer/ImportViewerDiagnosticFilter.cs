@@ -40,14 +40,14 @@ public static class ImportViewerDiagnosticFilter
         }
 
         var sectionIndex = selectedSectionIndex.Value;
-        var fSource = FilterBySection(source, sectionIndex);
-        var fSemantic = FilterBySection(semantic, sectionIndex);
+        var sectionSource = FilterBySection(source, sectionIndex);
+        var sectionSemantic = FilterBySection(semantic, sectionIndex);
         // Rows with a null SectionIndex never match a section, so in section mode visible equals
         // position-assigned.
-        var visible = fSource.Count + fSemantic.Count;
+        var visible = sectionSource.Count + sectionSemantic.Count;
 
-        var sourceRows = fSource.ToArray();
-        var semanticRows = fSemantic.ToArray();
+        var sourceRows = sectionSource.ToArray();
+        var semanticRows = sectionSemantic.ToArray();
         // The pending breakdown only looks at semantic rows of the chosen section; an empty result
         // adds no suffix.
         var pendingBreakdown = ImportViewerDiagnosticSummaries.FormatPendingKeyBreakdown(semanticRows);

@@ -24,8 +24,8 @@ public static class ImportViewerDiagnosticGroups
             .Select(g =>
             {
                 // Each bucket becomes an array once, so Count and Items.Count cannot differ.
-                var articles = g.ToArray();
-                return new DiagnosticGroupDisplayRow(g.Key, articles.Length, articles);
+                var groupRows = g.ToArray();
+                return new DiagnosticGroupDisplayRow(g.Key, groupRows.Length, groupRows);
             })
             .OrderByDescending(g => g.Count)
             .ThenBy(g => g.Code, StringComparer.Ordinal)

@@ -172,7 +172,7 @@ public static class ImportViewerProjection
             return new Dictionary<int, int>();
         }
 
-        var lineCounts = new Dictionary<int, List<int>>();
+        var sectionsByLine = new Dictionary<int, List<int>>();
 
         for (var sectionIndex = 0; sectionIndex < observation.Sections.Count; sectionIndex++)
         {
@@ -183,10 +183,10 @@ public static class ImportViewerProjection
                     continue;
                 }
 
-                if (!lineCounts.TryGetValue(line, out var sections))
+                if (!sectionsByLine.TryGetValue(line, out var sections))
                 {
                     sections = new List<int>(1);
-                    lineCounts[line] = sections;
+                    sectionsByLine[line] = sections;
                 }
 
                 // Repeated entries on the same line within one section must count once, otherwise
@@ -199,7 +199,7 @@ public static class ImportViewerProjection
         }
 
         var map = new Dictionary<int, int>();
-        foreach (var (line, sections) in lineCounts)
+        foreach (var (line, sections) in sectionsByLine)
         {
             if (sections.Count == 1)
             {

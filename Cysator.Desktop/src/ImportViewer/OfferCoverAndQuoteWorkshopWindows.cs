@@ -75,7 +75,7 @@ public sealed class QuoteWorkshopWindow : Window {
         var close = new Button { Content = "Zamknij" };
         // Every press of "Policz" recomputes the whole report from the current fields and replaces
         // the previous text.
-        run.Click += (_, _) => { _report.Text = Count(); };
+        run.Click += (_, _) => { _report.Text = BuildReport(); };
         // The IFC and DXF results overwrite the report from "Policz", and the reverse is also
         // true.
         ifc.Click += async (_, _) => _report.Text = await ReadTakeoff("IFC", ["*.ifc"]);
@@ -93,7 +93,7 @@ public sealed class QuoteWorkshopWindow : Window {
         } } };
     }
 
-    private string Count() {
+    private string BuildReport() {
         decimal a = Num(_a.Text), b = Num(_b.Text);
         var variants = QuoteWorkshop.Variants(a, b);
         var compare = QuoteWorkshop.Compare(a, b);

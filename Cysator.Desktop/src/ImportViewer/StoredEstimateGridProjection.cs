@@ -717,14 +717,14 @@ public static class StoredEstimateGridProjection
         // An auxiliary-percent input with no resolved R/M/S type is treated as material.
         if (auxPercent && string.IsNullOrEmpty(kind))
             kind = "M";
-        var kindLp = kind switch
+        var styleClass = kind switch
         {
             "R" => "rms-r",
             "M" => "rms-m",
             "S" => "rms-s",
             _ => "rms",
         };
-        var stoichiometry = StoredDisplayValue.From(input.Quantity);
+        var quantity = StoredDisplayValue.From(input.Quantity);
         var amount = CysatorStoredPreviewRules.ResolveResourceAmount(input);
         var amountDisplay = StoredDisplayValue.From(amount.Field);
         // A percentage of the material base is computed only when the file holds no amount for
@@ -786,13 +786,13 @@ public static class StoredEstimateGridProjection
             : string.Empty;
         return new StoredEstimateGridRow(
             StoredEstimateRowKind.Resource,
-            kindLp,
+            styleClass,
             kind,
             string.Empty,
             string.Empty,
             resourceName,
             CysatorDisplayText.ForName(input.ResolvedUnit),
-            stoichiometry,
+            quantity,
             norm,
             itemValue,
             labor,
@@ -803,7 +803,7 @@ public static class StoredEstimateGridProjection
                 CysatorDisplayText.ForTooltip(input.ResolvedName),
                 norm.Text.Length > 0 ? norm.Text : normTooltip,
                 itemValue.Text,
-                stoichiometry.Text,
+                quantity.Text,
                 paid,
                 amountTooltip,
                 expressionNote),

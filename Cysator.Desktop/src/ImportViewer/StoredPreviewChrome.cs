@@ -22,13 +22,13 @@ public static class StoredPreviewChrome
     /// The description column gets the window width minus 24 px and the 1332 px of fixed columns,
     /// kept within 160–480.
     /// </summary>
-    private const double WidthReservedOutsideDescription = 24d;
+    private const double WidthReservedOutsideDescription = StoredPreviewGridLayout.WindowChromeWidth;
 
-    private const double FixedWidthTotal = 1332d;
+    private const double FixedWidthTotal = StoredPreviewGridLayout.FixedL1ColumnsWidth;
 
-    private const double MinDescriptionWidth = 160d;
+    private const double MinDescriptionWidth = StoredPreviewGridLayout.DescriptionMinWidth;
 
-    private const double MaxDescriptionWidth = 480d;
+    private const double MaxDescriptionWidth = StoredPreviewGridLayout.DescriptionMaxWidth;
 
     public static bool ShowEmptyState(bool hasStoredPreview) => !hasStoredPreview;
 

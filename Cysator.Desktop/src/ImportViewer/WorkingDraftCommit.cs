@@ -135,25 +135,25 @@ public static class WorkingDraftCommit
         WorkingEditableRawField field,
         WorkingRawFieldEditState editState)
     {
-        WorkingLine? copiedLine = null;
+        WorkingLine? workingLine = null;
         foreach (var candidate in working.Lines)
         {
             if (candidate.LineId == lineId)
             {
-                copiedLine = candidate;
+                workingLine = candidate;
                 break;
             }
         }
 
-        if (copiedLine is null)
+        if (workingLine is null)
             return false;
 
         // Any other field kind yields null, and the caller falls back to the editor text.
         var rawField = field switch
         {
-            WorkingEditableRawField.Name => copiedLine.Name,
-            WorkingEditableRawField.Unit => copiedLine.Unit,
-            WorkingEditableRawField.Quantity => copiedLine.Quantity,
+            WorkingEditableRawField.Name => workingLine.Name,
+            WorkingEditableRawField.Unit => workingLine.Unit,
+            WorkingEditableRawField.Quantity => workingLine.Quantity,
             _ => null,
         };
 

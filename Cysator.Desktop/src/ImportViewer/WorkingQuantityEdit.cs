@@ -12,13 +12,13 @@ public static class WorkingQuantityEdit
             return string.Empty;
         // Spaces and no-break spaces are stripped as group separators, so "1 234,5" parses as
         // 1234.5.
-        var t = typed.Replace(" ", "", StringComparison.Ordinal)
+        var compactText = typed.Replace(" ", "", StringComparison.Ordinal)
             .Replace("\u00A0", "", StringComparison.Ordinal).Trim();
-        if (t.Length == 0)
+        if (compactText.Length == 0)
             return string.Empty;
         // Unparseable input is returned as typed, not normalised, so the stored raw keeps exactly
         // what the user entered.
-        if (!CysatorStoredNumberParser.TryParse(t, out var value))
+        if (!CysatorStoredNumberParser.TryParse(compactText, out var value))
             return typed;
         SplitFirstTab(existingRaw, out var firstSeg, out var suffix);
         var sep = DetectSeparator(firstSeg);
@@ -31,12 +31,12 @@ public static class WorkingQuantityEdit
     internal static char? DetectSeparator(string firstSegment)
     {
         if (string.IsNullOrEmpty(firstSegment)) return null;
-        var hasC = firstSegment.Contains(',');
-        var hasD = firstSegment.Contains('.');
+        var hasComma = firstSegment.Contains(',');
+        var hasDot = firstSegment.Contains('.');
         // Both separators or neither is ambiguous, giving null; FormatRaw then falls back to a
         // comma.
-        if (hasC == hasD) return null;
-        return hasC ? ',' : '.';
+        if (hasComma == hasDot) return null;
+        return hasComma ? ',' : '.';
     }
 
     static string FormatRaw(decimal value, char? separator)

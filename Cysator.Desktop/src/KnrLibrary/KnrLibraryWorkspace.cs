@@ -294,7 +294,7 @@ public sealed class KnrLibraryWorkspace
         ArgumentException.ThrowIfNullOrWhiteSpace(path);
         using var stream = File.OpenRead(path);
         // The stream is closed when this method returns, so the read must finish here.
-        return CysatorImportBoundedRead.TryRead(stream, null, 65536);
+        return CysatorImportBoundedRead.TryRead(stream, null, CysatorImportBoundedRead.DefaultChunkBytes);
     }
 
     private string FormatCount()

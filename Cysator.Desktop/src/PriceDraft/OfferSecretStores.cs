@@ -69,8 +69,8 @@ internal static class ProtectedKeyFile
         if (trimmed.Length < 8) return;
         var directory = Path.GetDirectoryName(path);
         if (!string.IsNullOrEmpty(directory)) Directory.CreateDirectory(directory);
-        var sealed_ = protector.Protect(Encoding.UTF8.GetBytes(trimmed));
-        var blob = Encoding.ASCII.GetBytes(Magic).Concat(sealed_).ToArray();
+        var ciphertext = protector.Protect(Encoding.UTF8.GetBytes(trimmed));
+        var blob = Encoding.ASCII.GetBytes(Magic).Concat(ciphertext).ToArray();
         File.WriteAllBytes(path, blob);
     }
 

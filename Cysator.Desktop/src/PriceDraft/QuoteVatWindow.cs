@@ -97,8 +97,8 @@ public partial class QuoteVatWindow : Window
     private void OnAcceptClick(object? sender, RoutedEventArgs e)
     {
         // Every rate must parse, be present and be non-negative; zero is accepted, so Kz may be 0.
-        if (!SessionCalculationPresenter.TryReadRate(RateBox.Text, "VAT", out var value,
-            out _) || value is null || value < 0
+        if (!SessionCalculationPresenter.TryReadRate(RateBox.Text, "VAT", out var vat,
+            out _) || vat is null || vat < 0
             || !SessionCalculationPresenter.TryReadRate(KpBox.Text, "Kp",
                 out var kp, out _) || kp is null || kp < 0
             || !SessionCalculationPresenter.TryReadRate(ZBox.Text, "Z",
@@ -111,7 +111,7 @@ public partial class QuoteVatWindow : Window
         }
         var baseRates = PrzedmiarQuoteRates.WmWroclaw2026;
         // Unlisted fields of the base rates are kept; only VAT, Kp, Z and Kz come from the boxes.
-        Choice = baseRates with { VatPercent = value, KpPercent = kp!.Value,
+        Choice = baseRates with { VatPercent = vat, KpPercent = kp!.Value,
             ZPercent = z!.Value, KzPercent = kz!.Value };
         // Any text other than the two recognised words, including empty, falls back to the
         // detailed mode.

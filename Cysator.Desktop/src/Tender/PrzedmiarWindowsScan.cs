@@ -31,13 +31,13 @@ public static class PrzedmiarWindowsScan
             // from.
             writer.DetachStream();
             stream.Seek(0);
-            var files = await Windows.Data.Pdf.PdfDocument.LoadFromStreamAsync(stream);
+            var pdfDocument = await Windows.Data.Pdf.PdfDocument.LoadFromStreamAsync(stream);
             var lines = new List<string>();
             // Only the first 30 pages are rendered.
-            for (uint index = 0; index < Math.Min(files.PageCount, 30); index++)
+            for (uint index = 0; index < Math.Min(pdfDocument.PageCount, 30); index++)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                using var page = files.GetPage(index);
+                using var page = pdfDocument.GetPage(index);
                 using var rendered = new InMemoryRandomAccessStream();
                 var options = new Windows.Data.Pdf.PdfPageRenderOptions
                 {
