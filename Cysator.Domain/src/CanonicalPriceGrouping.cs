@@ -1,7 +1,7 @@
 namespace Cysator.Domain;
 
 /// <summary>
-/// Groups inconsistently worded material names (the long tail the KNR/KSNRopy indexes do not
+/// Groups inconsistently worded material names (the long tail the KNR/KSNR indexes do not
 /// carry) into canonical groups whose every member/observation shares one unit. This is what lets
 /// diverse, rarely published catalogue entries still receive an aggregated, transparent price.
 ///
@@ -234,7 +234,7 @@ public static class CanonicalPriceGrouping
         for (var i = 0; i < values.Count; i++)
         {
             if (mad == 0m)
-                verdicts[i] = median != 0 && deviations[i] / median > 0.30m;
+                verdicts[i] = median != 0 && deviations[i] / median > PriceAggregation.RelativeOutlierThreshold;
             else
                 verdicts[i] = 0.6745m * deviations[i] / mad > MadZThreshold;
         }

@@ -20,7 +20,7 @@ public static class CatalogPriceLookup
         ArgumentNullException.ThrowIfNull(items);
         decimal? best = null;
         var bestScore = int.MinValue;
-        var workIndex = MaterialNameKey.ByIndex(type, index ?? string.Empty, unit);
+        var indexKey = MaterialNameKey.ByIndex(type, index ?? string.Empty, unit);
         var nameKey = MaterialNameKey.ByName(type, name, unit);
         var nameKnown = MaterialNameKey.Name(name).Length != 0;
         foreach (var catalogItem in items)
@@ -32,8 +32,8 @@ public static class CatalogPriceLookup
 
             // An index match needs a non-null key for the requested index; a name match needs a
             // non-empty folded name.
-            var indexMatch = workIndex is not null
-                && MaterialNameKey.ByIndex(catalogItem.Type, catalogItem.Index, catalogItem.Unit) == workIndex;
+            var indexMatch = indexKey is not null
+                && MaterialNameKey.ByIndex(catalogItem.Type, catalogItem.Index, catalogItem.Unit) == indexKey;
             var nameMatch = nameKnown
                 && MaterialNameKey.ByName(catalogItem.Type, catalogItem.Name, catalogItem.Unit) == nameKey;
             if (!(indexMatch || nameMatch) || !TryConvert(raw, catalogItem.Unit, unit, out var price) || price <= 0m)

@@ -15,11 +15,11 @@ public static class QuoteWorkshop
     {
         value = 0m;
         if (string.IsNullOrWhiteSpace(text)) return false;
-        CultureInfo c = CultureInfo.InvariantCulture;
+        CultureInfo invariant = CultureInfo.InvariantCulture;
         string expr = text;
         // Each "suma" or "razem" word, in any letter case, becomes the sum of all earlier
         // quantities, written in invariant culture so the evaluator sees '.' as the decimal point.
-        expr = Regex.Replace(expr, @"(?i)\bsuma\b|\brazem\b", _ => previous.Sum().ToString(c));
+        expr = Regex.Replace(expr, @"(?i)\bsuma\b|\brazem\b", _ => previous.Sum().ToString(invariant));
         // "poz. 3", "poz3" and "p3" are 1-based references, so p3 reads previous[2]. An index
         // outside 1..previous.Count becomes "x", which the letter check below then rejects.
         expr = Regex.Replace(expr, @"(?i)\bpoz\s*\.?\s*(\d+)\b|\bp(\d+)\b", match =>
@@ -28,8 +28,8 @@ public static class QuoteWorkshop
             var text = match.Groups[1].Success ? match.Groups[1].Value : match.Groups[2].Value;
             // NumberStyles.None takes only digits, so a reference can never carry a sign or a
             // separator.
-            return int.TryParse(text, NumberStyles.None, c, out index) && index >= 1 && index <= previous.Count
-                ? previous[index - 1].ToString(c)
+            return int.TryParse(text, NumberStyles.None, invariant, out index) && index >= 1 && index <= previous.Count
+                ? previous[index - 1].ToString(invariant)
                 : "x";
         });
         // Po podstawieniu makr zostają wyłącznie liczby i operatory — litera
@@ -120,13 +120,13 @@ public static class QuoteWorkshop
     {
         ArgumentNullException.ThrowIfNull(rows);
         var result = new List<SettlementLine>(rows.Count);
-        foreach ((string name, decimal quantity, decimal unit, decimal completion) in rows)
+        foreach ((string name, decimal quantity, decimal unitPrice, decimal completion) in rows)
         {
             // Completion is clamped to 0–100 and the quantity is left as it is. For example, 10 ×
             // 50.00 at 60% gives 300.00.
             decimal boundedCompletion = Math.Clamp(completion, 0m, 100m);
-            decimal value = decimal.Round(quantity * unit * boundedCompletion / 100m, 2, MidpointRounding.AwayFromZero);
-            result.Add(new SettlementLine(name, quantity, boundedCompletion, unit, value));
+            decimal value = decimal.Round(quantity * unitPrice * boundedCompletion / 100m, 2, MidpointRounding.AwayFromZero);
+            result.Add(new SettlementLine(name, quantity, boundedCompletion, unitPrice, value));
         }
         return result;
     }
@@ -304,13 +304,13 @@ public static class CardCostSplit
         decimal material = decimal.Round(basic * materialShare, 2, MidpointRounding.AwayFromZero);
         decimal equipment = decimal.Round(basic * equipmentShare, 2, MidpointRounding.AwayFromZero);
         // A blank unit defaults to "szt".
-        string u = string.IsNullOrWhiteSpace(unit) ? "szt" : unit;
+        string unitOrDefault = string.IsNullOrWhiteSpace(unit) ? "szt" : unit;
         var result = new List<PrzedmiarRmsComponent>();
         // Components that round to zero are left out, so the list may have fewer than three
         // entries.
-        if (labor > 0m) result.Add(new PrzedmiarRmsComponent("R", "Robocizna", u, 1m, labor));
-        if (material > 0m) result.Add(new PrzedmiarRmsComponent("M", "Materiał", u, 1m, material));
-        if (equipment > 0m) result.Add(new PrzedmiarRmsComponent("S", "Sprzęt", u, 1m, equipment));
+        if (labor > 0m) result.Add(new PrzedmiarRmsComponent("R", "Robocizna", unitOrDefault, 1m, labor));
+        if (material > 0m) result.Add(new PrzedmiarRmsComponent("M", "Materiał", unitOrDefault, 1m, material));
+        if (equipment > 0m) result.Add(new PrzedmiarRmsComponent("S", "Sprzęt", unitOrDefault, 1m, equipment));
         return result;
     }
 }

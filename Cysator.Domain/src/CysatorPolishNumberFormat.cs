@@ -86,16 +86,16 @@ public static class CysatorPolishNumberFormat
 
     private static string GroupInteger(string digits)
     {
-        var negative = string.Empty;
+        var sign = string.Empty;
         // The sign is removed before grouping so "-" is not counted as a digit.
         if (digits.StartsWith('-'))
         {
-            negative = "-";
+            sign = "-";
             digits = digits[1..];
         }
 
         if (digits.Length <= 3)
-            return negative + digits;
+            return sign + digits;
 
         var sb = new StringBuilder(digits.Length + digits.Length / 3);
         // The leading group takes the remainder: 7 digits give 1 + 3 + 3, for example "1 234 567";
@@ -111,6 +111,6 @@ public static class CysatorPolishNumberFormat
             sb.Append(digits, i, 3);
         }
 
-        return negative + sb;
+        return sign + sb;
     }
 }

@@ -9,7 +9,7 @@ namespace Cysator.Domain;
 /// </summary>
 public sealed class CysatorPozycjaSemanticInterpreter
 {
-    private static readonly string[] MvpKeys = ["id", "na", "ob", "cj", "jm"];
+    private static readonly string[] WorkingLineKeys = ["id", "na", "ob", "cj", "jm"];
     private static readonly HashSet<string> PendingKeys = new(StringComparer.Ordinal) { "wa", "kj", "wn", "cjw", "krn" };
     private static readonly HashSet<string> OutOfScopeKeys = new(StringComparer.Ordinal) { "pd", "op", "opn", "nu", "mpn", "uw", "prn" };
 
@@ -37,7 +37,7 @@ public sealed class CysatorPozycjaSemanticInterpreter
                 continue;
             }
 
-            var mapped = new CysatorSemanticMappedField?[MvpKeys.Length];
+            var mapped = new CysatorSemanticMappedField?[WorkingLineKeys.Length];
             var complete = true;
             var unknownInRecord = false;
             foreach (var range in interpretation.RecordRanges)
@@ -45,7 +45,7 @@ public sealed class CysatorPozycjaSemanticInterpreter
                 for (var i = range.StartIndex; i < range.EndIndexExclusive; i++)
                 {
                     var entry = section.Entries[i];
-                    var slot = Array.IndexOf(MvpKeys, entry.Key);
+                    var slot = Array.IndexOf(WorkingLineKeys, entry.Key);
                     if (slot >= 0)
                     {
                         if (mapped[slot] is not null)

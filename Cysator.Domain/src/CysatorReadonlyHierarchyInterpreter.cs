@@ -20,7 +20,7 @@ public sealed class CysatorReadonlyHierarchyInterpreter
     {
         ArgumentNullException.ThrowIfNull(observation);
         var elements = new List<ElementDraft>();
-        var looseRoot = new List<PositionDraft>();
+        var orphanPositions = new List<PositionDraft>();
         var dictionary = new List<CysatorReadonlyResourceDictionaryEntry>();
         var multipliers = new List<CysatorReadonlyMultipliers>();
         var overheads = new List<CysatorReadonlyOverhead>();
@@ -56,7 +56,7 @@ public sealed class CysatorReadonlyHierarchyInterpreter
                 {
                     // Positions that appear before any element are kept at the root rather than
                     // dropped.
-                    looseRoot.Add(currentPosition);
+                    orphanPositions.Add(currentPosition);
                 }
 
                 continue;
@@ -129,7 +129,7 @@ public sealed class CysatorReadonlyHierarchyInterpreter
         // earlier would leave forward references unresolved.
         return new CysatorReadonlyEstimate(
             elements.Select(e => e.Freeze(dictionary)).ToArray(),
-            looseRoot.Select(p => p.Freeze(dictionary)).ToArray(),
+            orphanPositions.Select(p => p.Freeze(dictionary)).ToArray(),
             dictionary,
             multipliers,
             overheads,

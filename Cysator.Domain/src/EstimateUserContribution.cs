@@ -42,7 +42,7 @@ public static class EstimateUserContribution
         var norms = new List<UserContributionNormInput>();
         // Counts resource inputs, not positions: a publisher-basis position with three inputs adds
         // three.
-        var positionsWithoutKtLinkage = 0;
+        var skippedPublisherNorms = 0;
         var positions = Positions(estimate);
         foreach (var position in positions)
         {
@@ -54,7 +54,7 @@ public static class EstimateUserContribution
                 if (position.ResourceInputs.Count > 0 &&
                     IsPublisherBasis(position.CatalogBasis))
                 {
-                    positionsWithoutKtLinkage += position.ResourceInputs.Count;
+                    skippedPublisherNorms += position.ResourceInputs.Count;
                 }
 
                 continue;
@@ -110,7 +110,7 @@ public static class EstimateUserContribution
             prices,
             norms,
             rates,
-            positionsWithoutKtLinkage);
+            skippedPublisherNorms);
     }
 
     private static bool TryPrice(

@@ -53,15 +53,15 @@ public static class GusBdlLookup
             return false;
         }
 
-        // Max over nullable values skips nulls, so learnedAt is null only when no point carries
+        // Max over nullable values skips nulls, so producedAt is null only when no point carries
         // lastUpdate.
-        var learnedAt = pricePoints.Concat(wagePoints)
+        var producedAt = pricePoints.Concat(wagePoints)
             .Select(p => p.ProducedAt)
             .Where(d => d is not null)
             .Max();
         var sourceNote = PriceListValorization.FormatSourceNote(
             fetchedAt,
-            learnedAt,
+            producedAt,
             priceVariable.Name + " / " + wageVariable.Name);
 
         var wageCurrent = GusBdlCatalog.ValueForYear(wagePoints, currentYear);
@@ -81,7 +81,7 @@ public static class GusBdlLookup
             priceCurrent,
             sourceNote,
             fetchedAt,
-            learnedAt);
+            producedAt);
 
         updatedSettings = new PriceListSettings(
             settings.LaborHoursPerMonth,

@@ -12,15 +12,15 @@ public static class KnrBaseNorm
 
         // Norm columns are split on whitespace into at most three slots; slot 0 is the total norm.
         var norms = input.Nz.WithWhitespaceSplit(3);
-        var normRaw = ReadSlot(norms, 0, out var normSlot, out var normOrigin);
+        var totalNormValue = ReadSlot(norms, 0, out var totalNormRaw, out var normOrigin);
         // A result of 0 means only the first slot is filled, which the check below treats as
         // having no separate last slot.
-        var penultimateIndex = LastPresentIndex(norms);
+        var lastPresentIndex = LastPresentIndex(norms);
         decimal? lastSlot = null;
         string? lastRaw = null;
-        if (penultimateIndex > 0)
+        if (lastPresentIndex > 0)
         {
-            lastSlot = ReadSlot(norms, penultimateIndex, out lastRaw, out var _);
+            lastSlot = ReadSlot(norms, lastPresentIndex, out lastRaw, out var _);
         }
 
         // A KRN that failed to parse or equals zero counts as 1, so it never divides by zero or
@@ -29,36 +29,36 @@ public static class KnrBaseNorm
             ? parsedKrn
             : 1m;
         // A zero type multiplier is read as "none" (1) for the same reason.
-        var type = typeMultiplier == 0m ? 1m : typeMultiplier;
-        var hasMultiplier = krnValue != 1m || type != 1m;
+        var typeFactor = typeMultiplier == 0m ? 1m : typeMultiplier;
+        var hasMultiplier = krnValue != 1m || typeFactor != 1m;
 
         if (!hasMultiplier)
         {
-            return normRaw is { } totalNorm
-                ? new Result(totalNorm, normSlot, normOrigin, false)
+            return totalNormValue is { } totalNorm
+                ? new Result(totalNorm, totalNormRaw, normOrigin, false)
                 : lastSlot is { } directBase
                     ? new Result(directBase, lastRaw, KnrNormOrigin.CatalogColumn, false)
-                    : new Result(null, normSlot ?? lastRaw, KnrNormOrigin.Missing, false);
+                    : new Result(null, totalNormRaw ?? lastRaw, KnrNormOrigin.Missing, false);
         }
 
         // With a multiplier, a later filled column already holds the base norm, so it wins over
         // dividing the total.
-        if (lastSlot is { } base1)
+        if (lastSlot is { } lastColumnNorm)
         {
-            return new Result(base1, lastRaw, KnrNormOrigin.CatalogColumn, true);
+            return new Result(lastColumnNorm, lastRaw, KnrNormOrigin.CatalogColumn, true);
         }
 
-        if (normRaw is { } total)
+        if (totalNormValue is { } total)
         {
-            var denominator = krnValue * type;
+            var denominator = krnValue * typeFactor;
             // Example: total 2.4, KRN 2, type 1.5 gives 2.4 / 3 = 0.8, rounded to six places away
             // from zero.
             return denominator is 0m or 1m
-                ? new Result(total, normSlot, KnrNormOrigin.MarkedWithMultiplier, true)
-                : new Result(decimal.Round(total / denominator, 6, MidpointRounding.AwayFromZero), normSlot, KnrNormOrigin.DividedFromMultiplier, true);
+                ? new Result(total, totalNormRaw, KnrNormOrigin.MarkedWithMultiplier, true)
+                : new Result(decimal.Round(total / denominator, 6, MidpointRounding.AwayFromZero), totalNormRaw, KnrNormOrigin.DividedFromMultiplier, true);
         }
 
-        return new Result(null, normSlot, KnrNormOrigin.MarkedWithMultiplier, true);
+        return new Result(null, totalNormRaw, KnrNormOrigin.MarkedWithMultiplier, true);
     }
     private static int LastPresentIndex(CysatorStoredNumberVector vector)
     {

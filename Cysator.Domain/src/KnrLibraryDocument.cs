@@ -9,7 +9,7 @@ public sealed class KnrLibraryDocument
         ArgumentNullException.ThrowIfNull(positions);
 
         // Version zero or negative is rejected; any positive version is accepted as given.
-        if (schemaVersion < 1)
+        if (schemaVersion < SchemaVersionV1)
         {
             throw new ArgumentOutOfRangeException(nameof(schemaVersion));
         }

@@ -90,8 +90,8 @@ public static class PriceListCysatorSeed
     /// </summary>
     private static decimal? ReadPrice(CysatorReadonlyResourceDictionaryEntry entry)
     {
-        var fromBase = entry.PurchasePrice;
-        if (fromBase is { Status: CysatorStoredParseStatus.Parsed, Value: { } p })
+        var purchasePrice = entry.PurchasePrice;
+        if (purchasePrice is { Status: CysatorStoredParseStatus.Parsed, Value: { } p })
         {
             return p;
         }

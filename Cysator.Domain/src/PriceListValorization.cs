@@ -17,13 +17,13 @@ public static class PriceListValorization
         ArgumentNullException.ThrowIfNull(quarter);
         // Either factor is null when its pair is missing or the base is zero; items whose factor
         // is null are carried over unchanged.
-        var labor = Factor(valorization?.WageCurrent, valorization?.WagePrevious);
-        var material = Factor(valorization?.PriceIndexCurrent, valorization?.PriceIndexPrevious);
+        var wageFactor = Factor(valorization?.WageCurrent, valorization?.WagePrevious);
+        var priceIndexFactor = Factor(valorization?.PriceIndexCurrent, valorization?.PriceIndexPrevious);
         var items = previous.Items.Select(item =>
         {
             // Only type "R" uses the wage factor; every other type, including an empty one, uses
             // the price index.
-            var factor = item.Type == "R" ? labor : material;
+            var factor = item.Type == "R" ? wageFactor : priceIndexFactor;
             if (item.NetPrice is not { } netPrice || factor is not { } byFactor)
             {
                 return item;
@@ -65,7 +65,7 @@ public static class PriceListValorization
         // previous document id.
         return new PriceListDocument(
             Guid.NewGuid().ToString("D"),
-            1,
+            PriceListDocument.SchemaVersionV1,
             quarter,
             PriceListStatus.Draft,
             items,
