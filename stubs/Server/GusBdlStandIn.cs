@@ -1,5 +1,5 @@
 // STAND-IN for GUS BDL, the Local Data Bank API of Statistics Poland (hosts.md §11): GET api/v1/variables?search=…
-// and GET api/v1/data/by-variable/{id}?from=…&to=…, written from the callers HttpGusBdlTransport (002) and
+// and GET api/v1/data/by-variable/{id}?from=…&to=…, written from the callers HttpGusBdlTransport (Cysator.Desktop.Tender) and
 // GusBdlQueries / GusBdlCatalog / GusBdlLookup (Cysator.Domain/src). It answers in the shape those classes read
 // (results[] with id/name/measureUnitName; results[].values[] with year and val as strings), from data/gus-bdl.json.
 // Served under /api/v1/ because the program keeps the real base address's path when it is pointed at this machine.

@@ -1,15 +1,15 @@
 // STAND-IN for the shared backend's database API and price-search function (hosts.md §0, §3–§6), written from
 // the callers in this repo:
-//   POST rest/v1/rpc/get_published_price_quarter — HttpSharedPriceListTransport + SharedPriceListJsonV1Codec (005):
+//   POST rest/v1/rpc/get_published_price_quarter — HttpSharedPriceListTransport + SharedPriceListJsonV1Codec (Cysator.Persistence):
 //        the newest published quarter of data/price-quarters.json (or the one named by an optional "quarter"
 //        argument), as {"period":{…},"items":[…]}; JSON null when there is none.
-//   GET  rest/v1/shared_libraries, rest/v1/shared_library_entries — HttpSharedKnrLibrarySource (005): the tables in
+//   GET  rest/v1/shared_libraries, rest/v1/shared_library_entries — HttpSharedKnrLibrarySource (Cysator.Persistence): the tables in
 //        data/knr-libraries.json, honouring select=, column=eq.value filters, order=col.asc|desc, limit= and offset=
 //        (a missing content_hash is computed as the program computes it).
-//   POST rest/v1/rpc/submit_user_contribution — HttpUserContributionTransport (005): the payload is checked as
+//   POST rest/v1/rpc/submit_user_contribution — HttpUserContributionTransport (Cysator.Persistence): the payload is checked as
 //        hosts.md §6 says the server does (allowed top-level keys, forbidden keys anywhere, 64 KiB, row caps), stored
 //        in state/contributions.json and answered {"ok":true}; otherwise {"ok":false,"error":"…"}.
-//   POST functions/v1/price-search — KosztoPriceSearch (003): searches the offers of data/offers.json by the
+//   POST functions/v1/price-search — KosztoPriceSearch (Cysator.Desktop): searches the offers of data/offers.json by the
 //        position name, unit and requested kind and answers {"content":"<JSON text with lines>"} in the shape
 //        RmsPriceDraftParser reads; requestedKind "V" answers {"content":"{\"rate\": n}"} from the VAT rules.
 // Every call must carry the anon key of data/backend.json as `apikey`; the price search also needs a signed-in
@@ -137,7 +137,7 @@ public static partial class SharedBackend
 
     /// <summary>
     /// Entries without a content_hash get the one the program gives a shared entry (SharedKnrLibraryMapping.ContentHash,
-    /// 007): SHA-256 of its folded base code, description and unit and of its resources sorted by type and name,
+    /// Cysator.Domain): SHA-256 of its folded base code, description and unit and of its resources sorted by type and name,
     /// each as type|name|unit|norm.
     /// </summary>
     private static JsonObject WithComputedColumns(string table, JsonObject row)

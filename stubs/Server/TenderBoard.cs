@@ -1,5 +1,5 @@
 // STAND-IN for the public tender sources (hosts.md §12–§15), written from the callers HttpTenderSearchTransport,
-// HttpTenderDocumentSource, HttpRobotsTxtTransport, HttpTenderDownloadTransport (002) and the parsers
+// HttpTenderDocumentSource, HttpRobotsTxtTransport, HttpTenderDownloadTransport (Cysator.Desktop.Tender) and the parsers
 // TenderNoticeCatalog.ParseBzp/ParseTed and TenderEzamowienia.ParseConfig/ParseList (Cysator.Domain/src):
 //   GET  mo-board/api/v1/notice — the e-Zamówienia BZP notice board: the notices of data/bzp-notices.json published
 //        between PublicationDateFrom and PublicationDateTo (UTC), of the NoticeType/OrderType asked for, newest first,

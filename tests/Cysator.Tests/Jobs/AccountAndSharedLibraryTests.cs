@@ -7,12 +7,12 @@ using Cysator.Persistence;
 
 namespace Cysator.Tests.Jobs;
 
-/// <summary>J13 account and licence, J16 shared KNR libraries — over a fake HTTP handler.</summary>
+/// <summary>Account and licence, shared KNR libraries — over a fake HTTP handler.</summary>
 public class AccountAndSharedLibraryTests
 {
     private const string AccessToken = "access-token-0123456789abcdef";
 
-    // ---- J13 ----
+    // ---- Account sign-in and licence ----
 
     [Theory]
     [InlineData(HttpStatusCode.Forbidden, "{\"message\":\"Brak aktywnej subskrypcji.\",\"transfers_limit\":3,\"activations\":[{\"device_name\":\"Biuro\",\"last_seen_at\":\"2026-10-01\"}]}", "Brak aktywnej subskrypcji.", 1)]
@@ -66,7 +66,7 @@ public class AccountAndSharedLibraryTests
         Assert.Equal(LicenseState.Demo, session.Snapshot.State);
     }
 
-    // ---- J16 ----
+    // ---- Shared KNR libraries ----
 
     private const string LibrariesJson =
         "[{\"id\":\"lib-1\",\"title\":\"Tynki firmowe\",\"legal_origin\":\"własne kosztorysy\",\"published_at\":\"2026-01-10T00:00:00Z\",\"notes\":null},"

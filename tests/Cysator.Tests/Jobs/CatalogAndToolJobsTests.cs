@@ -8,10 +8,10 @@ using Cysator.Persistence;
 
 namespace Cysator.Tests.Jobs;
 
-/// <summary>J15 KNR library, J17/J18 own price list, J21 access-request letter, J23 quote workshop.</summary>
+/// <summary>KNR library, own price list, access-request letter, quote workshop.</summary>
 public class CatalogAndToolJobsTests
 {
-    // ---- J15 ----
+    // ---- KNR library ----
 
     [Fact]
     public void Manual_norm_is_added_edited_and_removed_in_the_library_file()
@@ -56,7 +56,7 @@ public class CatalogAndToolJobsTests
         Assert.Equal("{ zepsuty", File.ReadAllText(path));
     }
 
-    // ---- J17 ----
+    // ---- Own price list: seed and table import ----
 
     [Fact]
     public void Price_list_is_seeded_from_an_estimate_and_extended_by_a_csv_table()
@@ -87,7 +87,7 @@ public class CatalogAndToolJobsTests
             .Select(i => (i.Type, i.NetPrice!.Value, i.Sources[0].Supplier!, i.Sources[0].SourceNote)).Single());
     }
 
-    // ---- J18 ----
+    // ---- Next quarter from GUS BDL ----
 
     private const string Variables =
         "{\"results\":[{\"id\":101,\"name\":\"Wskaźnik cen produkcji budowlano-montażowej\"},"
@@ -154,7 +154,7 @@ public class CatalogAndToolJobsTests
         Assert.Same(source, Assert.Single(prices.Documents));
     }
 
-    // ---- J21 ----
+    // ---- Access-request letter ----
 
     [Fact]
     public void Access_request_letter_names_the_buyer_and_notice_and_is_not_saved()
@@ -171,7 +171,7 @@ public class CatalogAndToolJobsTests
         Assert.Empty(Directory.EnumerateFileSystemEntries(dir));
     }
 
-    // ---- J23: what QuoteWorkshopWindow calls ----
+    // ---- Quote workshop: what QuoteWorkshopWindow calls ----
 
     [Fact]
     public void Workshop_count_gives_the_report_values_for_the_window_defaults()

@@ -10,7 +10,7 @@ using DocumentFormat.OpenXml.Spreadsheet;
 
 namespace Cysator.Tests.Jobs;
 
-/// <summary>J2, J6/J7, J8/J9 and J12 through the session, presenters and workspaces MainWindow calls.</summary>
+/// <summary>Catalogue fill, recalculation, save and reopen, and the stored-value Excel through the session, presenters and workspaces MainWindow calls.</summary>
 public class EstimateJobsTests
 {
     /// <summary>Opens the sample the way RunOpenFileAsync does: import, release the document, make the working copy.</summary>
@@ -29,7 +29,7 @@ public class EstimateJobsTests
         return OpenInto(new DocumentWorkspace(session, new FileSystemEstimateDocumentStore(Path.Combine(TestDirectory.Create(), "documents"))), session, text);
     }
 
-    // ---- J2: own catalogue fill and research of what is missing ----
+    // ---- Own catalogue fill and research of what is missing ----
 
     private static RmsPriceDraft Offers(params (decimal Price, string Url)[] lines) =>
         new(lines.Select(l => new RmsDraftLine(RmsDraftKind.R, "Robotnicy", "r-g", l.Price, l.Url, "Oferta")).ToArray(), 0, "");
@@ -103,7 +103,7 @@ public class EstimateJobsTests
         else Assert.Contains(noteAddition, result.Note);
     }
 
-    // ---- J6/J7: recalculation, L1 and L2 with resource price and norm overrides ----
+    // ---- Recalculation, L1 and L2 with resource price and norm overrides ----
 
     [Fact]
     public void Recalculation_L1_presents_netto_and_vat_and_refuses_an_unreadable_rate()
@@ -183,7 +183,7 @@ public class EstimateJobsTests
         Assert.Equal(ok ? null : L1CalculationEngine.InvalidRateReason("VAT"), problem);
     }
 
-    // ---- J8/J9: save to the document store and open it again ----
+    // ---- Save to the document store and open it again ----
 
     [Fact]
     public void Saved_working_copy_is_listed_locked_while_open_and_reopens_with_its_edit()
@@ -237,7 +237,7 @@ public class EstimateJobsTests
         Assert.Empty(documents.ListSummaries().Summaries);
     }
 
-    // ---- J12: stored-value Excel with the recalculated overlay ----
+    // ---- Stored-value Excel with the recalculated overlay ----
 
     [Fact]
     public void Stored_value_excel_with_the_session_overlay_shows_the_L2_netto_and_difference()
