@@ -119,9 +119,9 @@ public sealed class FileSystemEstimateDocumentStore : IEstimateDocumentStore
 
                 // Repairs leftovers from an interrupted save before touching the slots, so the
                 // rotation below starts from a known state.
-                var guard = RecoverDocumentDirectory(document.DocumentId);
-                if (!guard.Succeeded)
-                    return guard;
+                var recovery = RecoverDocumentDirectory(document.DocumentId);
+                if (!recovery.Succeeded)
+                    return recovery;
 
                 var writing = _layout.WritingDirectory(document.DocumentId);
                 var final = _layout.FinalDirectory(document.DocumentId);
@@ -257,9 +257,9 @@ public sealed class FileSystemEstimateDocumentStore : IEstimateDocumentStore
 
             // By this point final has been validated, so a leftover `.bak` is redundant and can be
             // removed.
-            var legacyBackup = _layout.BakDirectory(documentId);
-            if (Directory.Exists(legacyBackup))
-                TryDeleteDirectory(legacyBackup);
+            var leftoverBackup = _layout.BakDirectory(documentId);
+            if (Directory.Exists(leftoverBackup))
+                TryDeleteDirectory(leftoverBackup);
 
             return DocumentOpenResult.Success(new OpenedDocument(load.Envelope, session));
         }

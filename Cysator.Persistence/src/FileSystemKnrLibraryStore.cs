@@ -52,9 +52,9 @@ public sealed class FileSystemKnrLibraryStore : IKnrLibraryStore
         {
             try
             {
-                var encode = _codec.TryEncode(document);
-                if (!encode.Succeeded || encode.Utf8Json is null)
-                    return encode;
+                var encoded = _codec.TryEncode(document);
+                if (!encoded.Succeeded || encoded.Utf8Json is null)
+                    return encoded;
 
                 var directory = Path.GetDirectoryName(FilePath);
                 if (!String.IsNullOrWhiteSpace(directory))
@@ -62,19 +62,19 @@ public sealed class FileSystemKnrLibraryStore : IKnrLibraryStore
 
                 // Stages the write to a sibling file and decodes it back before replacing. An
                 // encoding or write fault leaves the existing library untouched.
-                var write = FilePath + ".writing";
-                File.WriteAllBytes(write, encode.Utf8Json);
+                var stagingPath = FilePath + ".writing";
+                File.WriteAllBytes(stagingPath, encoded.Utf8Json);
 
-                var verify = _codec.TryDecode(File.ReadAllBytes(write));
-                if (!verify.Succeeded)
+                var verified = _codec.TryDecode(File.ReadAllBytes(stagingPath));
+                if (!verified.Succeeded)
                 {
-                    TryDelete(write);
-                    return verify;
+                    TryDelete(stagingPath);
+                    return verified;
                 }
 
                 // The overwrite happens in one move within the same directory, so readers see
                 // either the old file or the new one.
-                File.Move(write, FilePath, overwrite: true);
+                File.Move(stagingPath, FilePath, overwrite: true);
                 return KnrLibraryStoreResult.Ok(document);
             }
             catch (IOException ex)

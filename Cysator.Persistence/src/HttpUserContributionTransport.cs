@@ -42,8 +42,8 @@ public sealed class HttpUserContributionTransport : IUserContributionTransport
         ArgumentException.ThrowIfNullOrWhiteSpace(payloadJson);
         // A payload that fails the anonymity check is set aside without any network call, so
         // retrying can never send it.
-        if (!UserContributionAnonymity.TryAccept(payloadJson, out var sanitizeError))
-            return UserContributionSendResult.Park(sanitizeError);
+        if (!UserContributionAnonymity.TryAccept(payloadJson, out var rejectionReason))
+            return UserContributionSendResult.Park(rejectionReason);
         try
         {
             using var payloadDocument = JsonDocument.Parse(payloadJson);

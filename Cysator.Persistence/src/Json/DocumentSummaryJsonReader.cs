@@ -332,8 +332,8 @@ internal static class DocumentSummaryJsonReader
                     title = reader.GetString() ?? string.Empty;
                     break;
                 case "createdUtc":
-                    // TryGetDateTimeOffset is false for non-string tokens and for text that is not
-                    // ISO 8601.
+                    // TryGetDateTimeOffset is false for text that is not ISO 8601; a non-string token
+                    // throws InvalidOperationException, which TryRead reports as invalid JSON.
                     if (!reader.TryGetDateTimeOffset(out var createdParsed))
                     {
                         return DocumentStoreOperationResult.Failed(

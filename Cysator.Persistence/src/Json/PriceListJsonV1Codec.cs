@@ -183,7 +183,7 @@ public sealed class PriceListJsonV1Codec
     {
         // Enums are written as their names, which is what the strict TryParse in MapDocument
         // expects back.
-        var dto = new PriceListJsonV1Dto
+        return new PriceListJsonV1Dto
         {
             SchemaVersion = document.SchemaVersion,
             Id = document.Id,
@@ -227,7 +227,6 @@ public sealed class PriceListJsonV1Codec
                 }).ToList(),
             }).ToList(),
         };
-        return dto;
     }
 
     private static PriceListSettingsJsonV1Dto ToSettingsDto(PriceListSettings settings) => new()

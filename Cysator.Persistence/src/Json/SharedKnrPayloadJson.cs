@@ -132,9 +132,8 @@ public static class SharedKnrPayloadJson
                 error = "payload: nieznane normOrigin „" + origin + "”.";
                 return false;
             }
-            var note = (SharedKnrComponentNote?)null;
             // A malformed note fails the whole payload, with TryReadNote's error passed through.
-            if (!TryReadNote(r, out note, out error))
+            if (!TryReadNote(r, out var note, out error))
                 return false;
             // Missing or non-string text fields become empty strings. A wrong type is not reported
             // as an error.
@@ -176,27 +175,27 @@ public static class SharedKnrPayloadJson
         note = null;
         error = null;
         // A missing note and a null note both mean that there is no note, which is a success.
-        if (!resource.TryGetProperty("note", out var n) || n.ValueKind == JsonValueKind.Null)
+        if (!resource.TryGetProperty("note", out var noteElement) || noteElement.ValueKind == JsonValueKind.Null)
             return true;
-        if (n.ValueKind != JsonValueKind.Object)
+        if (noteElement.ValueKind != JsonValueKind.Object)
         {
             error = "payload: note składnika nie jest obiektem.";
             return false;
         }
         // Unlike the other readers, these two numeric fields fail on a wrong type instead of being
         // ignored.
-        if (!TryDecimal(n, "medianPrice", out var medianPrice, out error) ||
-            !TryInt(n, "observationCount", out var observationCount, out error))
+        if (!TryDecimal(noteElement, "medianPrice", out var medianPrice, out error) ||
+            !TryInt(noteElement, "observationCount", out var observationCount, out error))
             return false;
         note = new SharedKnrComponentNote(
-            Source: Str(n, "source"),
-            Url: Str(n, "url"),
-            Confidence: Str(n, "confidence"),
-            Status: Str(n, "status"),
+            Source: Str(noteElement, "source"),
+            Url: Str(noteElement, "url"),
+            Confidence: Str(noteElement, "confidence"),
+            Status: Str(noteElement, "status"),
             MedianPrice: medianPrice,
             ObservationCount: observationCount,
-            Conversion: Str(n, "conversion"),
-            NeedsCompletion: n.TryGetProperty("needsCompletion", out var nc) && nc.ValueKind == JsonValueKind.True);
+            Conversion: Str(noteElement, "conversion"),
+            NeedsCompletion: noteElement.TryGetProperty("needsCompletion", out var nc) && nc.ValueKind == JsonValueKind.True);
         return true;
     }
 
