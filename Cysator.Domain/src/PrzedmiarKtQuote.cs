@@ -95,8 +95,8 @@ public static class PrzedmiarKtQuote
             // contained in the query (or the reverse), ExactScore is 1 and cover is forced to 1 as
             // well, so containment counts as full coverage even with few shared tokens.
             var cover = aliasTokens.Count == 0 ? 0m : exact >= 1m ? 1m : (decimal)shared / aliasTokens.Count;
-            var described = Count(queryTokens, describedTokens, true);
-            var stem = StemScore(query, describedText, queryTokens, described);
+            var describedShared = Count(queryTokens, describedTokens, true);
+            var stem = StemScore(query, describedText, queryTokens, describedShared);
             if (exact <= 0m && stem <= 0m)
             {
                 continue;
@@ -218,11 +218,11 @@ public static class PrzedmiarKtQuote
         // specific wordings must stay above broader ones. For example, "usuniecie z budynku gruzu"
         // sits above the generic demolition rule, which also matches "usuniecie". Moving a rule
         // changes prices for every line both patterns match.
-        foreach (var (pattern, value) in Rules)
+        foreach (var (pattern, rateFor) in Rules)
         {
             if (pattern.IsMatch(query))
             {
-                rate = value(unit);
+                rate = rateFor(unit);
                 found = true;
                 break;
             }
@@ -436,10 +436,10 @@ public static class PrzedmiarKtQuote
         var shorter = Math.Min(query.Length, known.Length);
         // A prefix overlap counts only when one text is a prefix of the other. Sharing an opening
         // that diverges later scores zero.
-        var pair = string.Equals(query, known, StringComparison.Ordinal)
+        var isPrefix = string.Equals(query, known, StringComparison.Ordinal)
             || query.StartsWith(known, StringComparison.Ordinal)
             || known.StartsWith(query, StringComparison.Ordinal);
-        if (!pair)
+        if (!isPrefix)
         {
             return 0;
         }
@@ -908,9 +908,9 @@ public static class PrzedmiarKtQuote
         foreach (var diameter in found)
         {
             var accepted = false;
-            foreach (var shape in allowed)
+            foreach (var allowedDiameter in allowed)
             {
-                if (diameter == shape)
+                if (diameter == allowedDiameter)
                 {
                     accepted = true;
                     break;

@@ -86,14 +86,14 @@ public static class SharedKnrSourceGuard
 
         // Checks publisher, catalog kind and catalog name of every draft; one hit in any field
         // blocks the whole upload.
-        var publisherField = drafts.SelectMany(d => new[] { d.Publisher, d.CatalogKind, d.Catalog })
+        var publisherMarker = drafts.SelectMany(d => new[] { d.Publisher, d.CatalogKind, d.Catalog })
             .Select(KnrSearchText.Fold)
             .SelectMany(field => PublisherMarkers.Where(m => field.Contains(m, StringComparison.Ordinal)))
             .FirstOrDefault();
-        if (publisherField is not null)
+        if (publisherMarker is not null)
         {
             blocks.Add(SharedKnrBlockReason.BlockedPublisher);
-            reasons.Add($"Pozycje z katalogu wydawcy objętego blokadą („{publisherField}”).");
+            reasons.Add($"Pozycje z katalogu wydawcy objętego blokadą („{publisherMarker}”).");
         }
 
         // The dump test uses all positions in the estimate, not only the drafts passed in.

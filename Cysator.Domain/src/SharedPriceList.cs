@@ -347,16 +347,16 @@ public static class SharedPriceListSecrets
             return false;
         }
 
-        var t = key.Trim();
+        var trimmedKey = key.Trim();
         // The prefix and substring checks catch keys that are not JWTs or whose payload can't be
         // read.
-        if (t.StartsWith("sb_secret_", StringComparison.OrdinalIgnoreCase) ||
-            t.Contains("service_role", StringComparison.OrdinalIgnoreCase))
+        if (trimmedKey.StartsWith("sb_secret_", StringComparison.OrdinalIgnoreCase) ||
+            trimmedKey.Contains("service_role", StringComparison.OrdinalIgnoreCase))
         {
             return true;
         }
 
-        var role = TryReadJwtRole(t);
+        var role = TryReadJwtRole(trimmedKey);
         // Any readable role other than "anon" or "authenticated" counts as privileged; an
         // unreadable or missing role does not.
         return role is not null && !string.Equals(role, "anon", StringComparison.Ordinal) &&

@@ -36,13 +36,13 @@ public static class TenderAttachmentRouter
 
                 // Host check runs first with robots assumed allowed, so denied or foreign hosts
                 // never trigger a robots.txt fetch.
-                var preHost = TenderHostPolicy.Classify(uri, robotsAllowsPath: true);
-                if (preHost == TenderSkipReason.DeniedHost || preHost == TenderSkipReason.NotAllowedHost)
+                var hostVerdict = TenderHostPolicy.Classify(uri, robotsAllowsPath: true);
+                if (hostVerdict == TenderSkipReason.DeniedHost || hostVerdict == TenderSkipReason.NotAllowedHost)
                 {
                     manual.Add(new TenderManualLink(
                         uri.AbsoluteUri,
                         notice.NoticeId,
-                        TenderHostPolicy.ManualReason(preHost),
+                        TenderHostPolicy.ManualReason(hostVerdict),
                         notice.Title));
                     continue;
                 }

@@ -311,12 +311,12 @@ public static class TenderPdfTemplate
     /// <summary>Odsiew zdegradowanych wierszy PDF-owych: adres, kod pocztowy, odwołanie KNR, nagłówki kolumn.</summary>
     private static bool IsJunkName(string? index, string name, string snippet)
     {
-        var idx = KnrSearchText.Fold(index ?? string.Empty);
+        var foldedIndex = KnrSearchText.Fold(index ?? string.Empty);
         // Padding with spaces lets " ul " match even when "ul" is the index itself.
         var hay = KnrSearchText.Fold((index ?? string.Empty) + " " + name + " " + snippet);
 
         if (hay.Contains(" ul ", StringComparison.Ordinal) || hay.Contains(" al.", StringComparison.Ordinal)
-            || hay.StartsWith("al.", StringComparison.Ordinal) || idx is "al" or "ul" or "os" or "pl")
+            || hay.StartsWith("al.", StringComparison.Ordinal) || foldedIndex is "al" or "ul" or "os" or "pl")
         {
             return true;
         }

@@ -92,9 +92,9 @@ public static class TenderPlNumber
 
     public static bool LooksLikeYear(string? text)
     {
-        var t = (text ?? string.Empty).Trim();
-        return t.Length == 4 && (t.StartsWith("19", StringComparison.Ordinal) || t.StartsWith("20", StringComparison.Ordinal))
-               && int.TryParse(t, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out _);
+        var trimmed = (text ?? string.Empty).Trim();
+        return trimmed.Length == 4 && (trimmed.StartsWith("19", StringComparison.Ordinal) || trimmed.StartsWith("20", StringComparison.Ordinal))
+               && int.TryParse(trimmed, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out _);
     }
 
     public static string Normalize(string? text)
