@@ -68,11 +68,10 @@ public static class TenderAutoApprove
                 .Distinct(StringComparer.Ordinal)
                 .Count();
 
-            foreach (var candidate in groupRows)
+            foreach (var (candidate, observation) in groupRows.Zip(observations))
             {
                 // Acceptance is found by looking for the row's own observation among the accepted
                 // observations, so two rows from one document are judged separately.
-                var observation = observations[Array.IndexOf(groupRows, candidate)];
                 var accepted = aggregation.Accepted.Contains(observation);
 
                 // The independence check comes before the median check, so a lone document always
