@@ -728,11 +728,12 @@ internal readonly struct OverheadBasisFlags
             Flag(raw, "nr"),
             Flag(raw, "nm"),
             Flag(raw, "ns"),
-            Flag(raw, "op") || zModifierEligible,
+            Flag(raw, "op", zModifierEligible),
             true);
     }
 
-    private static bool Flag(string raw, string key)
+    /// <summary>The key's written value; <paramref name="absent"/> when the text does not name the key.</summary>
+    private static bool Flag(string raw, string key, bool absent = false)
     {
         var marker = key + "=";
         var searchIndex = 0;
@@ -741,7 +742,7 @@ internal readonly struct OverheadBasisFlags
             var start = raw.IndexOf(marker, searchIndex, StringComparison.Ordinal);
             if (start < 0)
             {
-                return false;
+                return absent;
             }
 
             // A key counts only at the start of the text or after a tab, space or semicolon, so
@@ -765,6 +766,6 @@ internal readonly struct OverheadBasisFlags
             return value is not ("0" or "0,0" or "0.0" or "");
         }
 
-        return false;
+        return absent;
     }
 }

@@ -87,10 +87,11 @@ public class ImportAndCalculationTests
     [InlineData("nz=0,5", 888.00)]
     [InlineData("nz=0,5\t0\t0", 888.00)] // a norm with all three columns filled
     [InlineData("nz=", 360.00)]           // an empty norm counts as zero: M 12×1,50 = 18 × 20
-    public void Imported_estimate_calculates_with_L1_and_L2(string firstNorm, double firstLine)
+    [InlineData("nz=0,5", 870.00, "op=0", 204.00)] // Z without Kp: 10% of R+S = 1,50 → 43,50 × 20; 10,20 × 20
+    public void Imported_estimate_calculates_with_L1_and_L2(string firstNorm, double firstLine, string zOnKp = "op=1", double secondLine = 211.20)
     {
         var source = new CysatorImportScaffold(CysatorUnknownKeyPolicy.RejectUnknownKeys)
-            .Import(TestEstimateFile.Bytes(TestEstimateFile.Text.Replace("[RMS 1]\r\nnz=0,5", "[RMS 1]\r\n" + firstNorm)));
+            .Import(TestEstimateFile.Bytes(TestEstimateFile.Text.Replace("[RMS 1]\r\nnz=0,5", "[RMS 1]\r\n" + firstNorm).Replace("op=1", zOnKp)));
         var working = WorkingEstimate.TryCreateFromSemantic(source).Working!;
 
         var l1 = new L1CalculationEngine().Calculate(working, new CalculationSettings(23m));
@@ -101,6 +102,6 @@ public class ImportAndCalculationTests
         // R 0,5×30 + M 12×1,50 = 33; Kp 60% of R+S = 9; Z 10% of R+S+Kp = 2,40 → cj 44,40 × 20.
         Assert.Equal((decimal)firstLine, l2.Lines[0].LineValue);
         Assert.Equal((decimal)firstLine / 20, l2.Lines[0].ComputedUnitPrice);
-        Assert.Equal((decimal)firstLine + 211.20m, l2.Netto);
+        Assert.Equal((decimal)firstLine + (decimal)secondLine, l2.Netto);
     }
 }
