@@ -75,6 +75,7 @@ public class EstimateJobsTests
     [Theory]
     [InlineData("no-session", 0, 0, "zaloguj się na licencję KT", 1, "Brak sesji licencji")]
     [InlineData("search-fails", 0, 1, "brak publicznej oferty", 1, "Część wyszukiwań nie doszła")]
+    [InlineData("search-times-out", 0, 1, "brak publicznej oferty", 1, "Część wyszukiwań nie doszła")]
     [InlineData("nothing-found", 6, 5, "limit 5 wyszukiwań na otwarcie", 2, null)]
     public async Task Catalogue_fill_lists_what_stays_missing_and_why(
         string research, int extraMaterials, int searches, string reason, int withReason, string? noteAddition)
@@ -87,6 +88,7 @@ public class EstimateJobsTests
         {
             "no-session" => null,
             "search-fails" => (_, _, _, _) => { calls++; throw new HttpRequestException("offline"); },
+            "search-times-out" => (_, _, _, _) => { calls++; throw new TaskCanceledException("timeout"); },
             _ => (_, _, _, _) => { calls++; return Task.FromResult(RmsPriceDraft.Empty("brak")); },
         };
         PriceListItem[] catalog = [new("m1", "M", "1900", "Zaprawa tynkarska", "kg", 1.60m, [], 1, null, null)];
