@@ -71,10 +71,10 @@ public static partial class PrzedmiarBatchQuote
                     cancellationToken, vatPercent, kpPercent, zPercent, kzPercent, askHit, mode,
                     secondVatFromPosition, secondVatPercent).ConfigureAwait(false));
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
             {
-                // Cancellation is rethrown so it ends the whole run instead of being recorded as
-                // one failed file by the catch below.
+                // The caller's cancellation is rethrown so it ends the whole run instead of being
+                // recorded as one failed file by the catch below; a source's own timeout is one.
                 throw;
             }
             catch (Exception ex)

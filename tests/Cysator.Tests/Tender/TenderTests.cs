@@ -139,10 +139,17 @@ public class TenderDocumentTests
         var library = new LearnedQuoteLibrary();
         library.Remember("Xyzzy qwerty testowe", "m2", 20m, "ai");
 
-        var report = await PrzedmiarBatchQuote.RunAsync([new("bill.pdf", pdf)], library, null!, 5, CancellationToken.None,
-            vatPercent: 8m, kpPercent: 0m, zPercent: 0m, mode: QuoteCalcMode.Uproszczona);
+        var unknown = Pdf(null,
+            [(40, "Lp."), (160, "Opis"), (400, "j.m."), (460, "Ilosc")],
+            [(40, "1"), (160, "Pozycja spoza biblioteki"), (400, "szt"), (460, "3,00")]);
 
-        var file = Assert.Single(report.Files);
+        // The search for the unknown line times out; only that file fails.
+        var report = await PrzedmiarBatchQuote.RunAsync([new("slow.pdf", unknown), new("bill.pdf", pdf)], library, null!, 5, CancellationToken.None,
+            vatPercent: 8m, kpPercent: 0m, zPercent: 0m, askHit: (_, _, _) => throw new TaskCanceledException("timeout"), mode: QuoteCalcMode.Uproszczona);
+
+        Assert.Equal(["slow.pdf", "bill.pdf"], report.Files.Select(f => f.Name));
+        Assert.Null(report.Files[0].Cysator);
+        var file = report.Files[1];
         Assert.Equal((1, 1, 240m, 259.2m), (file.Positions, file.Priced, file.Netto, file.Brutto));
         var position = Assert.Single(new CysatorImportScaffold().Import(file.Cysator!).ReadonlyEstimate.Elements[0].Positions);
         Assert.Equal("Xyzzy qwerty testowe", position.Name);
